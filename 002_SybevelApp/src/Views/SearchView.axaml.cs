@@ -1,0 +1,127 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Sybevel.App.Controls;
+
+namespace Sybevel.App.Views;
+
+public partial class SearchView : UserControl
+{
+    private static Control CreateResultsPanel()
+    {
+        var panel = new StackPanel();
+        // Spacing is set at template priority rather than as a local value, so a later local
+        // assignment of Spacing still overrides this default.
+        panel.SetValue(StackPanel.SpacingProperty, 2d, BindingPriority.Template);
+        return panel;
+    }
+
+    private static Control CreateResultHeader()
+    {
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions
+            {
+                new ColumnDefinition(GridLength.Auto),
+                new ColumnDefinition(1d, GridUnitType.Star),
+            },
+            ColumnSpacing = 14d,
+        };
+
+        var icon = new FileTypeIcon();
+        grid.Children.Add(icon);
+        icon.Bind(FileTypeIcon.ExtensionProperty, new Binding("Extension"));
+        icon.IconHeight = SpeechPadding;
+        icon.VerticalAlignment = VerticalAlignment.Center;
+
+        var title = new MarkedText();
+        grid.Children.Add(title);
+        Grid.SetColumn(title, 1);
+        title.Bind(MarkedText.MarkupProperty, new Binding("NameMarkup"));
+        title.FontSize = 14.5d;
+        title.FontWeight = FontWeight.Medium;
+        title.TextTrimming = TextTrimming.CharacterEllipsis;
+        title.VerticalAlignment = VerticalAlignment.Center;
+        // The tooltip shows the full path, which stays readable when the name is trimmed.
+        title.Bind(ToolTip.TipProperty, new Binding("Path"));
+
+        return grid;
+    }
+
+    private static Control CreateFactRow()
+    {
+        var grid = new Grid
+        {
+            Margin = new Thickness(0d, 0d, 0d, 4d),
+        };
+        // All fact rows share the label column width through this group, so values line up, but
+        // only under an ancestor with Grid.IsSharedSizeScope set. Without such a scope, each row
+        // sizes its label column on its own.
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto, SharedSizeGroup = "FactLabel" });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1d, GridUnitType.Star) });
+
+        var label = new TextBlock();
+        grid.Children.Add(label);
+        label.Bind(TextBlock.TextProperty, new Binding("Key"));
+        label.FontSize = 13d;
+        label.Margin = new Thickness(0d, 0d, 14d, 0d);
+        // The brush is read from a resource observable rather than looked up once, so the text
+        // follows theme changes while the control stays alive.
+        label.Bind(TextBlock.ForegroundProperty, label.GetResourceObservable("App.Brush.Ink3"));
+
+        var value = new TextBlock();
+        grid.Children.Add(value);
+        Grid.SetColumn(value, 1);
+        value.Bind(TextBlock.TextProperty, new Binding("Value"));
+        value.FontSize = 13d;
+        value.TextWrapping = TextWrapping.Wrap;
+        value.Bind(TextBlock.ForegroundProperty, value.GetResourceObservable("App.Brush.Ink"));
+
+        return grid;
+    }
+
+    private static Control CreateFactsPanel()
+    {
+        var panel = new StackPanel();
+        panel.SetValue(StackPanel.SpacingProperty, 12d, BindingPriority.Template);
+        return panel;
+    }
+
+    private static Control CreateResultDetail()
+    {
+        var border = new Border
+        {
+            Padding = new Thickness(0d, 10d, 0d, 0d),
+        };
+        border.Bind(Border.BorderBrushProperty, border.GetResourceObservable("App.Brush.Rule"));
+        // A top-only border with top padding draws a rule separating the detail from the header
+        // above it.
+        border.BorderThickness = new Thickness(0d, 1d, 0d, 0d);
+
+        var stack = new StackPanel();
+        border.Child = stack;
+        stack.Spacing = 3d;
+
+        var path = new TextBlock();
+        stack.Children.Add(path);
+        path.Classes.Add("mono");
+        path.Bind(TextBlock.TextProperty, new Binding("PathPresentation"));
+        path.FontSize = 11.5d;
+        path.Bind(TextBlock.ForegroundProperty, path.GetResourceObservable("App.Brush.Ink3"));
+        path.TextWrapping = TextWrapping.Wrap;
+        path.Bind(Visual.IsVisibleProperty, new Binding("ShowPath"));
+
+        var snippet = new MarkedText();
+        stack.Children.Add(snippet);
+        snippet.Bind(MarkedText.MarkupProperty, new Binding("Markup"));
+        snippet.FontSize = 14d;
+        snippet.LineHeight = 21d;
+        snippet.TextWrapping = TextWrapping.Wrap;
+        snippet.Bind(TextBlock.ForegroundProperty, snippet.GetResourceObservable("App.Brush.Ink"));
+        snippet.Bind(MarkedText.MarkBackgroundProperty, snippet.GetResourceObservable("App.Brush.Hl"));
+
+        return border;
+    }
+}

@@ -1,0 +1,13 @@
+using Avalonia.Controls;
+
+namespace Sybevel.App.Views.Settings;
+
+/// <summary>The Updates part of Settings: the update status, buttons to install or check, and hints.
+/// Data comes from SettingsVm.</summary>
+public partial class UpdateSection : UserControl
+{
+    /// <summary>
+    /// InitializeComponent loads the XAML, whose compiled bindings expect a SettingsVm DataContext.
+    /// </summary>
+    public UpdateSection() { InitializeComponent(); }
+}
