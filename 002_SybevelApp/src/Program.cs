@@ -559,8 +559,8 @@ internal static class Program
         /// Both directions return null, so callers never get protected bytes back on these
         /// platforms.
         /// </summary>
-        public byte[]? Protect(byte[] plaintext, SecretScope scope = SecretScope.User) => null;
-        public byte[]? Unprotect(byte[] ciphertext, SecretScope scope = SecretScope.User) => null;
+        public byte[]? Protect(byte[] plaintext, SecretScope scope = SecretScope.CurrentUser) => null;
+        public byte[]? Unprotect(byte[] ciphertext, SecretScope scope = SecretScope.CurrentUser) => null;
     }
 
     private sealed class EmptyHardwareIdProvider : IHardwareIdProvider

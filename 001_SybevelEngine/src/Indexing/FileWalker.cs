@@ -14,7 +14,7 @@ public sealed class FileWalker : IFileWalker
     /// trigger a recall, so the walker skips them.
     /// </summary>
     public const FileAttributes PlaceholderAttributes =
-        FileAttributes.Offline | FileAttributes.RecallOnOpen | FileAttributes.RecallOnDataAccess;
+        FileAttributes.Offline | (FileAttributes)0x40000 | (FileAttributes)0x400000;
 
     /// <summary>
     /// At this depth a directory's own files are still yielded; only its subdirectories are left

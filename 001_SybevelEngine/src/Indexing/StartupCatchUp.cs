@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using Microsoft.Extensions.Logging;
-using Sybevel.Engine.Indexing.Chunking;
 using Sybevel.Engine.Mime;
 using Sybevel.Engine.Scanned;
 using Sybevel.Engine.Storage;
@@ -84,7 +83,7 @@ public sealed class StartupCatchUp : IStartupCatchUp
         // Same busy test as ReadFinishedRootsAsync, so a requested check never walks a folder the
         // queue is already going through.
         var status = _queue.GetState(root).Status;
-        if (status is FolderQueueStatus.Indexing or FolderQueueStatus.DeepDiving)
+        if (status is FolderQueueStatus.Scanning)
         {
             return 0;  // Busy. The run it's part of brings back anything that was missed.
         }
@@ -198,7 +197,7 @@ public sealed class StartupCatchUp : IStartupCatchUp
             // One being indexed right now brings anything it missed with it; walking it here as well would run two passes
             // over the same folder at once.
             var status = _queue.GetState(root).Status;
-            if (status is not (FolderQueueStatus.Indexing or FolderQueueStatus.DeepDiving))
+            if (status is not FolderQueueStatus.Scanning)
             {
                 roots.Add(root);
             }

@@ -46,7 +46,7 @@ public sealed class HttpLicenseValidator(
     {
         if (licenseKey.Length == 0)
         {
-            return Refused(KeyRefusal.Malformed, "No license key.");
+            return Refused(KeyRefusal.NotValid, "No license key.");
         }
 
         // An empty list passes this check; only an entry that is present but blank is refused, and
@@ -54,7 +54,7 @@ public sealed class HttpLicenseValidator(
         if (components.Any(c => c.Length == 0))
         {
             // A blank slot is refused here rather than trusted to the server.
-            return Refused(KeyRefusal.Malformed, "A hardware component is missing.");
+            return Refused(KeyRefusal.NotValid, "A hardware component is missing.");
         }
 
         try
@@ -72,16 +72,16 @@ public sealed class HttpLicenseValidator(
                     // with no error field, is treated as a malformed key.
                     KeyRefusal refusal = err?.Error switch
                     {
-                        "key_revoked" => KeyRefusal.Refunded,
-                        "key_already_activated" => KeyRefusal.AlreadyActivated,
-                        _ => KeyRefusal.Malformed
+                        "key_revoked" => KeyRefusal.Revoked,
+                        "key_already_activated" => KeyRefusal.DeviceLimit,
+                        _ => KeyRefusal.NotValid
                     };
                     return Refused(refusal, err?.Error);
                 }
                 catch (Exception ex) when (ex is JsonException or NotSupportedException)
                 {
                     log.LogDebug(ex, "Activation error reply was not JSON.");
-                    return Refused(KeyRefusal.Malformed, "Server returned an error.");
+                    return Refused(KeyRefusal.NotValid, "Server returned an error.");
                 }
             }
 
@@ -92,7 +92,7 @@ public sealed class HttpLicenseValidator(
             // hold.
             if (reply is null || string.IsNullOrEmpty(reply.Token))
             {
-                return Refused(KeyRefusal.Malformed, "Server accepted the key but sent no session.");
+                return Refused(KeyRefusal.NotValid, "Server accepted the key but sent no session.");
             }
 
             return new LicenseValidationResult(IsValid: true, Token: reply.Token);
@@ -104,7 +104,7 @@ public sealed class HttpLicenseValidator(
             log.LogDebug(ex, "License validation request failed before the server could rule on the key.");
             // Reason stays null here; the refusal kind alone tells callers the key was never ruled
             // on.
-            return new LicenseValidationResult(IsValid: false, Refusal: KeyRefusal.ServerUnreachable);
+            return new LicenseValidationResult(IsValid: false, Refusal: KeyRefusal.NoInternet);
         }
     }
 

@@ -36,13 +36,13 @@ public sealed class LicenseService : ILicenseService, IDisposable
     /// <summary>How often a signed activation may be re-checked against the key server.</summary>
     public static readonly TimeSpan RecheckInterval = TimeSpan.FromHours(3);
 
-    /// <summary>Free state: nothing — never trialled. <c>Started = false</c>.</summary>
+    /// <summary>Free state: nothing — never trialled. <c>TrialConsumed = false</c>.</summary>
     private static readonly LicenseSnapshot NeverTrialledSnapshot = new(
-        Tier: LicenseTier.Free, TrialDaysLeft: 0, Started: false, HasRecheckedThisPeriod: false, Ended: false);
+        Tier: LicenseTier.Free, TrialDaysRemaining: 0, IsProUnlocked: false, InRefundWindow: false, TrialConsumed: false);
 
-    /// <summary>Free state: the trial was used and has ended. <c>Ended = true</c>.</summary>
+    /// <summary>Free state: the trial was used and has ended. <c>TrialConsumed = true</c>.</summary>
     private static readonly LicenseSnapshot TrialEndedSnapshot = new(
-        Tier: LicenseTier.Free, TrialDaysLeft: 0, Started: false, HasRecheckedThisPeriod: false, Ended: true);
+        Tier: LicenseTier.Free, TrialDaysRemaining: 0, IsProUnlocked: false, InRefundWindow: false, TrialConsumed: true);
 
     private readonly ILicenseStore _store;
     private readonly ILicenseValidator _validator;
@@ -116,15 +116,15 @@ public sealed class LicenseService : ILicenseService, IDisposable
             return null;
         }
 
-        // HasRecheckedThisPeriod reports whether the signed activation is still inside the refund
+        // InRefundWindow reports whether the signed activation is still inside the refund
         // window, not whether a recheck has run.
         return new LicenseSnapshot(
             Tier: LicenseTier.Pro,
-            TrialDaysLeft: 0,
-            Started: true,
-            HasRecheckedThisPeriod: InRecheckWindow(payload),
-            Ended: false,
-            LicenseKey: stored.LicenseKey);
+            TrialDaysRemaining: 0,
+            IsProUnlocked: true,
+            InRefundWindow: InRecheckWindow(payload),
+            TrialConsumed: false,
+            Key: stored.LicenseKey);
     }
 
     /// <summary>
@@ -288,11 +288,11 @@ public sealed class LicenseService : ILicenseService, IDisposable
         var daysLeft = Math.Max(0, TrialDays - (int)Math.Floor(elapsed.TotalDays));
         return new LicenseSnapshot(
             Tier: LicenseTier.Trial,
-            TrialDaysLeft: daysLeft,
-            Started: true,
-            HasRecheckedThisPeriod: false,
-            Ended: false,
-            LicenseKey: null);
+            TrialDaysRemaining: daysLeft,
+            IsProUnlocked: true,
+            InRefundWindow: false,
+            TrialConsumed: false,
+            Key: null);
     }
 
     /// <inheritdoc/>
@@ -392,8 +392,8 @@ public sealed class LicenseService : ILicenseService, IDisposable
         var record = new TrialRecord(
             StartedUtc: started,
             HighWaterUtc: highWater,
-            Device: _hwid.GetHardwareId(),
-            Components: [.. _hwid.GetHardwareComponents()],
+            HardwareId: _hwid.GetHardwareId(),
+            HardwareComponents: [.. _hwid.GetHardwareComponents()],
             ActivationToken: rawToken!);
         // A trial is reported started only when at least one store location accepted the record.
         if (!await _store.SetTrialAsync(record, ct).ConfigureAwait(false))
@@ -412,9 +412,9 @@ public sealed class LicenseService : ILicenseService, IDisposable
         // starts null, so the first refund recheck is never throttled.
         var stored = new ProToken(
             LicenseKey: key,
-            Device: hardwareId,
+            HardwareId: hardwareId,
             ActivatedUtc: _clock.UtcNow,
-            Components: [.. _hwid.GetHardwareComponents()],
+            HardwareComponents: [.. _hwid.GetHardwareComponents()],
             ActivationToken: token!,
             LastRecheckUtc: null);
         if (!await _store.SetProTokenAsync(stored, ct).ConfigureAwait(false))

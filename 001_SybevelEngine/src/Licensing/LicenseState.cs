@@ -14,11 +14,11 @@ public sealed class LicenseState : ILicenseState, IDisposable
     /// </summary>
     private volatile LicenseSnapshot _current = new(
         Tier: LicenseTier.Free,
-        TrialDaysLeft: 0,
-        Started: false,
-        HasRecheckedThisPeriod: false,
-        Ended: false,
-        LicenseKey: null);
+        TrialDaysRemaining: 0,
+        IsProUnlocked: false,
+        InRefundWindow: false,
+        TrialConsumed: false,
+        Key: null);
 
     public LicenseState(ILicenseService license)
     {

@@ -29,7 +29,7 @@ public static partial class ShortKey
     /// \G pins each match to the index passed to Match, so a candidate is tried exactly where its
     /// "SYBEVEL" starts; any run of non-alphanumerics may sit between the 20 symbols.
     /// </summary>
-    [GeneratedRegex(@"\GUNDIG(?:[^0-9A-Z]*[0-9A-Z]){20}", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"\GSYBEVEL(?:[^0-9A-Z]*[0-9A-Z]){20}", RegexOptions.CultureInvariant)]
     private static partial Regex Prefixed();
 
     /// <summary>

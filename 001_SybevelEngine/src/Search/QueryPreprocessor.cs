@@ -17,13 +17,13 @@ namespace Sybevel.Engine.Search;
 ///
 /// <para><b>Outputs.</b> The cleaned query is fed differently by each retrieval branch:</para>
 /// <list type="bullet">
-/// <item><description><b>BM25 (OR)</b> — <see cref="PreparedQuery.FtsExpression"/> joins the FTS
+/// <item><description><b>BM25 (OR)</b> — <see cref="PreparedQuery.Bm25FtsQuery"/> joins the FTS
 /// terms with OR and keeps ONE arm per double-quoted segment. BM25 rewards multi-matches and
 /// does its own coverage weighting, so requiring every term is left to the separate
 /// all-terms expression.</description></item>
-/// <item><description><b>BM25 (AND)</b> — <see cref="PreparedQuery.FtsAllTermsExpression"/> joins
+/// <item><description><b>BM25 (AND)</b> — <see cref="PreparedQuery.Bm25FtsQueryAnd"/> joins
 /// the same phrase and term tokens via <see cref="BM25Search.JoinAllTerms"/>.</description></item>
-/// <item><description><b>Surviving terms</b> — <see cref="PreparedQuery.SurvivingTerms"/> holds the
+/// <item><description><b>Surviving terms</b> — <see cref="PreparedQuery.SurvivingTokens"/> holds the
 /// stop-word-filtered words, phrase contents included.</description></item>
 /// </list>
 ///
@@ -76,7 +76,7 @@ public static class QueryPreprocessor
 
     /// <summary>
     /// Characters that delimit quoted segments, stripped from the raw query when it contained
-    /// at least one quoted segment, so <see cref="PreparedQuery.Raw"/> carries no quote marks.
+    /// at least one quoted segment, so <see cref="PreparedQuery.DenseQuery"/> carries no quote marks.
     /// </summary>
     private static readonly char[] QuoteChars = ['"', '“', '”'];
 
@@ -90,10 +90,10 @@ public static class QueryPreprocessor
         // cleanup.
         if (string.IsNullOrWhiteSpace(query))
             return new PreparedQuery(
-                Raw: query ?? string.Empty,
-                FtsExpression: string.Empty,
-                FtsAllTermsExpression: string.Empty,
-                SurvivingTerms: []);
+                DenseQuery: query ?? string.Empty,
+                Bm25FtsQuery: string.Empty,
+                Bm25FtsQueryAnd: string.Empty,
+                SurvivingTokens: []);
 
         // Step 1 — strip prefix.
         string stripped = ImperativePrefixRegex.Replace(query, "");
@@ -113,7 +113,7 @@ public static class QueryPreprocessor
         string afterQuotes = QuotedSegmentRegex.Replace(stripped, m =>
         {
             // Set even for an empty pair "", which adds no phrase but still strips quote marks
-            // from Raw.
+            // from DenseQuery.
             hasQuotePair = true;
             AddPhrase(m.Groups[1].Value, phrases, surviving);
             return " ";
@@ -133,8 +133,8 @@ public static class QueryPreprocessor
         }
 
         // Step 4 — assemble the two BM25 FTS strings from the same phrase and term tokens:
-        //   - FtsExpression joins them with OR.
-        //   - FtsAllTermsExpression joins them via BM25Search.JoinAllTerms.
+        //   - Bm25FtsQuery joins them with OR.
+        //   - Bm25FtsQueryAnd joins them via BM25Search.JoinAllTerms.
         var orParts = new List<string>(phrases.Count + remainingTerms.Count);
         orParts.AddRange(phrases);
         orParts.AddRange(remainingTerms.Select(Quote));
@@ -153,12 +153,12 @@ public static class QueryPreprocessor
 
         // When a pair matched, every quote character is removed from the original query, unpaired
         // ones included: "meeting notes" draft becomes meeting notes draft. The imperative prefix
-        // stays in Raw.
+        // stays in DenseQuery.
         return new PreparedQuery(
-            Raw: hasQuotePair ? string.Concat(query.Split(QuoteChars)) : query,
-            FtsExpression: ftsExpression,
-            FtsAllTermsExpression: ftsAllTerms,
-            SurvivingTerms: surviving);
+            DenseQuery: hasQuotePair ? string.Concat(query.Split(QuoteChars)) : query,
+            Bm25FtsQuery: ftsExpression,
+            Bm25FtsQueryAnd: ftsAllTerms,
+            SurvivingTokens: surviving);
     }
 
     /// <summary>

@@ -23,7 +23,7 @@ public sealed class DpapiSecretProtector : ISecretProtector
 
     public DpapiSecretProtector(ILogger<DpapiSecretProtector> log) => _log = log;
 
-    public byte[]? Protect(byte[] plaintext, SecretScope scope = SecretScope.User)
+    public byte[]? Protect(byte[] plaintext, SecretScope scope = SecretScope.CurrentUser)
     {
         try
         {
@@ -37,7 +37,7 @@ public sealed class DpapiSecretProtector : ISecretProtector
         }
     }
 
-    public byte[]? Unprotect(byte[] ciphertext, SecretScope scope = SecretScope.User)
+    public byte[]? Unprotect(byte[] ciphertext, SecretScope scope = SecretScope.CurrentUser)
     {
         try
         {

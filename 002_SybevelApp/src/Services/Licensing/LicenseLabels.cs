@@ -53,7 +53,7 @@ public static class LicenseLabels
     public static string CardLabel(LicenseSnapshot s) => s.Tier switch
     {
         LicenseTier.Trial => TrialDaysLeft(s.TrialDaysRemaining),
-        LicenseTier.Licensed => "Sybevel is unlocked on this PC.",
+        LicenseTier.Pro => "Sybevel is unlocked on this PC.",
         _ => s.TrialConsumed ? TrialEnded : "Keyword search only. Enter a key to unlock AI search.",
     };
 
@@ -63,7 +63,7 @@ public static class LicenseLabels
     public static string BannerText(LicenseSnapshot s) => s.Tier switch
     {
         LicenseTier.Trial => s.TrialDaysRemaining <= BannerTrialDays ? TrialDaysLeft(s.TrialDaysRemaining) : "",
-        LicenseTier.Licensed => "",
+        LicenseTier.Pro => "",
         _ => s.TrialConsumed ? TrialEnded : "Keyword search only. Enter a key in Settings to unlock AI search.",
     };
 
@@ -82,13 +82,12 @@ public static class LicenseLabels
     public static string Refused(KeyRefusal refusal) => refusal switch
     {
         KeyRefusal.NoInternet => "No internet connection. Connect and try again.",
-        KeyRefusal.ServerUnreachable => "The key server could not be reached. Try again later.",
         KeyRefusal.Expired => "This key has expired.",
         KeyRefusal.Revoked => "This key is no longer active. Email support@store.example if that looks wrong.",
         KeyRefusal.DeviceLimit => "This key is already in use on the maximum number of PCs. Email support@store.example to move it.",
         KeyRefusal.TrialAlreadyUsed => "This PC has already used its trial. Email support@store.example if that looks wrong.",
-        KeyRefusal.NoMachineIdentity => "Sybevel could not identify this PC. Try again.",
-        KeyRefusal.StorageFailed => "Sybevel could not save your key on this PC. Try again.",
+        KeyRefusal.DeviceUnreadable => "Sybevel could not identify this PC. Try again.",
+        KeyRefusal.SaveFailed => "Sybevel could not save your key on this PC. Try again.",
         _ => "This key is not valid. Check it for typos.",
     };
 
@@ -98,21 +97,21 @@ public static class LicenseLabels
     public static string SectionStatus(LicenseSnapshot s) => s.Tier switch
     {
         LicenseTier.Trial => ShortDaysLeft(s.TrialDaysRemaining),
-        LicenseTier.Licensed => "",
+        LicenseTier.Pro => "",
         _ => s.TrialConsumed ? "Trial ended" : "Keyword search only",
     };
 
     public static string Headline(LicenseSnapshot s) => s.Tier switch
     {
         LicenseTier.Trial => ShortDaysLeft(s.TrialDaysRemaining),
-        LicenseTier.Licensed => "Sybevel is unlocked on this PC.",
+        LicenseTier.Pro => "Sybevel is unlocked on this PC.",
         _ => s.TrialConsumed ? "Your trial has ended" : "Keyword search only",
     };
 
     public static string Explainer(LicenseSnapshot s) => s.Tier switch
     {
         LicenseTier.Trial => "AI search is on for the rest of your trial. After that, search matches words only.",
-        LicenseTier.Licensed => "",
+        LicenseTier.Pro => "",
         _ => s.TrialConsumed
             ? "Search matches words only. Buy Sybevel to bring AI search back."
             : "Buy Sybevel, or get a free trial key, to turn on AI search.",
