@@ -698,7 +698,7 @@ public sealed class IndexService : IIndexService
         {
             FilePath = task.FilePath,
             FileName = Path.GetFileName(task.FilePath),
-            ParentDir = Path.GetDirectoryName(task.FilePath) ?? string.Empty
+            ParentDir = Path.GetFileName(Path.GetDirectoryName(task.FilePath)) ?? string.Empty
         };
 
         var swChunk = Stopwatch.StartNew();

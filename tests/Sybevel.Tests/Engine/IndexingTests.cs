@@ -30,6 +30,9 @@ public class IndexingTests
 
         var scoped = Assert.Single(await search.SearchAsync("aurora", scopePath: sub));
         Assert.Equal("notes.docx", scoped.FileName);
+        // A chunk's header names its own folder, not the folders above it.
+        Assert.Single(await search.SearchAsync("sub"));
+        Assert.Empty(await search.SearchAsync(Path.GetFileName(host.Root)));
 
         Assert.Equal(3, (await search.BrowseRecentAsync()).Count);
 
