@@ -40,7 +40,7 @@ public sealed class DocxParser : IFileParser
         catch (Exception ex) when (ParseFailures.IsDamage(ex))
         {
             return ParseFailures.UnreadableDocument(
-                "application/vnd.openxmlformats-officedocument.wordprocessingml.document");
+                "application/vnd.openxmlformats-officedocument.wordprocessingml.document", ParseFailures.FailureOf(buffered));
         }
     }
 

@@ -15,7 +15,8 @@ public static class ParseFailures
     public static bool IsDamage(Exception ex) => ex switch
     {
         OperationCanceledException or UnauthorizedAccessException => false,
-        FileFormatException or InvalidDataException or OpenXmlPackageException or XmlException => true,
+        FileFormatException or InvalidDataException or OpenXmlPackageException or XmlException
+            or OpenMcdf.FileFormatException or UglyToad.PdfPig.Core.PdfDocumentFormatException => true,
         IOException => false,
         FormatException or InvalidOperationException or NotSupportedException
             or ArgumentException or KeyNotFoundException or IndexOutOfRangeException
@@ -33,4 +34,13 @@ public static class ParseFailures
             ["error"] = failure == DocReadFailure.Encrypted ? "encrypted" : "unreadable",
         },
     };
+
+    /// <summary>
+    /// Encrypted when an Office Open XML file is a compound file instead (magic D0 CF 11 E0): the
+    /// wrapper Office puts around a password-protected .docx, .xlsx or .pptx.
+    /// </summary>
+    public static DocReadFailure FailureOf(MemoryStream content) =>
+        content.Length >= 4 && content.GetBuffer().AsSpan(0, 4).SequenceEqual((byte[])[0xD0, 0xCF, 0x11, 0xE0])
+            ? DocReadFailure.Encrypted
+            : DocReadFailure.Unreadable;
 }

@@ -35,7 +35,7 @@ public sealed class PptxParser : IFileParser
         catch (Exception ex) when (ParseFailures.IsDamage(ex))
         {
             return ParseFailures.UnreadableDocument(
-                "application/vnd.openxmlformats-officedocument.presentationml.presentation");
+                "application/vnd.openxmlformats-officedocument.presentationml.presentation", ParseFailures.FailureOf(ms));
         }
     }
 

@@ -45,12 +45,7 @@ public sealed class XlsxParser : IFileParser
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            return new ParsedDocument
-            {
-                MimeType = MimeTypes.Xlsx,
-                Sections = Array.Empty<ParsedSection>(),
-                Extras = new Dictionary<string, string> { ["error"] = "unreadable" },
-            };
+            return ParseFailures.UnreadableDocument(MimeTypes.Xlsx, ParseFailures.FailureOf(buffered));
         }
 
         using (workbook)
