@@ -52,6 +52,9 @@ public sealed class MarkdownParser : IFileParser
         foreach (var block in Markdown.Parse(source, Pipeline))
         {
             ct.ThrowIfCancellationRequested();
+            // Link reference definitions hold only link targets, and their span is not their own.
+            if (block is LinkReferenceDefinitionGroup)
+                continue;
             var text = source.Substring(block.Span.Start, block.Span.Length);
             switch (block)
             {
