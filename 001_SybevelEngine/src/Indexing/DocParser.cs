@@ -39,8 +39,9 @@ public sealed class DocParser : IFileParser
     {
         using var root = RootStorage.Open(buffered, StorageModeFlags.LeaveOpen);
         var word = ReadStream(root, "WordDocument");
-        // FibBase: wIdent 0xA5EC at 0; flags at 0x0A with fEncrypted 0x0100 and fWhichTblStm 0x0200.
-        if (BinaryPrimitives.ReadUInt16LittleEndian(word) != 0xA5EC)
+        // FibBase: wIdent 0xA5EC at 0; nFib at 2 (0xC1 from Word 97 on, lower for Word 6/95, whose
+        // FIB differs); flags at 0x0A with fEncrypted 0x0100 and fWhichTblStm 0x0200.
+        if (BinaryPrimitives.ReadUInt16LittleEndian(word) != 0xA5EC || BinaryPrimitives.ReadUInt16LittleEndian(word.AsSpan(2)) < 0xC1)
             throw new InvalidDataException("Not a Word 97-2003 document");
         var flags = BinaryPrimitives.ReadUInt16LittleEndian(word.AsSpan(0x0A));
         if ((flags & 0x0100) != 0)

@@ -116,6 +116,7 @@ public sealed class ParserTests : IDisposable
         const int textAt = 1024;
         var word = new byte[textAt + text.Length];
         BinaryPrimitives.WriteUInt16LittleEndian(word, 0xA5EC);
+        BinaryPrimitives.WriteUInt16LittleEndian(word.AsSpan(2), 0xC1);
         BinaryPrimitives.WriteUInt16LittleEndian(word.AsSpan(0x0A), (ushort)(encrypted ? 0x0300 : 0x0200));
         BinaryPrimitives.WriteInt32LittleEndian(word.AsSpan(0x4C), text.Length);
         BinaryPrimitives.WriteInt32LittleEndian(word.AsSpan(0x1A6), 21); // Clx at 0 in 1Table
