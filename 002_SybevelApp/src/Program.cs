@@ -462,12 +462,12 @@ internal static class Program
     }
 
     /// <summary>
-    /// Key-server URL override, or null for the production key server.
+    /// Key-server URL override from <see cref="HttpLicenseValidator.ServerUrlVariable"/>, or null for
+    /// the production key server.
     /// </summary>
     static string? KeyServerOverride()
     {
-        // Always null here, so every client built from it uses the production key server.
-        return null;
+        return Environment.GetEnvironmentVariable(HttpLicenseValidator.ServerUrlVariable);
     }
 
     private static void LoadLicenseAtStartup(IServiceProvider provider)
@@ -479,7 +479,7 @@ internal static class Program
             provider.GetRequiredService<ISqliteStore>().EnsureSchemaUpToDateAsync().GetAwaiter().GetResult();
             var state = provider.GetRequiredService<ILicenseState>().RefreshAsync().GetAwaiter().GetResult();
             if (state.IsProUnlocked)
-                _ = provider.GetRequiredService<Sybevel.Engine.Embedding.GatedEmbedder>().IsAvailable;
+                _ = Task.Run(() => provider.GetRequiredService<Sybevel.Engine.Embedding.GatedEmbedder>().IsAvailable);
         }
         catch (Exception ex)
         {

@@ -9,7 +9,7 @@ public interface ISecretProtector
     /// Data protected under one scope must be unprotected with the same scope; both default to
     /// CurrentUser.
     /// </summary>
-    byte[] Protect(byte[] plaintext, SecretScope scope = SecretScope.CurrentUser);
+    byte[]? Protect(byte[] plaintext, SecretScope scope = SecretScope.CurrentUser);
 
-    byte[] Unprotect(byte[] ciphertext, SecretScope scope = SecretScope.CurrentUser);
+    byte[]? Unprotect(byte[] ciphertext, SecretScope scope = SecretScope.CurrentUser);
 }
