@@ -22,9 +22,10 @@ public sealed partial class ScannedPagePass
             ? await PicturePagesAsync(source, file.Path, saved, ct).ConfigureAwait(false)
             : await PdfPagesAsync(file.Path, saved, ct).ConfigureAwait(false);
 
-        var changed = false;
+        // Readings saved by an earlier pass that was stopped before it could index them count as new.
+        var changed = saved.Values.Any(t => t.Trim().Length > 0);
         var failuresInARow = 0;
-        var anyFailed = false;
+        ExceptionDispatchInfo? givenUp = null;
         foreach (var page in pages)
         {
             if (shouldStop()) return FileVerdict.Stopped;
@@ -40,9 +41,9 @@ public sealed partial class ScannedPagePass
             catch (Exception e) when (e is not (OperationCanceledException or ReaderFailedException
                                           or IOException or UnauthorizedAccessException))
             {
-                if (++failuresInARow >= MaxPageFailuresInARow) ExceptionDispatchInfo.Capture(e).Throw();
+                // The file is given up, but what was read of it is still indexed below.
+                if (++failuresInARow >= MaxPageFailuresInARow) { givenUp = ExceptionDispatchInfo.Capture(e); break; }
                 _logger.LogDebug(e, "Scanned page {Page} of {File} could not be read", page, file.Path);
-                anyFailed = true;
                 continue;
             }
             failuresInARow = 0;
@@ -54,8 +55,8 @@ public sealed partial class ScannedPagePass
             changed |= text.Text.Trim().Length > 0;
         }
 
-        // A picture whose every page was read this time is marked read as a whole, which replaces its sections.
-        if (picture && pages.Count > 0 && !anyFailed)
+        // A picture gone through to its last page is marked read as a whole, which replaces its sections.
+        if (picture && givenUp is null && !saved.ContainsKey(ScannedPages.AllPagesRead))
         {
             if (!await _text.SavePageAsync(file.Hash, ScannedPages.AllPagesRead, "", whileIndexed: file.Path, ct).ConfigureAwait(false))
                 return FileVerdict.Done;
@@ -63,6 +64,7 @@ public sealed partial class ScannedPagePass
         }
 
         if (changed) await ReindexAsync(file.Path, ct).ConfigureAwait(false);
+        givenUp?.Throw();
         return FileVerdict.Done;
     }
 }
