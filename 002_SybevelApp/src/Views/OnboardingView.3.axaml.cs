@@ -79,7 +79,7 @@ public partial class OnboardingView : UserControl
         doneContent.Children.Add(doneBadge);
 
         var doneTitle = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        doneTitle.Bind(TextBlock.TextProperty, new Binding("Title"));
+        doneTitle.Bind(TextBlock.TextProperty, new Binding("Name"));
         doneContent.Children.Add(doneTitle);
 
         doneButton.Content = doneContent;
@@ -106,7 +106,7 @@ public partial class OnboardingView : UserControl
         pendingContent.Children.Add(numberBadge);
 
         var pendingTitle = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        pendingTitle.Bind(TextBlock.TextProperty, new Binding("Title"));
+        pendingTitle.Bind(TextBlock.TextProperty, new Binding("Name"));
         pendingContent.Children.Add(pendingTitle);
 
         pendingStep.Child = pendingContent;

@@ -34,6 +34,9 @@ public partial class OnboardingView : UserControl
         FoldersFace.Click += (_, _) => FoldersFaceMark.Poke();
         ShortcutFace.Click += (_, _) => ShortcutFaceMark.Poke();
         KeyFace.Click += (_, _) => KeyFaceMark.Poke();
+        StepList.ItemTemplate = StepTemplate;
+        KeyList.ItemTemplate = KeyTemplate;
+        WireFolderDrop();
         // Tunnel routing lets the view see Alt+Left and Enter before the focused child handles
         // them.
         AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
