@@ -1,3 +1,5 @@
+using Avalonia;
+using Avalonia.Controls;
 using System.Diagnostics;
 using Avalonia.Animation.Easings;
 using Avalonia.Threading;

@@ -1,3 +1,5 @@
+using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Automation;
 using Avalonia.Controls.Documents;
 using Avalonia.Layout;

@@ -86,10 +86,10 @@ public partial class StatusBarView : UserControl
         Grid.SetColumn(actions, 3);
 
         var readAgainHost = new Panel();
-        // Disabling the host panel disables the button inside it, so CanReadAgain and the
+        // Disabling the host panel disables the button inside it, so IsFailed and the
         // command's own CanExecute must both allow a click.
-        readAgainHost.Bind(InputElement.IsEnabledProperty, new Binding("CanReadAgain"));
-        readAgainHost.Children.Add(CreateActionButton("ReadAgainLabel", "ReadAgainCommand", "Read again"));
+        readAgainHost.Bind(InputElement.IsEnabledProperty, new Binding("IsFailed"));
+        readAgainHost.Children.Add(CreateActionButton("ReadAgainName", "ReadAgainCommand", "Read again"));
         actions.Children.Add(readAgainHost);
 
         var separator = new TextBlock
@@ -103,7 +103,7 @@ public partial class StatusBarView : UserControl
         BindResource(separator, TextBlock.ForegroundProperty, "App.Brush.Ink3");
         actions.Children.Add(separator);
 
-        actions.Children.Add(CreateActionButton("OpenLabel", "OpenCommand", "Open"));
+        actions.Children.Add(CreateActionButton("OpenName", "OpenCommand", "Open"));
         grid.Children.Add(actions);
 
         return row;
@@ -116,13 +116,13 @@ public partial class StatusBarView : UserControl
         // The accessible name comes from a bound label rather than the fixed button text.
         button.Bind(AutomationProperties.NameProperty, new Binding(accessibleNamePath));
         // The row's DataContext is the step, so the command is taken from the enclosing
-        // ItemsControl's DataContext, and the step's Id is passed as the parameter so one shared
+        // ItemsControl's DataContext, and the step's Path is passed as the parameter so one shared
         // command knows which row was clicked.
         button.Bind(Button.CommandProperty, new Binding("DataContext." + commandName)
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) },
         });
-        button.Bind(Button.CommandParameterProperty, new Binding("Id"));
+        button.Bind(Button.CommandParameterProperty, new Binding("Path"));
         return button;
     }
 

@@ -4,13 +4,12 @@ using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Layout;
+using Sybevel.App.Controls;
 
 namespace Sybevel.App.Views;
 
 public partial class StatusBarView : UserControl
 {
-    public StatusBarView() { InitializeComponent(); }
-
     private static Control BuildItemsPanel()
     {
         var panel = new FitRowPanel();

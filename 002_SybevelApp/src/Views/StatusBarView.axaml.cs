@@ -11,4 +11,7 @@ public partial class StatusBarView : UserControl
     /// </summary>
     private static readonly IDataTemplate StatusFolderTemplate =
         new FuncDataTemplate<StatusFolder>((folder, _) => BuildStatusFolderContent(folder));
+
+    /// <summary>The segment's parts bind to the folder as their DataContext.</summary>
+    private static Control BuildStatusFolderContent(StatusFolder _) => BuildItem();
 }

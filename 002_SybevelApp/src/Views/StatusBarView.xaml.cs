@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -19,6 +20,10 @@ public partial class StatusBarView : UserControl
         _pop = this.Get<Popup>("Pop");
         _summary = this.Get<ToggleButton>("SummaryButton");
         var body = this.Get<Border>("PopBody");
+        var segments = this.Get<ItemsControl>("Segments");
+        segments.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildItemsPanel());
+        segments.ItemTemplate = StatusFolderTemplate;
+        this.Get<ItemsControl>("PopRows").ItemTemplate = StepRowTemplate;
 
         // Deferred so the popup body is laid out before taking focus.
         _pop.Opened += (_, _) => Dispatcher.UIThread.Post(
