@@ -1,14 +1,63 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Sybevel.App.Controls;
+using Sybevel.App.ViewModels;
 
 namespace Sybevel.App.Views;
 
 public partial class SearchView : UserControl
 {
+    /// <summary>The height of a result's file-type icon.</summary>
+    private const double SpeechPadding = 32;
+
+    private SearchViewModel? _vm;
+
+    public SearchView()
+    {
+        InitializeComponent();
+        ResultsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)CreateResultsPanel());
+        ResultsList.ItemTemplate = new FuncDataTemplate<ResultRow>((_, _) => CreateResultHeader());
+        FactsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)CreateFactsPanel());
+        FactsList.ItemTemplate = new FuncDataTemplate<PaneFact>((_, _) => CreateFactRow());
+        PassagesList.ItemTemplate = new FuncDataTemplate<Passage>((_, _) => CreateResultDetail());
+
+        FaceButton.Click += (_, _) => Face.Poke();
+        Face.AngerChanged += (_, angry) => { if (_vm is not null) _vm.IsAngry = angry; };
+        QueryBox.AddHandler(KeyDownEvent, OnBoxKeyDown, RoutingStrategies.Tunnel);
+        DataContextChanged += (_, _) =>
+        {
+            if (_vm is not null) _vm.QueryReplaced -= OnQueryReplaced;
+            _vm = DataContext as SearchViewModel;
+            if (_vm is not null) _vm.QueryReplaced += OnQueryReplaced;
+        };
+        AttachedToVisualTree += (_, _) => QueryBox.Focus();
+    }
+
+    private void OnQueryReplaced(object? sender, EventArgs e)
+    {
+        QueryBox.Focus();
+        QueryBox.CaretIndex = QueryBox.Text?.Length ?? 0;
+    }
+
+    // Up and Down walk the results from the box, Esc clears, Backspace in an empty box leaves the
+    // folder scope.
+    private void OnBoxKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (_vm is null) return;
+        switch (e.Key)
+        {
+            case Key.Down: _vm.MoveSelection(1); e.Handled = true; break;
+            case Key.Up: _vm.MoveSelection(-1); e.Handled = true; break;
+            case Key.Escape: e.Handled = _vm.Escape(); break;
+            case Key.Back: e.Handled = _vm.BackspaceInEmptyBox(); break;
+        }
+    }
     private static Control CreateResultsPanel()
     {
         var panel = new StackPanel();
@@ -39,13 +88,13 @@ public partial class SearchView : UserControl
         var title = new MarkedText();
         grid.Children.Add(title);
         Grid.SetColumn(title, 1);
-        title.Bind(MarkedText.MarkupProperty, new Binding("NameMarkup"));
+        title.Bind(MarkedText.MarkupProperty, new Binding("MarkedName"));
         title.FontSize = 14.5d;
         title.FontWeight = FontWeight.Medium;
         title.TextTrimming = TextTrimming.CharacterEllipsis;
         title.VerticalAlignment = VerticalAlignment.Center;
         // The tooltip shows the full path, which stays readable when the name is trimmed.
-        title.Bind(ToolTip.TipProperty, new Binding("Path"));
+        title.Bind(ToolTip.TipProperty, new Binding("Hit.FilePath"));
 
         return grid;
     }
@@ -64,7 +113,7 @@ public partial class SearchView : UserControl
 
         var label = new TextBlock();
         grid.Children.Add(label);
-        label.Bind(TextBlock.TextProperty, new Binding("Key"));
+        label.Bind(TextBlock.TextProperty, new Binding("Label"));
         label.FontSize = 13d;
         label.Margin = new Thickness(0d, 0d, 14d, 0d);
         // The brush is read from a resource observable rather than looked up once, so the text
@@ -107,15 +156,15 @@ public partial class SearchView : UserControl
         var path = new TextBlock();
         stack.Children.Add(path);
         path.Classes.Add("mono");
-        path.Bind(TextBlock.TextProperty, new Binding("PathPresentation"));
+        path.Bind(TextBlock.TextProperty, new Binding("Where"));
         path.FontSize = 11.5d;
         path.Bind(TextBlock.ForegroundProperty, path.GetResourceObservable("App.Brush.Ink3"));
         path.TextWrapping = TextWrapping.Wrap;
-        path.Bind(Visual.IsVisibleProperty, new Binding("ShowPath"));
+        path.Bind(Visual.IsVisibleProperty, new Binding("HasWhere"));
 
         var snippet = new MarkedText();
         stack.Children.Add(snippet);
-        snippet.Bind(MarkedText.MarkupProperty, new Binding("Markup"));
+        snippet.Bind(MarkedText.MarkupProperty, new Binding("Text"));
         snippet.FontSize = 14d;
         snippet.LineHeight = 21d;
         snippet.TextWrapping = TextWrapping.Wrap;
