@@ -10,8 +10,8 @@ using Sybevel.App.Views;
 namespace Sybevel.App.Controls;
 
 /// <summary>
-/// The window brand lockup: the companion's face (the canvas mark, static) standing in for the
-/// "u" before the "ndig" text. Built in code so the text can hold an
+/// The window brand lockup: the companion's face (the canvas mark, static) before the
+/// "Sybevel" text. Built in code so the text can hold an
 /// <see cref="InlineUIContainer"/>; font and foreground are bound to the app's resources.
 /// </summary>
 public sealed class Wordmark : Decorator
@@ -54,7 +54,7 @@ public sealed class Wordmark : Decorator
 			ClipToBounds = false,
 			FontWeight = FontWeight.Bold,
 			LetterSpacing = 0.2,
-			Inlines = new InlineCollection { new InlineUIContainer(host), new Run("ndig") },
+			Inlines = new InlineCollection { new InlineUIContainer(host), new Run("Sybevel") },
 		};
 		AutomationProperties.SetAccessibilityView(label, AccessibilityView.Raw);
 		// Resource observables keep font and ink following resource changes after construction.
