@@ -74,6 +74,10 @@ public sealed partial class AboutSettingsViewModel : ObservableObject
         _open = open;
         _copy = copy;
         Updates = updates;
+        // Developer builds can walk through the welcome again.
+        ShowWelcomeCommand = BuildFlavor.IsDeveloperBuild
+            ? new RelayCommand(() => state.NavigateTo(Screen.Onboarding))
+            : null;
         // This is read once and never changes, so HasDeviceId and the command's CanExecute stay
         // fixed for the object's life.
         DeviceId = hardwareId.GetHardwareId();

@@ -37,8 +37,8 @@ public sealed partial class ActivationViewModel : ObservableObject
 
     /// <summary>The snapshot last shown on the card.</summary>
     [ObservableProperty] private LicenseSnapshot _snapshot = new(
-        Tier: LicenseTier.Free, TrialStartedOn: 0, TrialJustEnded: false,
-        QuickFind: false, DeepSearch: false, Key: null);
+        Tier: LicenseTier.Free, TrialDaysRemaining: 0, IsProUnlocked: false,
+        InRefundWindow: false, TrialConsumed: false, Key: null);
 
     /// <summary>The key view/model, reused where the key is acted on elsewhere.</summary>
     public KeyEntryViewModel KeyEntry { get; }

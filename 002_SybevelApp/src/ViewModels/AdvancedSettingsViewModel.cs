@@ -79,14 +79,14 @@ public sealed partial class AdvancedSettingsViewModel : ObservableObject
     {
         IsIndexSizeKnown = false;
         // Until the measure lands, the row shows the "not yet" text rather than a stale size.
-        IndexSizeText = FirstRunHealthSources.IndexSizeNotYetText;
+        IndexSizeText = StatusBarText.IndexSizeNotYet;
 
         try
         {
             // Task.Run keeps the measure off the UI thread. ConfigureAwait(true) resumes on the
             // captured context, so the bound properties are set there.
-            var bytes = await Task.Run(() => _state.GetIndexDatabaseSizeBytesAsync()).ConfigureAwait(true);
-            IndexSizeText = SizeFormatter.Format(bytes);
+            var bytes = await Task.Run(() => _library.GetIndexSizeBytes()).ConfigureAwait(true);
+            IndexSizeText = StatusBarText.Size(bytes);
             // Set only after the text. If the measure throws, the flag stays false and the row
             // keeps the not-yet text.
             IsIndexSizeKnown = true;
@@ -171,7 +171,7 @@ public sealed partial class AdvancedSettingsViewModel : ObservableObject
         {
             try
             {
-                await Task.Run(() => _queue.EnqueueAsync(path, EnqueueMode.Force)).ConfigureAwait(true);
+                await Task.Run(() => _queue.EnqueueAsync(path, EnqueueMode.Rebuild)).ConfigureAwait(true);
             }
             catch (Exception ex)
             {

@@ -1,7 +1,6 @@
 using System.Globalization;
 using Sybevel.App.Services;
 using Sybevel.App.Services.FolderTree;
-using Sybevel.App.Services.RestIsland;
 using Sybevel.Engine.Search;
 using Sybevel.Engine.Storage;
 

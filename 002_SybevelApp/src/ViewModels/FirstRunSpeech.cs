@@ -1,5 +1,3 @@
-using Sybevel.App.Services.RestIsland;
-
 namespace Sybevel.App.ViewModels;
 
 /// <summary>

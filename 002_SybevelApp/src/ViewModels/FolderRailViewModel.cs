@@ -116,8 +116,8 @@ public sealed partial class FolderRailViewModel : ObservableObject
     public FolderRailViewModel(
         FolderTreeService tree, SearchScopeService scope, AppStateService state,
         ILogger<FolderRailViewModel> logger, SettingsViewModel? settings = null)
-        // Settings is a singleton like this view model, but takes this one back as a dependency, so
-        // taking it here would make the pair their own knot.
+        // Settings is a singleton like this view model. Nothing Settings needs may take this one
+        // back as a dependency, or the pair would be their own knot.
     {
         _tree = tree;
         _scope = scope;

@@ -112,7 +112,7 @@ public sealed partial class OnboardingViewModel : ObservableObject
 
         foreach (var folder in recommended)
             AddOption(new OnboardingFolderOption(folder.Name, folder.Path,
-                folder.PreChecked, folder.IsCloud, ownFolder: true));
+                folder.PreChecked, folder.IsCloud, isRecommended: true));
 
         //Folders already indexed come back when someone goes back to this step, even
         // given up on and reopened. They are authoritative: onboarding reconciles the
@@ -479,7 +479,7 @@ public sealed partial class OnboardingViewModel : ObservableObject
                 queuing = path;
                 // EnqueueAsync is awaited for each path, so the first failure stops the loop and
                 // names that path.
-                await _queue.EnqueueAsync(path, EnqueueMode.Startup);
+                await _queue.EnqueueAsync(path, EnqueueMode.IndexNew);
             }
             queuing = null;
 

@@ -20,4 +20,4 @@ public sealed record QuickSearchRow(
 
 /// <summary>What quick search hands over when a query is promoted to the full results view:
 /// the typed text, the folder it was scoped to, and that scope's label for display.</summary>
-public sealed record QuickSearchHandOver(string Query, string ScopePath, string ScopeLabel);
+public sealed record QuickSearchHandOver(string Query, string? ScopePath, string? ScopeLabel);

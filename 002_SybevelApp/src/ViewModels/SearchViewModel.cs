@@ -287,7 +287,7 @@ public sealed partial class SearchViewModel : ObservableObject
         {
             // A missing or false flag arms the hint. A failed read leaves it unarmed, so the hint
             // stays hidden rather than risk showing twice.
-            if (!await state.GetBoolSettingAsync("results_hint_shown"))
+            if (!await state.GetBoolSettingAsync("results_hint_shown", false))
                 _hint.Arm();
         }
         catch (Exception ex)

@@ -97,6 +97,9 @@ public static class StatusBarText
                 ? mb.ToString("0.0", En) + " MB"
                 : System.Math.Round(mb).ToString("N0", En) + " MB";
 
+    /// <summary>What the index size row says until a measure has landed.</summary>
+    public const string IndexSizeNotYet = "Not measured yet";
+
     /// <summary>The settings Advanced facts: the figure plus the local promise.</summary>
     public static string IndexSize(long bytes) => "The index uses " + Size(bytes) + " on this PC. Nothing leaves it.";
 
@@ -122,13 +125,12 @@ public static class StatusBarText
     public static string Reason(SkipReason reason) =>
         reason switch
         {
-            SkipReason.Empty => "No readable text found",
-            SkipReason.ProtectedPath => "Password protected",
-            SkipReason.SecurityDenied => "Could not be read",
+            SkipReason.NoText => "No readable text found",
+            SkipReason.PasswordProtected => "Password protected",
             SkipReason.TooLarge => "Too large to read",
-            SkipReason.TransientLock => "Could not be read this time. It will retry.",
+            SkipReason.FailedThisScan => "Could not be read this time. It will retry.",
             // A cloud-placeholder stub: reading it would download it.
-            SkipReason.CloudPlaceholder => "Online only, not on this PC",
+            SkipReason.CloudOnly => "Online only, not on this PC",
             _ => "Could not be read",
         };
 
