@@ -17,7 +17,6 @@ using Sybevel.App.ViewModels;
 using Sybevel.App.Views;
 using Sybevel.Engine;
 using Sybevel.Engine.Embedding;
-using Sybevel.Engine.Graph;
 using Sybevel.Engine.Storage;
 
 namespace Sybevel.App;
@@ -108,7 +107,7 @@ public class App : Application
                 // Any failure above replaces the main window with the error window showing the
                 // report path.
                 var filePath = CrashReporter.ReportStartupFailure(ex);
-                desktop.MainWindow = new StartupErrorWindow(filePath);
+                desktop.MainWindow = new StartupErrorWindow(filePath, null);
             }
         }
 
@@ -140,7 +139,7 @@ public class App : Application
             (_mainWindow.DataContext as MainWindowViewModel)?.RefreshLicense(true);
 
             // Ask about upgrades, without making the person wait for the question to be answered.
-            _updates?.TickAsync(foreground: true);
+            _updates?.TickAsync(atOpen: true);
         }
     }
 
@@ -323,7 +322,7 @@ public class App : Application
 
         var state = Program.Services.GetRequiredService<AppStateService>();
         // On any other screen the main window is shown but the query, scope and label are dropped.
-        if (state.CurrentScreen is not (Screen.Workspace or Screen.Search))
+        if (state.CurrentScreen is not (Screen.Settings or Screen.Search))
         {
             return;
         }

@@ -23,6 +23,7 @@ using Sybevel.Engine;
 using Sybevel.Engine.Embedding;
 using Sybevel.Engine.Indexing;
 using Sybevel.Engine.Licensing;
+using Sybevel.Engine.Mime;
 using Sybevel.Engine.Scanned;
 using Sybevel.Engine.Scanned.Paddle;
 using Sybevel.Engine.Search;
@@ -355,8 +356,10 @@ internal static class Program
         services.AddSingleton<IScannedTextStore, ScannedTextStore>();
         // Two sources under one service type; an IEnumerable lists the PDF page source before the
         // picture file source.
+#if !NO_WINRT
         services.AddSingleton<IPageImageSource, Sybevel.App.Services.Scanned.PdfPageImageSource>();
         services.AddSingleton<IPageImageSource, Sybevel.App.Services.Scanned.PictureFileSource>();
+#endif
         services.AddSingleton<ITextRecognizerFactory, PaddleRecognizerFactory>();
         services.AddSingleton<IScannedPagePass, ScannedPagePass>();
         // The factory hands the scheduler a busy check that resolves IndexingActivity again on
@@ -412,7 +415,22 @@ internal static class Program
         // Transient view models give each window or dialog a fresh instance. The singletons keep
         // their state across opens.
         services.AddTransient<OnboardingViewModel>();
-        services.AddSingleton<SearchViewModel>();
+        services.AddSingleton(sp =>
+        {
+            var launcher = sp.GetRequiredService<FileLauncher>();
+            var license = sp.GetRequiredService<ILicenseState>();
+            return new SearchViewModel(
+                sp.GetRequiredService<ISearchService>(),
+                sp.GetRequiredService<SearchScopeService>(),
+                sp.GetRequiredService<FolderTreeService>(),
+                sp.GetRequiredService<Sybevel.App.Services.Thumbnails.IPreviewService>(),
+                launcher.TryOpen, launcher.RevealInShell, ClipboardText.SetAsync,
+                sp.GetRequiredService<ILogger<SearchViewModel>>(),
+                SearchViewModel.DefaultDebounce, SearchViewModel.DefaultLookHold, SearchViewModel.DefaultDoneHold,
+                () => license.Current.IsProUnlocked,
+                sp.GetRequiredService<Sybevel.App.Services.IDemoFolderService>().FolderPath,
+                sp.GetRequiredService<AppStateService>());
+        });
         services.AddSingleton<SettingsViewModel>();
         services.AddTransient<KeyEntryViewModel>();
         services.AddSingleton<GeneralSettingsViewModel>();
@@ -426,12 +444,12 @@ internal static class Program
             Sybevel.App.Services.ImproveReport.WindowsPcFacts>();
         // Reads logs from the same directory the logger in Main writes to.
         services.AddSingleton<IProblemDetailsSource>(sp => new ProblemDetailsSource(
-            queries: sp.GetRequiredService<ILibraryQueries>(),
-            licenseState: sp.GetRequiredService<ILicenseState>(),
-            reading: sp.GetRequiredService<IScannedReadingStatus>(),
+            library: sp.GetRequiredService<ILibraryQueries>(),
+            license: sp.GetRequiredService<ILicenseState>(),
+            scanned: sp.GetRequiredService<IScannedReadingStatus>(),
             pc: sp.GetRequiredService<Sybevel.App.Services.ImproveReport.IPcFacts>(),
-            logsDir: Sybevel.Engine.AppPaths.LogsDirectory,
-            logger: sp.GetRequiredService<ILogger<ProblemDetailsSource>>()));
+            logsDirectory: Sybevel.Engine.AppPaths.LogsDirectory,
+            log: sp.GetRequiredService<ILogger<ProblemDetailsSource>>()));
         services.AddSingleton<UpdatesSettingsViewModel>();
         services.AddSingleton<AdvancedSettingsViewModel>();
         services.AddSingleton<FolderRailViewModel>();
@@ -497,8 +515,8 @@ internal static class Program
         // factory, and access is gated on the licence state.
         services.AddSingleton(sp =>
             new GatedEmbedder(
-                licenseState: sp.GetRequiredService<ILicenseState>(),
-                embedderFactory: () => TryCreateEmbedder(options)));
+                license: sp.GetRequiredService<ILicenseState>(),
+                load: () => TryCreateEmbedder(options)));
 
         // IBulkEmbedder resolves to the gated wrapper.
         services.AddSingleton<IBulkEmbedder>(sp =>

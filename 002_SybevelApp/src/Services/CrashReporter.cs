@@ -153,6 +153,7 @@ public static class CrashReporter
 
             lock (IoLock)
             {
+                Directory.CreateDirectory(AppPaths.LogsDirectory);
                 File.WriteAllText(fullPath, json);
             }
 

@@ -237,11 +237,11 @@ public sealed class ProblemDetailsSource : IProblemDetailsSource
     private static string Reason(SkipReason r) => r switch
     {
         SkipReason.NoText => "no text",
-        SkipReason.Encrypted => "password",
+        SkipReason.PasswordProtected => "password",
         SkipReason.TooLarge => "too large",
-        SkipReason.Unreadable => "could not read",
-        SkipReason.Failed => "failed last time",
-        SkipReason.OnlineOnly => "online only",
+        SkipReason.CouldNotRead => "could not read",
+        SkipReason.FailedThisScan => "failed last time",
+        SkipReason.CloudOnly => "online only",
         _ => r.ToString(),
     };
 

@@ -70,7 +70,7 @@ public sealed class FolderTreeService : IDisposable
     public int TotalFiles => Roots.Sum(r => r.FileCount);
 
     /// True while anything is still being read.
-    public bool IsIndexing => Roots.Any(r => r.Status is FolderStatus.Indexing or FolderStatus.Queued);
+    public bool IsIndexing => Roots.Any(r => r.Status is FolderStatus.Indexing or FolderStatus.Waiting);
 
     /// True when indexing has been stopped. Carried from the queue's state
     /// rather than watching the button, so the window is right the moment it
@@ -106,10 +106,10 @@ public sealed class FolderTreeService : IDisposable
             var summaries = await Task.Run(() => _library.GetFolderSummariesAsync(ct), ct).ConfigureAwait(false);
             var tree = Build(
                 summaries,
-                path => _queue.GetFolderState(path),
-                _queue.PendingFolders,
+                path => _queue.GetState(path) ?? new FolderQueueState { Path = path, Status = FolderQueueStatus.UpToDate },
+                _queue.GetPendingQueue(),
                 _queue.IsPaused,
-                PathScope.Classify);
+                SourceClassifier.Classify);
             // Roots, IsLoaded and Changed all move together on the window thread, so a handler
             // never sees a new list with an old flag.
             _postToUi(() =>
@@ -148,7 +148,7 @@ public sealed class FolderTreeService : IDisposable
                 ? DateTimeOffset.FromUnixTimeSeconds(t)
                 : (DateTimeOffset?)null;
 
-            var cloud = classify(s.Path) == FileSource.Cloud;
+            var cloud = classify(s.Path) == FileSource.OneDrive;
             // Subfolders have no queue state of their own. They take the top folder's cloud flag,
             // status and time, sorted by name ignoring case in the current culture.
             var children = s.SubFolders
@@ -175,7 +175,7 @@ public sealed class FolderTreeService : IDisposable
                 IsRoot = true,
                 IsCloud = cloud,
                 Status = status,
-                IsQueued = queued || state.Status == FolderQueueStatus.Running,
+                IsQueued = queued || state.Status == FolderQueueStatus.Scanning,
                 LastUpdated = updated,
                 ErrorText = status == FolderStatus.Failed
                     ? "Could not index this folder. Check it is still there."
@@ -202,12 +202,12 @@ public sealed class FolderTreeService : IDisposable
         FolderQueueStatus status, bool queued, bool paused, long? lastScanned)
         => status switch
         {
-            FolderQueueStatus.Failed => FolderStatus.Failed,
-            FolderQueueStatus.Running => paused ? FolderStatus.Stopped : FolderStatus.Indexing,
-            FolderQueueStatus.Idle when queued => paused ? FolderStatus.Stopped : FolderStatus.Queued,
+            FolderQueueStatus.Error => FolderStatus.Failed,
+            FolderQueueStatus.Scanning => paused ? FolderStatus.Paused : FolderStatus.Indexing,
+            FolderQueueStatus.UpToDate or FolderQueueStatus.Pending when queued => paused ? FolderStatus.Paused : FolderStatus.Waiting,
             // Known and never scanned is not an error, it is a gap: say so.
-            FolderQueueStatus.Idle => lastScanned == null ? FolderStatus.Queued : FolderStatus.UpToDate,
-            _ => FolderStatus.UpToDate
+            FolderQueueStatus.UpToDate or FolderQueueStatus.Pending => lastScanned == null ? FolderStatus.Waiting : FolderStatus.Idle,
+            _ => FolderStatus.Idle
         };
 
     /// <summary>

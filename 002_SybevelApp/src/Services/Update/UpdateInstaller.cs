@@ -65,7 +65,7 @@ public sealed class UpdateInstaller : IUpdateInstaller
     private readonly ILogger _logger;
 
     public UpdateInstaller(ILogger<UpdateInstaller> logger)
-        : this(SharedHttp, UpdateVersions.FileVersionMatches,
+        : this(SharedHttp, IsInstallerFor,
                RequireAuthenticode ? path => AuthenticodeCheck.IsSignedBy(path, TrustedPublisher) : null,
                DownloadFolder, DefaultMaxBytes, DefaultStallTimeout, logger)
     {
