@@ -23,15 +23,15 @@ public sealed partial class SearchViewModel : ObservableObject
     // How many of the newest files a browsed folder shows.
     private const int BrowseLimit = 50;
 
-    private static readonly TimeSpan DefaultDebounce =
+    internal static readonly TimeSpan DefaultDebounce =
         TimeSpan.FromMilliseconds(200);
 
     // How long the face looks before an answer shows.
-    private static readonly TimeSpan DefaultLookHold =
+    internal static readonly TimeSpan DefaultLookHold =
         TimeSpan.FromMilliseconds(500);
 
     // How long the Done line stays before the rest line moves on.
-    private static readonly TimeSpan DefaultDoneHold =
+    internal static readonly TimeSpan DefaultDoneHold =
         TimeSpan.FromSeconds(2.8);
 
     private readonly ISearchService _search;
