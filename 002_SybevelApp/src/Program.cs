@@ -235,9 +235,9 @@ internal static class Program
             // Avalonia's own diagnostics go to trace, warnings and up.
             .LogToTrace(Avalonia.Logging.LogEventLevel.Warning);
 
-    private static IServiceProvider BuildServices()
+    internal static IServiceProvider BuildServices(IServiceCollection? services = null)
     {
-        var services = new ServiceCollection();
+        services ??= new ServiceCollection();
 
         // ----- Options -------------------------------------------------------
         var options = Options.Create(new SybevelOptions
