@@ -74,8 +74,9 @@ public sealed partial class StatusBarViewModel : ObservableObject
         OnPropertyChanged(nameof(HasFolders));
         Summary = StatusBarText.Summary(roots.Count, _tree.TotalFiles);
         UpdateRightStatus();
-        // The skipped count only moves when reading ends, so it is not re-read on every step.
-        if (!_tree.IsIndexing) _ = RefreshSkippedAsync();
+        // The skipped count only moves when reading ends, so it is not re-read on every step, nor
+        // before the folders have loaded.
+        if (_tree.IsLoaded && !_tree.IsIndexing) _ = RefreshSkippedAsync();
     }
 
     private void UpdateRightStatus() =>
