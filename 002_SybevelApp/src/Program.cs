@@ -356,10 +356,8 @@ internal static class Program
         services.AddSingleton<IScannedTextStore, ScannedTextStore>();
         // Two sources under one service type; an IEnumerable lists the PDF page source before the
         // picture file source.
-#if !NO_WINRT
         services.AddSingleton<IPageImageSource, Sybevel.App.Services.Scanned.PdfPageImageSource>();
         services.AddSingleton<IPageImageSource, Sybevel.App.Services.Scanned.PictureFileSource>();
-#endif
         services.AddSingleton<ITextRecognizerFactory, PaddleRecognizerFactory>();
         services.AddSingleton<IScannedPagePass, ScannedPagePass>();
         // The factory hands the scheduler a busy check that resolves IndexingActivity again on
