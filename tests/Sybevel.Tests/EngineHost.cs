@@ -46,9 +46,14 @@ public sealed class EngineHost : IAsyncDisposable
         services.AddSingleton<IDenseSearch, NoOpDenseSearch>();
 
         services.AddSingleton<IMimeTypeResolver, MimeTypeResolver>();
+        services.AddSingleton<IFileParser, PdfParser>();
         services.AddSingleton<IFileParser, DocxParser>();
+        services.AddSingleton<IFileParser, DocParser>();
         services.AddSingleton<IFileParser, XlsxParser>();
         services.AddSingleton<IFileParser, PptxParser>();
+        services.AddSingleton<IFileParser, MarkdownParser>();
+        services.AddSingleton<IFileParser, PlainTextParser>();
+        services.AddSingleton<IFileParser, ImageParser>();
         services.AddSingleton<ParserDispatcher>();
         services.AddSingleton<IFileWalker, FileWalker>();
         services.AddSingleton<ScanIssueLog>();

@@ -3,6 +3,7 @@ using System.Text;
 using OpenMcdf;
 using Sybevel.Engine.Indexing;
 using Sybevel.Engine.Mime;
+using Sybevel.Engine.Search;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
@@ -92,6 +93,29 @@ public sealed class ParserTests : IDisposable
         Assert.Equal("encrypted", Error(await ParseAsync("locked.docx", Compound(("EncryptionInfo", [1, 2, 3])))));
         Assert.Equal("unreadable", Error(await ParseAsync("broken.pdf", "%PDF-1.7\nnot a pdf"u8.ToArray())));
         Assert.Equal("unreadable", Error(await ParseAsync("broken.doc", Compound(("Other", [1])))));
+    }
+
+    [Fact]
+    public async Task A_folder_of_every_type_is_indexed_and_each_file_found_by_a_word()
+    {
+        await using var host = await EngineHost.StartAsync();
+        var docs = host.Folder("mixed");
+        File.WriteAllBytes(Path.Combine(docs, "a.pdf"), Pdf("The pelican flew", blankPage: true));
+        File.WriteAllBytes(Path.Combine(docs, "b.doc"), Word97("A walrus slept\r"));
+        File.WriteAllText(Path.Combine(docs, "c.md"), "# Zoo\n\nThe narwhal swam.\n\n| animal |\n|---|\n| ocelot |\n");
+        File.WriteAllText(Path.Combine(docs, "d.txt"), "A quokka smiled.");
+        File.WriteAllText(Path.Combine(docs, "e.csv"), "animal,place\nwombat,burrow\n");
+        File.WriteAllBytes(Path.Combine(docs, "f.png"), [0x89, .. "PNG\r\n\x1a\n"u8]);
+        await host.AddFolderAsync(docs);
+
+        Assert.Equal(6, (await host.IndexAsync(docs)).FilesIndexed);
+
+        var search = host.Get<ISearchService>();
+        foreach (var (word, file) in new[] { ("pelican", "a.pdf"), ("walrus", "b.doc"), ("narwhal", "c.md"),
+                     ("ocelot", "c.md"), ("quokka", "d.txt"), ("wombat", "e.csv") })
+            Assert.Equal(file, Assert.Single(await search.SearchAsync(word)).FileName);
+        // The picture is in, without text, waiting for the scanned-page reader.
+        Assert.Equal(1, await host.ScalarAsync("SELECT scan_pending FROM files WHERE name = 'f.png' AND error IS NULL"));
     }
 
     private static string? Error(ParsedDocument doc)
