@@ -1,4 +1,7 @@
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.Logging.Abstractions;
+using Sybevel.App.Services.Licensing;
+using Sybevel.App.ViewModels;
 using Sybevel.Engine.Licensing;
 
 namespace Sybevel.Tests.Engine;
@@ -16,6 +19,14 @@ public class LicensingTests
         (path, body) => path == "activate"
             ? (200, new { token = server.Sign((string)body["key"]!, type, (string)body["device"]!, clock.UtcNow, clock.UtcNow.AddDays(days), ["c1", "c2"]) })
             : (404, new { });
+
+    /// <summary>The app's key entry, as the onboarding step and the Settings card use it.</summary>
+    private static async Task<KeyEntryViewModel> TypeKeyAsync(LicenseService license, LicenseState state, string key)
+    {
+        var entry = new KeyEntryViewModel(license, state, _ => true, NullLogger<KeyEntryViewModel>.Instance) { LicenseKey = key };
+        await entry.ActivateCommand.ExecuteAsync(null);
+        return entry;
+    }
 
     [Fact]
     public async Task A_key_that_cannot_be_sent_is_refused_without_a_request()
@@ -37,24 +48,27 @@ public class LicensingTests
     public async Task A_refusing_server_gives_its_reason()
     {
         using var server = new KeyServer { Answer = (_, _) => (403, new { error = "key_already_activated" }) };
-        var (license, _) = KeyServer.Licensing(server.Url, new MemoryLicenseStore(), new TestPc("PC-1"), new TestClock(Start), server.Verifier());
+        var (license, state) = KeyServer.Licensing(server.Url, new MemoryLicenseStore(), new TestPc("PC-1"), new TestClock(Start), server.Verifier());
 
         var result = await license.EnterKeyAsync(Key("ABCDE12345FGHJK6789"));
+        var entry = await TypeKeyAsync(license, state, Key("ABCDE12345FGHJK6789"));
 
         Assert.Equal(KeyEntryOutcome.Refused, result.Outcome);
         Assert.Equal(KeyRefusal.DeviceLimit, result.Refusal);
         Assert.Equal("key_already_activated", result.Reason);
+        Assert.Equal(LicenseLabels.Refused(KeyRefusal.DeviceLimit), entry.Status);
+        Assert.False(entry.IsUnlocked);
     }
 
     [Fact]
     public async Task A_server_that_cannot_be_reached_is_no_internet()
     {
-        var (license, _) = KeyServer.Licensing($"http://127.0.0.1:{KeyServer.FreePort()}/", new MemoryLicenseStore(),
+        var (license, state) = KeyServer.Licensing($"http://127.0.0.1:{KeyServer.FreePort()}/", new MemoryLicenseStore(),
             new TestPc("PC-1"), new TestClock(Start), new ActivationTokenVerifier());
 
-        var result = await license.EnterKeyAsync(Key("ABCDE12345FGHJK6789"));
+        var entry = await TypeKeyAsync(license, state, Key("ABCDE12345FGHJK6789"));
 
-        Assert.Equal(KeyRefusal.NoInternet, result.Refusal);
+        Assert.Equal("No internet connection. Connect and try again.", entry.Status);
     }
 
     [Fact]
@@ -81,11 +95,12 @@ public class LicensingTests
         server.Answer = Activates(server, clock, "trial", 30);
         var (license, state) = KeyServer.Licensing(server.Url, new MemoryLicenseStore(), new TestPc("PC-1", "c1"), clock, server.Verifier());
 
-        var result = await license.EnterKeyAsync(Key("ABCDE12345FGHJK6789").ToLowerInvariant().Replace("-", " "));
+        var entry = await TypeKeyAsync(license, state, Key("ABCDE12345FGHJK6789").ToLowerInvariant().Replace("-", " "));
         clock.UtcNow = Start.AddDays(2.5);
         var snapshot = await state.RefreshAsync();
 
-        Assert.Equal(KeyEntryOutcome.TrialStarted, result.Outcome);
+        Assert.Equal("Trial started. AI search is on. 30 days left.", entry.Status);
+        Assert.True(entry.IsUnlocked);
         Assert.Equal(LicenseTier.Trial, snapshot.Tier);
         Assert.True(snapshot.IsProUnlocked);
         Assert.Equal(28, snapshot.TrialDaysRemaining);
