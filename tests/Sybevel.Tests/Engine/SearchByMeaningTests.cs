@@ -25,6 +25,8 @@ public sealed class SearchByMeaningTests
         var found = Assert.Single(results);
         Assert.Equal("pets.docx", found.FileName);
         Assert.True(found.MatchedByVector);
+        // Inside a folder scope too.
+        Assert.Equal("pets.docx", Assert.Single(await host.Get<ISearchService>().SearchAsync("household animals", scopePath: host.Folder("docs"))).FileName);
         Assert.Equal(1, _modelLoads);
     }
 
