@@ -26,7 +26,9 @@ public class AppServicesTests
         launch.Start();
         launch.Join();
         Assert.Null(second);
-        Assert.True(await Task.Run(() => SingleInstanceGuard.SignalShow(name)));
+        // The listener starts on the pool; under a loaded machine its pipe may come up after the
+        // first one-second connect.
+        Assert.True(await Task.Run(() => SpinWait.SpinUntil(() => SingleInstanceGuard.SignalShow(name), TimeSpan.FromSeconds(10))));
         await shown.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
