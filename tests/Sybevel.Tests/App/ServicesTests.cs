@@ -4,6 +4,7 @@ using Sybevel.Engine;
 
 namespace Sybevel.Tests.App;
 
+[Collection(nameof(AppPaths))]
 public class ServicesTests
 {
     [Fact]
