@@ -263,7 +263,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
         _general.Status = General.QuickSearchEnabled ? "Quick search on" : "Quick search off";
 
         // "Sybevel 2.1" becomes "Version 2.1".
-        _help.Status = Updates.HasOffer
+        _help.Status = Updates.HasUpdate
             ? "Update ready"
             : About.VersionText.Replace("Sybevel ", "Version ", StringComparison.Ordinal);
         _help.HasDot = Updates.HasUpdate;

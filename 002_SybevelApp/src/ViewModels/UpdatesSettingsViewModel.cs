@@ -38,13 +38,18 @@ public sealed partial class UpdatesSettingsViewModel : ObservableObject
 
     [ObservableProperty] private bool _checkAutomatically = true;
 
-    /// <summary>An update is on offer, from found until it is ready to install.</summary>
-    public bool HasOffer => State is UpdateState.Available or UpdateState.Downloading
-        or UpdateState.Verifying or UpdateState.ReadyToInstall;
+    /// <summary>
+    /// The Update row shows while an update is on offer, and stays when fetching or starting it
+    /// failed, so the failure is told where the person pressed Install.
+    /// </summary>
+    public bool HasOffer => HasUpdate
+        || State is UpdateState.Failed { Failure: not UpdateFailure.Unreachable };
 
-    public bool HasUpdate => HasOffer;
-    public bool IsUpdateAvailable => HasOffer;
-    public bool IsReady => HasOffer;
+    /// <summary>An update is on offer, from found until it is ready to install.</summary>
+    public bool HasUpdate => State is UpdateState.Available or UpdateState.Downloading
+        or UpdateState.Verifying or UpdateState.ReadyToInstall;
+    public bool IsUpdateAvailable => HasUpdate;
+    public bool IsReady => HasUpdate;
 
     /// <summary>The short word for the navigation row.</summary>
     public string OfferText => State switch
@@ -54,6 +59,7 @@ public sealed partial class UpdatesSettingsViewModel : ObservableObject
         UpdateState.Verifying => "Checking the download",
         UpdateState.ReadyToInstall { InstallOnExit: true } => "Installs when you quit",
         UpdateState.ReadyToInstall r => "Version " + VersionOf(r.Info),
+        UpdateState.Failed => "Not installed",
         _ => "",
     };
 
