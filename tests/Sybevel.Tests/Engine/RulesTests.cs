@@ -1,6 +1,7 @@
 using Sybevel.Engine.Indexing;
 using Sybevel.Engine.Licensing;
 using Sybevel.Engine.Search;
+using Sybevel.Engine.Storage;
 
 namespace Sybevel.Tests.Engine;
 
@@ -42,5 +43,29 @@ public class RulesTests
         Assert.DoesNotContain(" OR ", q.Bm25FtsQueryAnd);
         Assert.Equal("quarterly budget", q.DenseQuery);
         Assert.NotEmpty(q.SurvivingTokens);
+    }
+
+    [Fact]
+    public void RrfFuser_adds_both_lists_and_marks_where_a_chunk_came_from()
+    {
+        static ChunkHit Hit(long chunk, int rank) => new() { ChunkId = chunk, FileId = chunk * 10, Rank = rank, RawScore = 0 };
+        var fused = RrfFuser.Fuse([Hit(1, 1), Hit(2, 2)], [Hit(2, 1), Hit(3, 2)]);
+
+        Assert.Equal([2L, 1L, 3L], fused.Select(f => f.ChunkId));
+        Assert.Equal(1.0 / 62 + 1.0 / 61, fused[0].Score, 12);
+        Assert.True(fused[0].FromBm25 && fused[0].FromVector);
+        Assert.True(fused[1].FromBm25 && !fused[1].FromVector);
+        Assert.Equal(30L, fused[2].FileId);
+    }
+
+    [Fact]
+    public void PathScope_takes_the_folder_and_what_is_under_it_only()
+    {
+        var sep = Path.DirectorySeparatorChar;
+        var folder = $"{sep}docs{sep}Work";
+        Assert.True(PathScope.Contains(folder + sep, folder));
+        Assert.True(PathScope.Contains(folder, $"{sep}DOCS{sep}work{sep}a.txt"));
+        Assert.False(PathScope.Contains(folder, $"{sep}docs{sep}Workshop{sep}a.txt"));
+        Assert.False(PathScope.Contains(folder, $"{sep}docs"));
     }
 }
