@@ -16,6 +16,7 @@ using Sybevel.Stubs.UpdateServer;
 namespace Sybevel.Tests.App;
 
 /// <summary>The update flow as Program joins it, against the update-server stand-in on loopback.</summary>
+[Collection(nameof(AppPaths))]
 public class UpdateTests
 {
     [Fact]
