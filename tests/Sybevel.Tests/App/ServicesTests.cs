@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
 using Sybevel.App;
 using Sybevel.Engine;
@@ -7,7 +8,8 @@ namespace Sybevel.Tests.App;
 [Collection(nameof(AppPaths))]
 public class ServicesTests
 {
-    [Fact]
+    // On the UI thread, as the app resolves its view models (they read the theme).
+    [AvaloniaFact]
     public void Every_service_the_app_registers_resolves()
     {
         Environment.SetEnvironmentVariable(AppPaths.SandboxVariable, Directory.CreateTempSubdirectory("sybevel-app-").FullName);
