@@ -44,6 +44,13 @@ public class App : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             _desktop = desktop;
+            // The brand preview is a harness of its own: it captures its frames and closes.
+            if (HasArg(desktop.Args, "--splash-frames"))
+            {
+                desktop.MainWindow = new SplashPreviewWindow();
+                base.OnFrameworkInitializationCompleted();
+                return;
+            }
             CrashReporter.InstallUiHook(() => desktop.MainWindow, () => Program.RestartApp(() => desktop.Shutdown()));
 
             try

@@ -34,9 +34,16 @@ namespace System
     public static class WindowsRuntimeSystemExtensions
     {
         public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source, CancellationToken cancellationToken) =>
-            source.Task.WaitAsync(cancellationToken);
+            Abandonable(source.Task).WaitAsync(cancellationToken);
 
         public static Task AsTask(this IAsyncAction source, CancellationToken cancellationToken) =>
-            source.Task.WaitAsync(cancellationToken);
+            Abandonable(source.Task).WaitAsync(cancellationToken);
+
+        /// <summary>A cancelled wait leaves the work running, as WinRT does; its late failure is observed here.</summary>
+        private static T Abandonable<T>(T task) where T : Task
+        {
+            task.ContinueWith(t => _ = t.Exception, TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously);
+            return task;
+        }
     }
 }

@@ -443,7 +443,10 @@ public sealed partial class OnboardingViewModel : ObservableObject
             if (InstallExamples)
             {
                 if (await TryInstallExamplesAsync())
+                {
+                    await _state.AddFolderAsync(_demo.FolderPath);
                     toRead.Add(_demo.FolderPath);
+                }
                 else if (chosen.Count == 0)
                 {
                     //With something chosen, asking them to choose something else looks like

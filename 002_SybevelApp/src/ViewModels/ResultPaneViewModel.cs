@@ -61,6 +61,8 @@ public sealed partial class ResultPaneViewModel : ObservableObject
 
     [ObservableProperty] private string? _notice;
 
+    partial void OnIsMissingChanged(bool value) => Notice = value ? MissingText : null;
+
     // Until the kind's image and the passages are in hand, the glyph must not
     // come back.
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasIcon))]
