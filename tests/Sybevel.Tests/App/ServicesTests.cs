@@ -4,6 +4,7 @@ using Sybevel.Engine;
 
 namespace Sybevel.Tests.App;
 
+[Collection(nameof(AppSandbox))]
 public class ServicesTests
 {
     [Fact]

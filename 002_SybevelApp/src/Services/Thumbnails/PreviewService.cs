@@ -88,15 +88,16 @@ public sealed class PreviewService : IPreviewService
     }
 
     /// <summary>
-    /// A sheet's passage is its rows as "| a | b |" lines; the first rows fill the grid, the first
-    /// of them as the header.
+    /// A sheet's passage is its rows as "| a | b |" lines, a CSV's its own comma-separated lines;
+    /// the first rows fill the grid, the first of them as the header.
     /// </summary>
     private static IReadOnlyList<SheetCell> Cells(string passage, string? query)
     {
+        var csv = !passage.TrimStart().StartsWith('|');
         var rows = passage.Split('\n', StringSplitOptions.TrimEntries)
-            .Where(line => line.StartsWith('|') && line.Trim('|', '-', ' ').Length > 0)
+            .Where(line => (csv || line.StartsWith('|')) && line.Trim('|', '-', ' ').Length > 0)
             .Take(SheetRows)
-            .Select(line => line.Trim('|').Split('|').Select(cell => cell.Trim()).Take(SheetColumns).ToList())
+            .Select(line => (csv ? line.Split(',') : line.Trim('|').Split('|')).Select(cell => cell.Trim()).Take(SheetColumns).ToList())
             .ToList();
         var cells = new List<SheetCell>();
         for (var r = 0; r < rows.Count; r++)
