@@ -1,4 +1,6 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Sybevel.App.Views;
 
 namespace Sybevel.App.Services;
@@ -15,7 +17,9 @@ public static class StartupSplash
     {
         if (Program.SkipSplash) return;
 
+        // On the shell's own ground, so the window behind stays covered until the work is done.
         var splash = new SplashView();
+        splash[!TemplatedControl.BackgroundProperty] = host.GetResourceObservable("App.Brush.Ground").ToBinding();
         host.Children.Add(splash);
         try
         {
