@@ -4,7 +4,7 @@ using Sybevel.Engine;
 
 namespace Sybevel.Tests.App;
 
-[Collection(nameof(AppSandbox))]
+[Collection(nameof(AppPaths))]
 public class ServicesTests
 {
     [Fact]

@@ -22,7 +22,7 @@ using Sybevel.Engine.Indexing;
 namespace Sybevel.Tests.App;
 
 /// <summary>The main window as the app builds it, on a fresh data folder, driven by keys and the pointer.</summary>
-[Collection(nameof(AppSandbox))]
+[Collection(nameof(AppPaths))]
 public class WindowTests
 {
     private readonly string _docs = Directory.CreateTempSubdirectory("sybevel-docs-").FullName;
@@ -183,7 +183,3 @@ public class WindowTests
         }
     }
 }
-
-/// <summary>Tests that point the app at a data folder of their own through the process-wide variable run one at a time.</summary>
-[CollectionDefinition(nameof(AppSandbox))]
-public class AppSandbox;
