@@ -76,7 +76,12 @@ public sealed partial class FoldersSettingsViewModel : ObservableObject, IDispos
 
     public bool HasUnsupported => UnsupportedText.Length > 0;
 
-    private void OnTreeChanged(object? sender, EventArgs e) => Rebuild();
+    private void OnTreeChanged(object? sender, EventArgs e)
+    {
+        Rebuild();
+        // As in the status bar: the skipped list is read again once the folders have settled.
+        if (_tree.IsLoaded && !_tree.IsIndexing) _ = RefreshSkippedAsync();
+    }
 
     private void Rebuild()
     {

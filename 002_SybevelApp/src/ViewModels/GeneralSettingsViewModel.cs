@@ -353,6 +353,9 @@ public sealed partial class GeneralSettingsViewModel : ObservableObject
             }
 
             _startChoice = value;
+            // The switch takes the new value first, so the one raised after a refused change
+            // differs from what it holds and sends it back off.
+            OnPropertyChanged(nameof(StartWithWindowsOn));
             ApplyStartWithWindows();
             OnPropertyChanged(nameof(StartWithWindowsOn));
         }
