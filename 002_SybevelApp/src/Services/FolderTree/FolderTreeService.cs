@@ -148,7 +148,9 @@ public sealed class FolderTreeService : IDisposable
                 ? DateTimeOffset.FromUnixTimeSeconds(t)
                 : (DateTimeOffset?)null;
 
-            var cloud = classify(s.Path) == FileSource.OneDrive;
+            // The classifier reads paths inside a folder, so the folder's own path is given with a
+            // closing separator: the OneDrive folder itself counts as cloud too.
+            var cloud = classify(s.Path + Path.DirectorySeparatorChar) == FileSource.OneDrive;
             // Subfolders have no queue state of their own. They take the top folder's cloud flag,
             // status and time, sorted by name ignoring case in the current culture.
             var children = s.SubFolders
