@@ -11,6 +11,7 @@ using Sybevel.App;
 using Sybevel.App.Services;
 using Sybevel.App.Services.FolderTree;
 using Sybevel.App.ViewModels;
+using Sybevel.App.Views;
 using Sybevel.App.Views.Settings;
 using Sybevel.Engine;
 using Sybevel.Engine.Licensing;
@@ -38,7 +39,7 @@ public class SettingsTests
     }
 
     [AvaloniaFact]
-    public void The_skipped_list_opened_from_elsewhere_lands_flagged_and_focused_and_back_resets_it()
+    public async Task The_skipped_list_opened_from_elsewhere_lands_flagged_and_focused_and_back_resets_it()
     {
         var sp = Services();
         var state = sp.GetRequiredService<AppStateService>();
@@ -47,11 +48,21 @@ public class SettingsTests
 
         settings.ShowSectionCommand.Execute(SettingsSection.General);
         settings.OpenSkippedList();
+        // The page the main window shows for Settings, short enough that the list is below the fold.
+        var view = new SettingsView { DataContext = settings };
+        var window = new Window { Content = view, Width = 900, Height = 240 };
+        window.Show();
+        Control? Focused() => window.FocusManager?.GetFocusedElement() as Control;
+        for (var i = 0; i < 200 && Focused()?.Name != "SkippedHeading"; i++)
+        {
+            await Task.Delay(10);
+        }
 
         Assert.Equal(Screen.Settings, state.CurrentScreen);
         Assert.Same(settings.Folders, settings.CurrentContent);
         Assert.True(settings.Folders.IsSkippedListFlagged);
-        Assert.Equal(SettingsFocus.SkippedList, settings.TakePendingFocus());
+        Assert.Equal("SkippedHeading", Focused()?.Name);
+        Assert.True(view.FindControl<ScrollViewer>("Scroller")!.Offset.Y > 0);
         Assert.Equal("Quick search on", settings.Sections.Single(s => s.Section == SettingsSection.General).Status);
 
         settings.ShowSectionCommand.Execute(SettingsSection.Help);
