@@ -20,6 +20,7 @@ using Sybevel.Tests.Engine;
 namespace Sybevel.Tests.App;
 
 /// <summary>The Settings page and its groups, as Program wires them, on a temp data folder.</summary>
+[Collection(nameof(AppPaths))]
 public class SettingsTests
 {
     private static IServiceProvider Services()
