@@ -9,13 +9,19 @@ namespace Windows.Data.Pdf;
 
 public sealed class PdfDocument
 {
+    /// <summary>PDFium is not thread-safe: every call into it, disposal included, holds this lock.</summary>
+    internal static readonly object Pdfium = new();
+
     private readonly byte[] _data;
 
     private PdfDocument(byte[] data)
     {
         _data = data;
-        using var reader = DocLib.Instance.GetDocReader(data, new PageDimensions(1.0));
-        PageCount = (uint)reader.GetPageCount();
+        lock (Pdfium)
+        {
+            using var reader = DocLib.Instance.GetDocReader(data, new PageDimensions(1.0));
+            PageCount = (uint)reader.GetPageCount();
+        }
     }
 
     public uint PageCount { get; }
@@ -49,9 +55,12 @@ public sealed class PdfPage : IDisposable
     {
         _data = data;
         _index = index;
-        using var reader = DocLib.Instance.GetDocReader(data, new PageDimensions(DipsPerPoint));
-        using var page = reader.GetPageReader(index);
-        Size = new Size(page.GetPageWidth(), page.GetPageHeight());
+        lock (PdfDocument.Pdfium)
+        {
+            using var reader = DocLib.Instance.GetDocReader(data, new PageDimensions(DipsPerPoint));
+            using var page = reader.GetPageReader(index);
+            Size = new Size(page.GetPageWidth(), page.GetPageHeight());
+        }
     }
 
     /// <summary>The page size in device-independent pixels.</summary>
@@ -62,10 +71,15 @@ public sealed class PdfPage : IDisposable
         {
             // PDFium scales by points; the destination width decides the scale, so the height follows the page.
             var scale = options.DestinationWidth / Size.Width * DipsPerPoint;
-            using var reader = DocLib.Instance.GetDocReader(_data, new PageDimensions(scale));
-            using var page = reader.GetPageReader(_index);
-            WriteBmpOnWhite(outputStream.Stream, page.GetImage(RenderFlags.RenderAnnotations),
-                page.GetPageWidth(), page.GetPageHeight());
+            byte[] bgra;
+            int width, height;
+            lock (PdfDocument.Pdfium)
+            {
+                using var reader = DocLib.Instance.GetDocReader(_data, new PageDimensions(scale));
+                using var page = reader.GetPageReader(_index);
+                (bgra, width, height) = (page.GetImage(RenderFlags.RenderAnnotations), page.GetPageWidth(), page.GetPageHeight());
+            }
+            WriteBmpOnWhite(outputStream.Stream, bgra, width, height);
         }));
 
     /// <summary>A top-down 24-bit BMP of BGRA pixels laid over white.</summary>
