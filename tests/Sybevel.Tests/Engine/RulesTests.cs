@@ -10,18 +10,12 @@ public class RulesTests
     [Fact]
     public void ShortKey_accepts_its_own_prefix_with_dashes()
     {
-        // Build a key with a valid check symbol from 19 symbols.
+        // Exactly one symbol of the alphabet checks 19 given symbols.
         const string body = "ABCDE12345FGHJK6789";
-        string? valid = null;
-        foreach (var c in ShortKey.Alphabet)
-        {
-            valid = ShortKey.Normalize(body + c);
-            if (valid is not null) break;
-        }
-        Assert.NotNull(valid);
+        var valid = Assert.Single(ShortKey.Alphabet.Select(c => ShortKey.Normalize(body + c)).OfType<string>());
         Assert.StartsWith("SYBEVEL-", valid);
         // Dashes, lower case, spaces and the prefix itself are read back to the same key.
-        Assert.Equal(valid, ShortKey.Normalize("  " + valid!.ToLowerInvariant() + " "));
+        Assert.Equal(valid, ShortKey.Normalize("  " + valid.ToLowerInvariant() + " "));
     }
 
     [Fact]
