@@ -1,5 +1,3 @@
-using Docnet.Core;
-using Docnet.Core.Editors;
 using Microsoft.Extensions.DependencyInjection;
 using SkiaSharp;
 using Sybevel.App.Services.Scanned;
@@ -7,6 +5,9 @@ using Sybevel.Engine.Indexing;
 using Sybevel.Engine.Scanned;
 using Sybevel.Engine.Scanned.Paddle;
 using Sybevel.Engine.Search;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Writer;
 
 namespace Sybevel.Tests.Engine;
 
@@ -31,8 +32,12 @@ public class ScannedPagesTests
         // A PDF whose only page is a picture of the words, as a scanner makes one.
         using (var sheet = Page(1240, 1754, "Minutes of the harbour board", "The pelican statue needs repair", "before the summer festival."))
         using (var jpeg = sheet.Encode(SKEncodedImageFormat.Jpeg, 90))
-            File.WriteAllBytes(Path.Combine(scans, "minutes.pdf"), DocLib.Instance.JpegToPdf(
-                [new JpegImage { Bytes = jpeg.ToArray(), Width = 595, Height = 842 }]));
+        {
+            // Written with PdfPig, so that PDFium (not thread-safe) is only used behind the stand-in's lock.
+            var pdf = new PdfDocumentBuilder();
+            pdf.AddPage(PageSize.A4).AddJpeg(jpeg.ToArray(), new PdfRectangle(0, 0, 595, 842));
+            File.WriteAllBytes(Path.Combine(scans, "minutes.pdf"), pdf.Build());
+        }
 
         // The scheduler wakes when indexing empties the queue, as the app has it.
         await using var scheduler = ActivatorUtilities.CreateInstance<ScannedPageScheduler>(host.Services);
