@@ -1,9 +1,10 @@
+using System.Collections.ObjectModel;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using Sybevel.App;
 using Sybevel.Engine;
 using Sybevel.Engine.Embedding;
 using Sybevel.Engine.Indexing;
@@ -15,66 +16,51 @@ using Sybevel.Engine.Storage;
 namespace Sybevel.Tests;
 
 /// <summary>
-/// The engine services joined as 002_SybevelApp/src/Program.cs BuildServices joins them, over a
-/// database in a temporary folder; the UI post runs inline and search is keyword-only (a free
-/// user). <c>configure</c> adds or replaces registrations; <c>options</c> adjusts the settings.
+/// The services as 002_SybevelApp/src/Program.cs BuildServices joins them, over a database in a
+/// temporary folder. What the test registers before Program's registrations stays its own, and
+/// Program's registrations of those service types are left out: by default the settings (the data
+/// folder) and an inline UI post, with search keyword-only (a free user). <c>configure</c> adds
+/// more of the test's own; <c>options</c> adjusts the settings.
 /// </summary>
 public sealed class EngineHost : IAsyncDisposable
 {
     public string Root { get; }
-    public ServiceProvider Services { get; }
+    public IServiceProvider Services { get; }
 
-    private EngineHost(string root, ServiceProvider services)
+    private EngineHost(string root, IServiceProvider services)
     {
         Root = root;
         Services = services;
     }
 
-    public static async Task<EngineHost> StartAsync(
+    public static Task<EngineHost> StartAsync(
         Action<IServiceCollection>? configure = null, Action<SybevelOptions>? options = null)
     {
         var root = Directory.CreateTempSubdirectory("sybevel-").FullName;
         var opts = new SybevelOptions { DataDirectory = Path.Combine(root, "data") };
         options?.Invoke(opts);
 
-        var services = new ServiceCollection();
+        var services = new TestOwnedServices();
         services.AddSingleton(Options.Create(opts));
-        services.AddLogging();
-        services.AddSingleton<ISqliteStore, SqliteStore>();
-
-        services.AddSingleton<IBulkEmbedder, NoOpBulkEmbedder>();
-        services.AddSingleton<IDenseSearch, NoOpDenseSearch>();
-
-        services.AddSingleton<IMimeTypeResolver, MimeTypeResolver>();
-        services.AddSingleton<IFileParser, PdfParser>();
-        services.AddSingleton<IFileParser, DocxParser>();
-        services.AddSingleton<IFileParser, DocParser>();
-        services.AddSingleton<IFileParser, XlsxParser>();
-        services.AddSingleton<IFileParser, PptxParser>();
-        services.AddSingleton<IFileParser, MarkdownParser>();
-        services.AddSingleton<IFileParser, PlainTextParser>();
-        services.AddSingleton<IFileParser, ImageParser>();
-        services.AddSingleton<ParserDispatcher>();
-        services.AddSingleton<IFileWalker, FileWalker>();
-        services.AddSingleton<ScanIssueLog>();
-        services.AddSingleton<IStartupCatchUp, StartupCatchUp>();
-        services.AddSingleton<IIndexService, IndexService>();
-        services.AddSingleton<ILibraryQueries, LibraryQueries>();
-
         services.AddSingleton<Action<Action>>(_ => action => action());
-        services.AddSingleton<IndexQueueService>();
-        services.AddSingleton<IIndexQueueService>(sp => sp.GetRequiredService<IndexQueueService>());
-        services.AddSingleton<IIndexQueueSuppression>(sp => sp.GetRequiredService<IndexQueueService>());
-        services.AddSingleton<FolderWatcherService>();
-
-        services.AddSingleton<IScannedTextStore, ScannedTextStore>();
-        services.AddSingleton<IBM25Search, BM25Search>();
-        services.AddSingleton<ISearchService, SearchService>();
-
         configure?.Invoke(services);
-        var host = new EngineHost(root, services.BuildServiceProvider());
-        await host.Get<ISqliteStore>().EnsureSchemaUpToDateAsync();
-        return host;
+        services.KeepOwnTypes();
+        // BuildServices also brings the schema up to date and reads the licence, as at startup.
+        return Task.FromResult(new EngineHost(root, Program.BuildServices(services)));
+    }
+
+    /// <summary>Takes no registration of a service type the test registered before <see cref="KeepOwnTypes"/>.</summary>
+    private sealed class TestOwnedServices : Collection<ServiceDescriptor>, IServiceCollection
+    {
+        private HashSet<Type>? _own;
+
+        public void KeepOwnTypes() => _own = this.Select(d => d.ServiceType).ToHashSet();
+
+        protected override void InsertItem(int index, ServiceDescriptor item)
+        {
+            if (_own?.Contains(item.ServiceType) != true)
+                base.InsertItem(index, item);
+        }
     }
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();

@@ -76,23 +76,6 @@ public class SettingsTests
     }
 
     [AvaloniaFact]
-    public async Task A_theme_is_applied_at_once_and_kept()
-    {
-        var sp = Services();
-        var general = sp.GetRequiredService<GeneralSettingsViewModel>();
-        await general.RefreshAsync();
-
-        general.ThemeDark = true;
-        await general.PendingWrites;
-
-        Assert.Equal(Avalonia.Styling.ThemeVariant.Dark, Avalonia.Application.Current!.RequestedThemeVariant);
-        Assert.True(general.ThemeDark);
-        Assert.Equal("Dark", await sp.GetRequiredService<AppStateService>().GetThemeAsync());
-        general.ThemeSystem = true;
-        await general.PendingWrites;
-    }
-
-    [AvaloniaFact]
     public async Task The_shortcut_recorder_explains_unsafe_reserved_and_taken_keys_and_Esc_keeps_the_old_one()
     {
         var general = Services().GetRequiredService<GeneralSettingsViewModel>();
@@ -104,6 +87,8 @@ public class SettingsTests
         Assert.Equal(GeneralSettingsViewModel.NeedsSafeCombo, general.ShortcutMessage);
         await general.RecordKeyAsync(Key.L, KeyModifiers.Meta);
         Assert.StartsWith("Win+L belongs to Windows.", general.ShortcutMessage);
+        await general.RecordKeyAsync(Key.Enter, KeyModifiers.Control | KeyModifiers.Shift);
+        Assert.StartsWith("That key cannot open quick search.", general.ShortcutMessage);
         // Off Windows the system takes no shortcut, so every safe one reads as taken.
         await general.RecordKeyAsync(Key.K, KeyModifiers.Control | KeyModifiers.Alt);
         Assert.Equal("Ctrl+Alt+K is used by another app. Press other keys, or Esc to keep Ctrl+Shift+Space.", general.ShortcutMessage);

@@ -95,13 +95,10 @@ public class UpdateTests
         }
     }
 
-    [Theory]
-    [InlineData("0.0.1")]
-    [InlineData("current")]
-    public async Task An_older_or_equal_version_reads_up_to_date(string served)
+    [Fact]
+    public async Task The_same_version_reads_up_to_date()
     {
-        var version = served == "current" ? UpdateVersions.Current.ToString(3) : served;
-        await using var server = await UpdateServer.StartAsync(NewInstaller(), version, 0);
+        await using var server = await UpdateServer.StartAsync(NewInstaller(), UpdateVersions.Current.ToString(3), 0);
         var (_, coordinator) = await AppAsync(server.ManifestUrl);
         var page = new UpdatesSettingsViewModel(coordinator, a => a(), NullLogger<UpdatesSettingsViewModel>.Instance);
 

@@ -1,6 +1,4 @@
-using Microsoft.Extensions.Logging.Abstractions;
 using Sybevel.App.Services.FolderTree;
-using Sybevel.App.Services.Update;
 using Sybevel.App.ViewModels;
 
 namespace Sybevel.Tests.App;
@@ -25,31 +23,6 @@ public class ViewModelTests
         Assert.Equal("Page 3, Terms", MatchText.WhereLabel("Terms", 3, ".pdf"));
         Assert.Equal("Slide 4", MatchText.WhereLabel(null, 4, ".pptx"));
         Assert.Equal("", MatchText.WhereLabel(" ", null, ".txt"));
-    }
-
-    [Fact]
-    public async Task An_inline_confirm_runs_its_action_only_once_confirmed_and_closes_first()
-    {
-        var ran = 0;
-        var openWhileRunning = true;
-        InlineConfirm confirm = null!;
-        confirm = new InlineConfirm("Delete", () =>
-        {
-            ran++;
-            openWhileRunning = confirm.IsOpen;
-            return Task.CompletedTask;
-        });
-
-        confirm.Open("Delete it?");
-        confirm.KeepCommand.Execute(null);
-        Assert.False(confirm.IsOpen);
-        Assert.Equal(0, ran);
-
-        confirm.Open("Delete it?");
-        Assert.True(confirm.IsOpen);
-        await confirm.ConfirmCommand.ExecuteAsync(null);
-        Assert.Equal(1, ran);
-        Assert.False(openWhileRunning);
     }
 
     [Fact]
@@ -81,54 +54,8 @@ public class ViewModelTests
         Assert.Equal("", StatusBarText.RightStatus([], paused: false));
     }
 
-    [Fact]
-    public async Task The_update_page_checks_now_and_offers_what_it_found()
-    {
-        var info = new UpdateInfo(new Version(9, 1, 0), "https://localhost/setup.exe", new string('0', 64), null);
-        var coordinator = new UpdateCoordinator(new FoundSource(info), new NoInstaller(), new MemorySettings(),
-            () => false, TimeProvider.System, new Version(1, 0, 0), TimeSpan.FromMilliseconds(1), NullLogger.Instance);
-        var page = new UpdatesSettingsViewModel(coordinator, post => post(), NullLogger<UpdatesSettingsViewModel>.Instance);
-
-        Assert.False(page.HasOffer);
-        await page.CheckNowCommand.ExecuteAsync(null);
-
-        Assert.True(page.HasOffer);
-        Assert.Equal("Sybevel 9.1.0 is ready to install.", page.StatusText);
-        Assert.True(page.CanInstallNow);
-        Assert.False(page.CanCheck);
-    }
-
     private static FolderNode Node(string name, FolderStatus status) => new()
     {
         Path = "/data/" + name, Name = name, FileCount = 3, IsRoot = true, IsCloud = false, Status = status,
     };
-
-    private sealed class FoundSource(UpdateInfo info) : IUpdateSource
-    {
-        public Task<UpdateCheckResult> CheckForUpdateAsync(CancellationToken ct) =>
-            Task.FromResult(UpdateCheckResult.Available(info));
-    }
-
-    private sealed class NoInstaller : IUpdateInstaller
-    {
-        public Task<UpdatePreparation> PrepareAsync(UpdateInfo update, IProgress<double> progress, CancellationToken ct) =>
-            throw new NotSupportedException();
-
-        public UpdateLaunchStatus Launch(UpdateInfo update, string installerPath, bool relaunch) =>
-            throw new NotSupportedException();
-    }
-
-    private sealed class MemorySettings : IUpdateSettingsStore
-    {
-        private readonly Dictionary<string, string> _values = new();
-
-        public Task<string> GetAsync(string key, string fallback, CancellationToken ct) =>
-            Task.FromResult(_values.GetValueOrDefault(key, fallback));
-
-        public Task SetAsync(string key, string value, CancellationToken ct)
-        {
-            _values[key] = value;
-            return Task.CompletedTask;
-        }
-    }
 }

@@ -101,8 +101,7 @@ public class WindowTests
         await Until(() => search.Results.Count == 1 && search.HasMore);
         Assert.Equal("1 more in all folders", search.MoreText);
 
-        window.KeyPress(Key.B, RawInputModifiers.Control, PhysicalKey.B, null);
-        Assert.False(vm.Rail.IsOpen);
+        await vm.Rail.ToggleCommand.ExecuteAsync(null);
         Dispatcher.UIThread.RunJobs();
         var strip = window.GetVisualDescendants().OfType<ItemsControl>().Single(c => c.Name == "Strip");
         var mark = strip.TranslatePoint(new Point(strip.Bounds.Width / 2, 40), window)!.Value;
@@ -127,6 +126,8 @@ public class WindowTests
         Assert.IsType<SettingsViewModel>(vm.CurrentViewModel);
         window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
         Assert.IsType<SearchViewModel>(vm.CurrentViewModel);
+        window.KeyPress(Key.B, RawInputModifiers.Control, PhysicalKey.B, null);
+        Assert.False(vm.Rail.IsOpen);
 
         var dark = Application.Current!.ActualThemeVariant != ThemeVariant.Dark;
         await vm.ToggleThemeCommand.ExecuteAsync(null);
@@ -136,8 +137,11 @@ public class WindowTests
         Assert.Equal(dark, Application.Current.ActualThemeVariant == ThemeVariant.Dark);
 
         Assert.True(vm.ShowLicenseBanner);
+        const string keywordOnly = "This PC can't run AI search. Results match words, not meaning.";
+        bool Shows(string text) => window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == text);
+        Assert.False(Shows(keywordOnly));
         vm.KeywordOnly = true;
-        Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.IsEffectivelyVisible && t.Text?.Contains("AI search") == true);
+        Assert.True(Shows(keywordOnly));
     }
 
     /// <summary>The window on a fresh data folder: a first run, or a returning one with the docs already read.</summary>

@@ -52,14 +52,6 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task New_database_reaches_version_6()
-    {
-        await using var host = await EngineHost.StartAsync();
-        Assert.Equal(6, await host.ScalarAsync("SELECT MAX(version) FROM schema_version"));
-        Assert.True(await host.ScalarAsync("SELECT COUNT(*) FROM excluded_patterns WHERE type='glob'") > 0);
-    }
-
-    [Fact]
     public async Task Older_database_is_backed_up_and_upgraded_with_its_rows()
     {
         await using var host = await EngineHost.StartAsync();

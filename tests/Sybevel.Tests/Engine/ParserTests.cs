@@ -74,14 +74,6 @@ public sealed class ParserTests : IDisposable
     }
 
     [Fact]
-    public async Task Picture_has_its_type_and_no_sections_until_read()
-    {
-        var doc = await ParseAsync("scan.PNG", [0x89, .. "PNG\r\n\x1a\n"u8]);
-        Assert.Equal(MimeTypes.Png, doc.MimeType);
-        Assert.Empty(doc.Sections);
-    }
-
-    [Fact]
     public async Task Protected_files_are_encrypted_and_damaged_ones_unreadable()
     {
         // A trailer naming an encryption dictionary whose password check the empty password fails.
@@ -105,7 +97,7 @@ public sealed class ParserTests : IDisposable
         File.WriteAllText(Path.Combine(docs, "c.md"), "# Zoo\n\nThe narwhal swam.\n\n| animal |\n|---|\n| ocelot |\n");
         File.WriteAllText(Path.Combine(docs, "d.txt"), "A quokka smiled.");
         File.WriteAllText(Path.Combine(docs, "e.csv"), "animal,place\nwombat,burrow\n");
-        File.WriteAllBytes(Path.Combine(docs, "f.png"), [0x89, .. "PNG\r\n\x1a\n"u8]);
+        File.WriteAllBytes(Path.Combine(docs, "f.PNG"), [0x89, .. "PNG\r\n\x1a\n"u8]);
         await host.AddFolderAsync(docs);
 
         Assert.Equal(6, (await host.IndexAsync(docs)).FilesIndexed);
@@ -115,7 +107,7 @@ public sealed class ParserTests : IDisposable
                      ("ocelot", "c.md"), ("quokka", "d.txt"), ("wombat", "e.csv") })
             Assert.Equal(file, Assert.Single(await search.SearchAsync(word)).FileName);
         // The picture is in, without text, waiting for the scanned-page reader.
-        Assert.Equal(1, await host.ScalarAsync("SELECT scan_pending FROM files WHERE name = 'f.png' AND error IS NULL"));
+        Assert.Equal(1, await host.ScalarAsync("SELECT scan_pending FROM files WHERE name = 'f.PNG' AND error IS NULL"));
     }
 
     private static string? Error(ParsedDocument doc)

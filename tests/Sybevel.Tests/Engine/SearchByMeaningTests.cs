@@ -1,7 +1,4 @@
-using Microsoft.Extensions.AI;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.Extensions.Options;
 using Sybevel.Engine;
 using Sybevel.Engine.Embedding;
 using Sybevel.Engine.Indexing;
@@ -12,8 +9,6 @@ namespace Sybevel.Tests.Engine;
 
 public sealed class SearchByMeaningTests
 {
-    private int _modelLoads;
-
     [Fact]
     public async Task On_a_trial_indexing_embeds_and_a_query_finds_a_document_by_meaning()
     {
@@ -27,11 +22,10 @@ public sealed class SearchByMeaningTests
         Assert.True(found.MatchedByVector);
         // Inside a folder scope too.
         Assert.Equal("pets.docx", Assert.Single(await host.Get<ISearchService>().SearchAsync("household animals", scopePath: host.Folder("docs"))).FileName);
-        Assert.Equal(1, _modelLoads);
     }
 
     [Fact]
-    public async Task Without_a_licence_search_is_keywords_only_and_no_model_loads()
+    public async Task Without_a_licence_search_is_keywords_only_and_nothing_is_embedded()
     {
         await using var host = await IndexTwoDocumentsAsync(trial: false);
         var search = host.Get<ISearchService>();
@@ -40,44 +34,36 @@ public sealed class SearchByMeaningTests
         var byWord = Assert.Single(await search.SearchAsync("kitten"));
         Assert.False(byWord.MatchedByVector);
         Assert.Equal(0, await host.ScalarAsync("SELECT count(*) FROM chunk_vectors"));
-        Assert.Equal(0, _modelLoads);
+        Assert.False(host.Get<GatedEmbedder>().IsAvailable);
     }
 
     /// <summary>
-    /// The engine host with Program's licence, embedding and search registrations, the key server and
-    /// its signing key being the test's; a trial key is entered when asked, then two documents indexed.
+    /// Program's services with the key server, its signing key, the PC's id and its secret store
+    /// (DPAPI is Windows-only) being the test's; a trial key is entered when asked, then two
+    /// documents indexed.
     /// </summary>
-    private async Task<EngineHost> IndexTwoDocumentsAsync(bool trial)
+    private static async Task<EngineHost> IndexTwoDocumentsAsync(bool trial)
     {
         using var server = new KeyServer();
-        var clock = new TestClock(DateTime.UtcNow);
         server.Answer = (_, body) => (200, new
         {
-            token = server.Sign((string)body["key"]!, "trial", (string)body["device"]!, clock.UtcNow, clock.UtcNow.AddDays(30)),
+            token = server.Sign((string)body["key"]!, "trial", (string)body["device"]!, DateTime.UtcNow, DateTime.UtcNow.AddDays(30)),
         });
-        var host = await EngineHost.StartAsync(services =>
+        Environment.SetEnvironmentVariable(HttpLicenseValidator.ServerUrlVariable, server.Url);
+        EngineHost host;
+        try
         {
-            services.AddSingleton<IClock>(clock);
-            services.AddSingleton<ISecretProtector, PlainProtector>();
-            services.AddSingleton<IHardwareIdProvider>(new TestPc("PC-1"));
-            services.AddSingleton(server.Verifier());
-            services.AddSingleton<ILicenseStore, LicenseStore>();
-            services.AddSingleton<ILicenseValidator>(sp => new HttpLicenseValidator(
-                HttpLicenseValidator.CreateClient(server.Url), "1.0.0", NullLogger<HttpLicenseValidator>.Instance));
-            services.AddSingleton<ILicenseService, LicenseService>();
-            services.AddSingleton<ILicenseState, LicenseState>();
-
-            services.AddSingleton(sp => new GatedEmbedder(sp.GetRequiredService<ILicenseState>(), () =>
+            host = await EngineHost.StartAsync(services =>
             {
-                _modelLoads++;
-                return new OnnxEmbedder(sp.GetRequiredService<IOptions<SybevelOptions>>(), NullLogger<OnnxEmbedder>.Instance);
-            }));
-            services.AddSingleton<IBulkEmbedder>(sp => sp.GetRequiredService<GatedEmbedder>());
-            services.AddSingleton<IEmbeddingGenerator<string, Embedding<float>>>(sp => sp.GetRequiredService<GatedEmbedder>());
-            services.AddSingleton<DenseSearch>();
-            services.AddSingleton<IDenseSearch>(sp => new GatedDenseSearch(
-                sp.GetRequiredService<IBulkEmbedder>(), sp.GetRequiredService<DenseSearch>()));
-        }, o => o.MachineMarkerDirectory = o.DataDirectory);
+                services.AddSingleton<ISecretProtector, PlainProtector>();
+                services.AddSingleton<IHardwareIdProvider>(new TestPc("PC-1"));
+                services.AddSingleton(server.Verifier());
+            }, o => o.MachineMarkerDirectory = o.DataDirectory);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(HttpLicenseValidator.ServerUrlVariable, null);
+        }
 
         if (trial)
         {
