@@ -6,11 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Sybevel.App;
 using Sybevel.Engine;
-using Sybevel.Engine.Embedding;
 using Sybevel.Engine.Indexing;
-using Sybevel.Engine.Mime;
-using Sybevel.Engine.Scanned;
-using Sybevel.Engine.Search;
 using Sybevel.Engine.Storage;
 
 namespace Sybevel.Tests;

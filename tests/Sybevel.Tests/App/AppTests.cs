@@ -9,6 +9,7 @@ using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using Sybevel.App;
 using Sybevel.App.Controls;
+using Sybevel.App.Services.Update;
 using Sybevel.App.ViewModels;
 using Sybevel.Engine;
 
@@ -24,7 +25,7 @@ public sealed class AppTests : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable(AppPaths.SandboxVariable, null);
-        Environment.SetEnvironmentVariable("SYBEVEL_UPDATE_URL", null);
+        Environment.SetEnvironmentVariable(ManifestUpdateSource.UrlOverrideVariable, null);
     }
 
     [AvaloniaFact]
@@ -100,7 +101,7 @@ public sealed class AppTests : IDisposable
     {
         Environment.SetEnvironmentVariable(AppPaths.SandboxVariable, root ?? Directory.CreateTempSubdirectory("sybevel-app-").FullName);
         // No update check leaves this machine.
-        Environment.SetEnvironmentVariable("SYBEVEL_UPDATE_URL", "http://127.0.0.1:9/latest.json");
+        Environment.SetEnvironmentVariable(ManifestUpdateSource.UrlOverrideVariable, "http://127.0.0.1:9/latest.json");
         Program.SkipSplash = true;
         return Program.BuildServices();
     }

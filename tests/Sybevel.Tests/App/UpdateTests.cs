@@ -136,7 +136,7 @@ public class UpdateTests
     private static async Task<(IServiceProvider App, UpdateCoordinator Coordinator)> AppAsync(string manifestUrl)
     {
         Environment.SetEnvironmentVariable(AppPaths.SandboxVariable, Directory.CreateTempSubdirectory("sybevel-update-").FullName);
-        Environment.SetEnvironmentVariable("SYBEVEL_UPDATE_URL", manifestUrl);
+        Environment.SetEnvironmentVariable(ManifestUpdateSource.UrlOverrideVariable, manifestUrl);
         try
         {
             var app = Program.BuildServices();
@@ -146,7 +146,7 @@ public class UpdateTests
         finally
         {
             Environment.SetEnvironmentVariable(AppPaths.SandboxVariable, null);
-            Environment.SetEnvironmentVariable("SYBEVEL_UPDATE_URL", null);
+            Environment.SetEnvironmentVariable(ManifestUpdateSource.UrlOverrideVariable, null);
         }
     }
 
