@@ -77,7 +77,7 @@ public sealed class OnnxEmbedder : IEmbeddingGenerator<string, Embedding<float>>
         if (!File.Exists(vocabPath))
             throw new FileNotFoundException($"Tokenizer vocab not found: {vocabPath}", vocabPath);
 
-        var sessionOptions = new SessionOptions
+        using var sessionOptions = new SessionOptions
         {
             GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL,
             ExecutionMode = ExecutionMode.ORT_SEQUENTIAL,

@@ -233,9 +233,9 @@ public sealed class Chunker : IChunker
                 for (var j = current.Count - 1; j >= 0 && carryTokens < overlapTokens; j--)
                 {
                     var t = CountTokens(current[j]);
-                    // The last unit is always carried, even if it alone exceeds the overlap. An
-                    // overlap of 0 carries nothing.
-                    if (carryTokens + t > overlapTokens && carry.Count > 0) break;
+                    // A last unit larger than the overlap is not carried, so a chunk never takes
+                    // in a whole previous unit. An overlap of 0 carries nothing.
+                    if (carryTokens + t > overlapTokens) break;
                     carry.Insert(0, current[j]);
                     carryTokens += t;
                 }

@@ -128,7 +128,7 @@ public sealed class DocxParser : IFileParser
             {
                 // Footnote sections carry no page number or heading. A footnote whose paragraphs
                 // are all blank adds no section.
-                var noteText = string.Concat(footnote.Descendants<Paragraph>()
+                var noteText = string.Join("\n", footnote.Descendants<Paragraph>()
                     .Select(ParagraphAcceptedText)
                     .Where(s => !string.IsNullOrWhiteSpace(s)));
                 if (!string.IsNullOrWhiteSpace(noteText))

@@ -207,6 +207,8 @@ public sealed class FolderWatcherService : IAsyncDisposable {
     /// folder is unreachable (not yet created, no network place online) or its drive
     /// is being ejected.</summary>
     private bool TryStartWatcher(string folder, bool announce) {
+        // Once disposed, neither the health check nor a restart starts a watcher again.
+        if (_disposed) return false;
         // A drive being ejected stays unwatched until the eject is cancelled or a
         // drive arrives.
         string? root = VolumeEjectWatch.RootOf(folder);
@@ -297,8 +299,10 @@ public sealed class FolderWatcherService : IAsyncDisposable {
         // Any other event on a folder carries nothing to index.
         if (kind != ChangeKind.Deleted && Directory.Exists(path)) return;
 
-        // Deletions pass unfiltered; everything else must be a type the index reads.
-        if (kind != ChangeKind.Deleted && _mime.ResolveFromPath(path) is null) return;
+        // Deletions and renames pass unfiltered (a rename's old path still needs clearing, even
+        // when its new name is a type the index does not read); everything else must be a type
+        // the index reads.
+        if (kind is not (ChangeKind.Deleted or ChangeKind.Renamed) && _mime.ResolveFromPath(path) is null) return;
 
         _channel.Writer.TryWrite(new FileChangeEvent(path, kind, oldPath));
     }
@@ -609,7 +613,7 @@ public sealed class FolderWatcherService : IAsyncDisposable {
         _eject = null;
 
         lock (_watchersLock) {
-            _disposed = true; // no ApplyWatchers after this — nothing restarts the watchers below
+            _disposed = true; // no watcher is started after this — nothing restarts the watchers below
             foreach (var w in _watchers.Values) w.Dispose();
             _watchers.Clear();
         }

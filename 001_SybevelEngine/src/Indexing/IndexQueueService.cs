@@ -261,7 +261,7 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
         if (addedState is not null) RaiseStateChanged(addedState);
         // Cancel runs registered callbacks synchronously, so it is called only after the lock is
         // released.
-        cancelToken?.Cancel(); // cancel the in-flight scan only after queuing the Rebuild entry
+        CancelScan(cancelToken); // cancel the in-flight scan only after queuing the Rebuild entry
     }
 
     /// <inheritdoc cref="IIndexQueueService.IsPaused"/>
@@ -300,7 +300,7 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
             changed = QueuedStates().Where(s => inFlight is null || !PathEquals(s.Path, inFlight)).ToList();
         }
 
-        cancelToken?.Cancel();
+        CancelScan(cancelToken);
         _logger.LogInformation("Indexing paused");
         foreach (var state in changed) RaiseStateChanged(state);
     }
@@ -342,7 +342,7 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
             cancelToken = _currentCts;
         }
 
-        cancelToken?.Cancel();
+        CancelScan(cancelToken);
         return Task.CompletedTask;
     }
 
@@ -385,7 +385,7 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
 
         if (wasInflight)
         {
-            cancelToken?.Cancel();
+            CancelScan(cancelToken);
             // Wait for the worker to wind down on this path (at most a few seconds — crawlers
             // poll the cancellation token at filesystem-walk granularity, and embed attempts
             // either finish their current batch or cancel via their linked token).
@@ -400,6 +400,14 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
                 await Task.Delay(20, ct).ConfigureAwait(false);
             }
         }
+    }
+
+    /// <summary>Cancels a scan token taken under the lock. The worker may have finished that scan
+    /// and disposed the token since; there is then nothing left to cancel.</summary>
+    private static void CancelScan(CancellationTokenSource? cancelToken)
+    {
+        try { cancelToken?.Cancel(); }
+        catch (ObjectDisposedException) { }
     }
 
     // ── Disposal ──────────────────────────────────────────────────────────
@@ -521,6 +529,10 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
         Exception? failure = null;
         try
         {
+            // A Rebuild wipes again once the scan it cancelled has unwound: that scan may have
+            // written after the wipe made at enqueue.
+            if (entry.Mode == EnqueueMode.Rebuild)
+                await _indexService.WipeFolderDataAsync(entry.Path, ct).ConfigureAwait(false);
             var progress = new Progress<IndexingProgress>(p => OnProgress(entry.Path, p));
             result = await _indexService.IndexFoldersAsync(
                 [entry.Path], progress, ct).ConfigureAwait(false);

@@ -20,9 +20,8 @@ public sealed class ThrottledProgress<T> : IProgress<T> where T : class
         ArgumentNullException.ThrowIfNull(inner);
         _inner = inner;
         _minInterval = minInterval;
-        // The clock starts one second back, so with an interval of a second or less the very first
-        // report goes through.
-        _lastReportTicks = Stopwatch.GetTimestamp() - Stopwatch.Frequency;
+        // The clock starts one interval back, so the very first report goes through.
+        _lastReportTicks = Stopwatch.GetTimestamp() - (long)(minInterval.TotalSeconds * Stopwatch.Frequency);
     }
 
     /// <inheritdoc />

@@ -84,8 +84,8 @@ public sealed class XlsxParser : IFileParser
                     {
                         var text = FormatCell(c);
                         // Pipes are escaped so cell text cannot split a column, e.g. "a|b" becomes
-                        // "a\|b".
-                        sb.Append(' ').Append(text.Replace("|", "\\|", StringComparison.Ordinal)).Append(" |");
+                        // "a\|b", and line breaks become spaces so it cannot end the row.
+                        sb.Append(' ').Append(text.Replace("|", "\\|", StringComparison.Ordinal).ReplaceLineEndings(" ")).Append(" |");
                     }
                     sb.AppendLine();
                     if (firstRow)

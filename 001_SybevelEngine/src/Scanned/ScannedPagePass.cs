@@ -93,13 +93,14 @@ public sealed partial class ScannedPagePass : IScannedPagePass, IDisposable
             return ScanPassOutcome.Unavailable;
         }
 
-        // Set under the lock before any work. Release and ReleaseIfIdle return early while this is
-        // true, so an idle release that fires mid-pass leaves the reader in place.
-        lock (_readerLock) _running = true;
         var run = new RunState
         {
             Unreachable = await UnreachableRootsAsync(ct).ConfigureAwait(false),
         };
+        // Set under the lock before any reading, and only once the finally below is sure to clear
+        // it. Release and ReleaseIfIdle return early while this is true, so an idle release that
+        // fires mid-pass leaves the reader in place.
+        lock (_readerLock) _running = true;
         var stamp = DateTime.UtcNow;
         // Starts as Failed, so if ReadAllAsync throws, including on cancellation, the finally
         // releases the reader now rather than arming the idle timer.

@@ -139,8 +139,9 @@ public sealed class ScannedPageScheduler : IScannedReadingStatus, IAsyncDisposab
                     // Busy is polled: a pass started now would only wait inside its reads.
                     while (IsBusy)
                     {
-                        // On stop this throws, and the catch below ends the loop.
-                        await Task.Delay(_busyRetry, ct).ConfigureAwait(false);
+                        // A nudge ends the wait early. On stop this throws, and the catch below
+                        // ends the loop.
+                        await _wake.WaitAsync(_busyRetry, ct).ConfigureAwait(false);
                     }
 
                     var outcome = await _pass

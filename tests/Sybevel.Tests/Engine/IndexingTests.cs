@@ -18,6 +18,9 @@ public class IndexingTests
         Docx(docs, "report.docx", "The quarterly aurora report for Manama.");
         Docx(sub, "notes.docx", "Notes on aurora sightings up north.");
         Docx(docs, "list.docx", "Milk, bread and eggs.");
+        // Two paragraphs that each fit a chunk but not together.
+        File.WriteAllText(Path.Combine(docs, "long.txt"),
+            string.Join(' ', Enumerable.Repeat("apple", 300)) + "\n\n" + string.Join(' ', Enumerable.Repeat("pear", 300)));
         await host.AddFolderAsync(docs);
 
         await host.IndexAsync(docs);
@@ -34,7 +37,10 @@ public class IndexingTests
         Assert.Single(await search.SearchAsync("sub"));
         Assert.Empty(await search.SearchAsync(Path.GetFileName(host.Root)));
 
-        Assert.Equal(3, (await search.BrowseRecentAsync()).Count);
+        Assert.Equal(4, (await search.BrowseRecentAsync()).Count);
+        // No chunk takes in a whole previous paragraph as its overlap and outgrows the cap.
+        Assert.Equal(2, await host.ScalarAsync("SELECT COUNT(*) FROM chunks WHERE text LIKE '%apple%' OR text LIKE '%pear%'"));
+        Assert.True(await host.ScalarAsync("SELECT MAX(token_count) FROM chunks") <= 510);
 
         var chunk = Assert.Single(await search.GetMatchedChunksForFileAsync(scoped.FileId, "aurora"));
         Assert.Contains("aurora", chunk.Body);
@@ -76,6 +82,7 @@ public class IndexingTests
         var docs = host.Folder("docs");
         var changed = Docx(docs, "plan.docx", "The first plan mentions lanterns.");
         var deleted = Docx(docs, "old.docx", "An old note about kites.");
+        var renamed = Docx(docs, "memo.docx", "A memo about otters.");
         await host.AddFolderAsync(docs);
         await host.IndexAsync(docs);
 
@@ -85,12 +92,15 @@ public class IndexingTests
         Docx(docs, "new.docx", "A new memo about walruses.");
         Docx(docs, "plan.docx", "The second plan now talks about harbours instead.");
         File.Delete(deleted);
+        // Renamed to a type the index does not read: the old entry goes all the same.
+        File.Move(renamed, Path.Combine(docs, "memo.bak"));
 
         await EngineHost.WaitUntilAsync(async () =>
             (await search.SearchAsync("walruses")).Count == 1
             && (await search.SearchAsync("harbours")).Count == 1
             && (await search.SearchAsync("lanterns")).Count == 0
-            && (await search.SearchAsync("kites")).Count == 0);
+            && (await search.SearchAsync("kites")).Count == 0
+            && (await search.SearchAsync("otters")).Count == 0);
         Assert.True(File.Exists(changed));
     }
 

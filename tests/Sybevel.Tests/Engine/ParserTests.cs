@@ -74,6 +74,23 @@ public sealed class ParserTests : IDisposable
     }
 
     [Fact]
+    public async Task Xlsx_gives_each_sheet_as_a_table_with_a_line_per_row()
+    {
+        using var book = new ClosedXML.Excel.XLWorkbook();
+        var sheet = book.AddWorksheet("Animals");
+        sheet.Cell(1, 1).Value = "animal";
+        sheet.Cell(1, 2).Value = "note";
+        sheet.Cell(2, 1).Value = "lemur";
+        sheet.Cell(2, 2).Value = "lives on\nMadagascar";
+        using var ms = new MemoryStream();
+        book.SaveAs(ms);
+
+        var section = Assert.Single((await ParseAsync("a.xlsx", ms.ToArray())).Sections);
+        Assert.Equal("Animals", section.SheetName);
+        Assert.Equal("| animal | note |\n|---|---|\n| lemur | lives on Madagascar |\n", section.Text);
+    }
+
+    [Fact]
     public async Task Protected_files_are_encrypted_and_damaged_ones_unreadable()
     {
         // A trailer naming an encryption dictionary whose password check the empty password fails.
