@@ -177,11 +177,13 @@ public sealed partial class ResultPaneViewModel : ObservableObject
                 ? BuildFacts(hit, w.Created, w.Modified, query is null, _aiAllowed())
                 : MatchOnly(hit, query is null, _aiAllowed());
 
-            Passages = await passages.ConfigureAwait(true);
+            var found = await passages.ConfigureAwait(true);
             if (ct.IsCancellationRequested)
             {
                 return;
             }
+
+            Passages = found;
 
             // WhenAny does not throw when the delay is cancelled, so the token check below is what
             // stops the load.

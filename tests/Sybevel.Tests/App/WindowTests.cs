@@ -9,15 +9,18 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Sybevel.App;
 using Sybevel.App.Controls;
 using Sybevel.App.Controls.Rail;
 using Sybevel.App.Services;
 using Sybevel.App.Services.FolderTree;
+using Sybevel.App.Services.Thumbnails;
 using Sybevel.App.ViewModels;
 using Sybevel.App.Views;
 using Sybevel.Engine;
 using Sybevel.Engine.Indexing;
+using Sybevel.Engine.Search;
 
 namespace Sybevel.Tests.App;
 
@@ -65,7 +68,7 @@ public class WindowTests
     [AvaloniaFact]
     public async Task Search_marks_matches_and_the_pane_draws_the_sheet_then_says_when_it_is_gone()
     {
-        var (window, vm, _) = await OpenAsync(returning: true);
+        var (window, vm, services) = await OpenAsync(returning: true);
         var search = Assert.IsType<SearchViewModel>(vm.CurrentViewModel);
 
         Type(window, "zeppelin");
@@ -85,6 +88,30 @@ public class WindowTests
         await Until(() => search.Pane.IsMissing);
         Assert.Equal(ResultPaneViewModel.MissingText, search.Pane.Notice);
         Assert.False(search.Pane.CanLaunch);
+
+        // Passages that reach an earlier row after another was picked stay out of the pane.
+        var notes = search.Results.First(r => r != sheet);
+        var held = new TaskCompletionSource<IReadOnlyList<MatchedChunk>>();
+        var pane = new ResultPaneViewModel(new HeldSearch(notes.Hit.FileId, held.Task),
+            services.GetRequiredService<IPreviewService>(), NullLogger.Instance, () => true);
+        pane.Show(notes, "zeppelin");
+        var first = pane.PendingLoad;
+        await Until(() => pane.Facts.Any(f => f.Label == "Modified" && f.Value.Length > 0));
+        pane.Show(sheet, "zeppelin");
+        await Until(() => pane.PendingLoad.IsCompleted);
+        held.SetResult([new MatchedChunk { ChunkId = 1, ChunkIdx = 0, Snippet = "the lighthouse keeper", Score = 0 }]);
+        await Until(() => first.IsCompleted);
+        Assert.DoesNotContain(pane.Passages, p => p.Text.Contains("lighthouse"));
+    }
+
+    /// <summary>Holds one file's passages until the test lets them through; other files have none.</summary>
+    private sealed class HeldSearch(long fileId, Task<IReadOnlyList<MatchedChunk>> held) : ISearchService
+    {
+        public Task<IReadOnlyList<MatchedChunk>> GetMatchedChunksForFileAsync(long id, string query, int limit, CancellationToken ct) =>
+            id == fileId ? held : Task.FromResult<IReadOnlyList<MatchedChunk>>([]);
+        public Task<IReadOnlyList<SearchResult>> SearchAsync(string query, int topK, string? scopePath, CancellationToken ct) => throw new NotSupportedException();
+        public Task<IReadOnlyList<SearchResult>> BrowseRecentAsync(string? scopePath, int limit, CancellationToken ct) => throw new NotSupportedException();
+        public Task<string> GetOpeningTextAsync(long fileId, int maxChars, CancellationToken ct) => throw new NotSupportedException();
     }
 
     [AvaloniaFact]
