@@ -189,10 +189,6 @@ internal static class Program
                 // after it returns or throws.
                 shutdown();
             }
-            else
-            {
-                Environment.Exit(0);
-            }
         }
         finally
         {
@@ -216,6 +212,13 @@ internal static class Program
                     }
                 }
             }
+        }
+
+        // Without a shutdown the process ends here, after the fallback: Environment.Exit skips
+        // finally blocks still open on this thread.
+        if (shutdown is null)
+        {
+            Environment.Exit(0);
         }
     }
 
