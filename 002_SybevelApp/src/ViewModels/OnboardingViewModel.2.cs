@@ -423,8 +423,9 @@ public sealed partial class OnboardingViewModel : ObservableObject
             // rather than leaving it behind.
             foreach (var path in _existing.Where(p => !IsKept(p)).ToList())
             {
-                // Only paths seeded from an earlier start can reach here. A folder picked this
-                // session and then unticked was never saved, so it needs no removal.
+                // Only paths seeded from an earlier start, or saved by a start of this session that
+                // then failed, can reach here. A folder unticked before it was ever saved needs no
+                // removal.
                 await _queue.RemoveFolderAsync(path);
                 await _state.RemoveFolderAsync(path);
             }
@@ -434,6 +435,8 @@ public sealed partial class OnboardingViewModel : ObservableObject
             {
                 adding = folder;
                 await _state.AddFolderAsync(folder.Path);
+                // Saved now, so unticking it after this start fails removes it on the next one.
+                if (!_existing.Any(p => SamePath(p, folder.Path))) _existing.Add(folder.Path);
             }
             adding = null;
 
@@ -445,6 +448,7 @@ public sealed partial class OnboardingViewModel : ObservableObject
                 if (await TryInstallExamplesAsync())
                 {
                     await _state.AddFolderAsync(_demo.FolderPath);
+                    if (!_existing.Any(p => SamePath(p, _demo.FolderPath))) _existing.Add(_demo.FolderPath);
                     toRead.Add(_demo.FolderPath);
                 }
                 else if (chosen.Count == 0)
