@@ -44,6 +44,12 @@ public partial class SettingsView : UserControl
             }
 
             await vm.RefreshAsync();
+            // Handed over or left while the refresh ran: the focus stays with its model for when
+            // that model is shown again.
+            if (!ReferenceEquals(_vm, vm))
+            {
+                return;
+            }
 
             var focus = vm.TakePendingFocus();
             // Background priority lets pending layout run first, so the page's controls are placed
