@@ -96,6 +96,7 @@ public sealed class FolderTreeService : IDisposable
 
     /// <summary>
     /// A cancelled read is dropped quietly and leaves the previous Roots and IsLoaded as they were.
+    /// A failed one leaves them too, and is logged here, since the app's callers do not await it.
     /// </summary>
     public async Task RefreshAsync(CancellationToken ct = default)
     {
@@ -120,6 +121,7 @@ public sealed class FolderTreeService : IDisposable
             });
         }
         catch (OperationCanceledException) { }
+        catch (Exception ex) { _logger.LogWarning(ex, "Refreshing the folder list failed"); }
     }
 
     /// <summary>
