@@ -68,6 +68,9 @@ public sealed partial class GeneralSettingsViewModel : ObservableObject
     /// <remarks>Tests wait for these instead of guessing with timeouts.</remarks>
     internal Task PendingWrites { get; private set; } = Task.CompletedTask;
 
+    /// <summary>The last setting write started; the next one waits for it.</summary>
+    private Task _lastPersist = Task.CompletedTask;
+
     public GeneralSettingsViewModel(
         AppStateService state,
         ThemeService theme,
@@ -579,13 +582,18 @@ public sealed partial class GeneralSettingsViewModel : ObservableObject
         NotifyShortcut();
     }
 
-    /// <summary>Writes off the UI thread. The screen already shows the new value.</summary>
-    private void Persist(Func<Task> write, string key) =>
-        Track(Task.Run(async () =>
+    /// <summary>Writes off the UI thread, each after the one before, so the last change is the one
+    /// stored. The screen already shows the new value.</summary>
+    private void Persist(Func<Task> write, string key)
+    {
+        var earlier = _lastPersist;
+        Track(_lastPersist = Task.Run(async () =>
         {
             try
             {
-                // Errors are logged and swallowed, so these tasks never fault PendingWrites.
+                // Errors are logged and swallowed, so these tasks never fault PendingWrites, nor
+                // the write that waits on them.
+                await earlier.ConfigureAwait(false);
                 await write().ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -593,6 +601,7 @@ public sealed partial class GeneralSettingsViewModel : ObservableObject
                 _logger.LogError(ex, "Failed to persist setting {Key}", key);
             }
         }));
+    }
 
     private void Track(Task write) =>
         PendingWrites = PendingWrites.IsCompleted ? write : Task.WhenAll(PendingWrites, write);
