@@ -437,7 +437,7 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
 
             // Pull one entry off under lock; if paused or empty, loop back.
             QueueEntry entry;
-            CancellationTokenSource per; // local handle for scan token
+            CancellationTokenSource scanCts; // local handle for scan token
             lock (_lock)
             {
                 // A signal taken while paused or with an empty queue is used up here and not given
@@ -452,13 +452,13 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
                 // The scan token is linked to the outer token, so DisposeAsync also cancels a scan
                 // in flight.
                 _currentCts = CancellationTokenSource.CreateLinkedTokenSource(outerCt);
-                per = _currentCts;
+                scanCts = _currentCts;
                 // Stay OFF the watcher until the scan is done (stage11 §7.4): the scan's own
                 // DB writes would otherwise be watched, and every re-queue bounces it.
                 _suppressedRoots.Add(entry.Path);
             }
 
-            try { await RunScanAsync(entry, per.Token).ConfigureAwait(false); }
+            try { await RunScanAsync(entry, scanCts.Token).ConfigureAwait(false); }
             catch (Exception ex)
             {
                 // Defensive: RunScanAsync swallows known exceptions. Anything escaping here is a bug.

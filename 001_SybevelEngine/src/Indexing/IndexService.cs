@@ -580,10 +580,10 @@ public sealed class IndexService : IIndexService
             _scanIssues.SetUnsupported(roots, walkCounters.UnsupportedFiles);
             _scanIssues.SetCloudOnly(roots, walkCounters.CloudOnlyFiles);
             wallClock.Stop();
-            var sSummary = stats.Snapshot();
+            var summary = stats.Snapshot();
             // Duplicates and too_large rows count as indexed, so this sum covers every file that
             // reached a verdict.
-            perfLog?.RecordSummary(sSummary.Indexed + sSummary.Skipped + sSummary.Failed, wallClock.ElapsedMilliseconds);
+            perfLog?.RecordSummary(summary.Indexed + summary.Skipped + summary.Failed, wallClock.ElapsedMilliseconds);
         }
 
         // Reached only when the job completed; the catch blocks rethrow.
