@@ -208,7 +208,7 @@ public sealed class IndexService : IIndexService
                 // A short batch means no chunk with a higher id lacked a vector at query time.
                 if (batch.Count < batchSize) break;   // drained the backlog
             }
-            catch (SqliteException busy) when (busy.SqliteErrorCode == 5)   // SQLITE_BUSY
+            catch (SqliteException busy) when (busy.SqliteErrorCode == SQLitePCL.raw.SQLITE_BUSY)
             {
                 // The scanner can hold the store's write lock for a whole batch.
                 if (++consecutiveBusy > 10)
@@ -795,7 +795,7 @@ public sealed class IndexService : IIndexService
             // index through RemoveFileAsync.
             if (!info.Exists) return;   // deleted between event and index
             // Offline / recall-on-open / recall-on-data-access: content not on disk.
-            if ((info.Attributes & (FileAttributes.Offline | (FileAttributes)0x40000 | (FileAttributes)0x400000)) != 0) return;
+            if ((info.Attributes & FileWalker.PlaceholderAttributes) != 0) return;
         }
         catch (UnauthorizedAccessException) { return; }
         catch (IOException) { return; }

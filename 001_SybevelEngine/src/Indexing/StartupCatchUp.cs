@@ -246,8 +246,8 @@ public sealed class StartupCatchUp : IStartupCatchUp
         cmd.Parameters.AddWithValue("@prefix", root.TrimEnd('\\', '/') + Path.DirectorySeparatorChar);
         // The fourth column is true only when both stored versions equal these values; any other
         // row is treated as changed.
-        cmd.Parameters.AddWithValue("@parser", 1);
-        cmd.Parameters.AddWithValue("@chunker", 1);
+        cmd.Parameters.AddWithValue("@parser", IndexService.ParserVersion);
+        cmd.Parameters.AddWithValue("@chunker", IndexService.ChunkerVersion);
 
         await using var reader = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
         while (await reader.ReadAsync(ct).ConfigureAwait(false))
