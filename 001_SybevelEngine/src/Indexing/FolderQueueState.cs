@@ -1,7 +1,7 @@
 namespace Sybevel.Engine.Indexing;
 
 /// <summary>
-/// #1486 Slice #1: projection of the pending + in-progress IndexJobs for
+/// Projection of the pending + in-progress IndexJobs for
 /// one Content folder, returned by <c>IIndexQueue.GetQueueDetailAsync</c>.
 /// All fields are plain data — no infrastructure types cross the seam, so
 /// a hypothetical Renderer can JSON-serialise this directly.
@@ -33,10 +33,10 @@ public sealed record FolderQueueState
     public long? LastScannedAt { get; init; }
 
     /// <summary>Populated only when the latest job in this folder failed.
-    /// Caps at 200 chars (UX-9 #53 parity) before crossing the seam.</summary>
+    /// Caps at 200 chars before crossing the seam.</summary>
     public string? LastErrorMsg { get; init; }
 
-    // #1605 Slice #36: per-row progress fields. Unset / 0 when the folder is Idle.
+    // Per-row progress fields. Unset / 0 when the folder is Idle.
     /// <summary>File currently being processed by the in-flight job (relative path
     /// from <see cref="Path"/>). Unset when no job is InProgress for this folder
     /// or when the in-flight job is still pre-file-walk.</summary>
@@ -64,7 +64,7 @@ public sealed record FolderQueueState
     /// inserted (skip-branch doesn't contribute, mirroring the JobManager counter).</summary>
     public int ChunksIndexed { get; init; }
 
-    /// <summary>#1605 Slice #37: count of distinct file extensions the binary-content
+    /// <summary>Count of distinct file extensions the binary-content
     /// sniffer rejected during the in-flight job's ProcessFile walk.
     /// Stays 0 for files that pass the sniffer, <c>.norm</c> sidecars, native binaries,
     /// media, installers, and packaged archives.

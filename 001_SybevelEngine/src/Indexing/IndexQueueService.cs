@@ -73,7 +73,7 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
     /// <summary>
     /// Raised once when the queue drains to empty. The counters are RID-scoped — the files,
     /// folders, failures, and unsupported types indexed since the previous batch began. Not
-    /// deferred while the folders view has focus (stage11 §7.6).
+    /// deferred while the folders view has focus.
     /// </summary>
     public event EventHandler<QueueCompletion>? QueueEmptied;
 
@@ -131,7 +131,7 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
     {
         await using var conn = await _store.OpenConnectionAsync(ct).ConfigureAwait(false);
 
-        // Anything left at "scanning" was killed mid-flight. Per plan/04 §8: reset to "pending"
+        // Anything left at "scanning" was killed mid-flight. Reset to "pending"
         // so the next ResumePendingAsync re-queues it. Don't double-count files in batch metrics —
         // recovery is silent and the next real scan rebuilds whatever it needs.
         await using (var reset = conn.CreateCommand())
@@ -231,7 +231,7 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
 
             // Already scanning. IndexNew is a no-op — re-scanning the in-flight folder would
             // just discard the discovery already done, and a fresh start would again briefly
-            // show "not indexed" (stage11). Rebuild must re-wipe and rescan, so it's accepted:
+            // show "not indexed". Rebuild must re-wipe and rescan, so it's accepted:
             // queued at the head with that mode, the in-flight scan cancelled.
             if (_currentPath is not null && PathEquals(_currentPath, path))
             {
@@ -453,7 +453,7 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
                 // in flight.
                 _currentCts = CancellationTokenSource.CreateLinkedTokenSource(outerCt);
                 scanCts = _currentCts;
-                // Stay OFF the watcher until the scan is done (stage11 §7.4): the scan's own
+                // Stay OFF the watcher until the scan is done: the scan's own
                 // DB writes would otherwise be watched, and every re-queue bounces it.
                 _suppressedRoots.Add(entry.Path);
             }

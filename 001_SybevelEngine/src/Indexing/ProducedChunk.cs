@@ -20,7 +20,7 @@ public sealed record ProducedChunk
     public required string RawText { get; init; }
 
     /// <summary>Character offset where this chunk begins within the source section.
-    /// Used by the window+neighbors dedup helper (Strategy 3) to coalesce ranges.</summary>
+    /// Used by the window+neighbors dedup helper to coalesce ranges.</summary>
     public required int CharStart { get; init; }
 
     /// <summary>Character offset where this chunk ends, exclusive.</summary>
@@ -38,7 +38,7 @@ public sealed record ProducedChunk
     public int? PageNumber { get; init; }
 
     /// <summary>Closest preceding ATX heading (e.g. "## Architecture"), used by
-    /// Strategy 2's jump-to-section UI. Null when no heading precedes this chunk
+    /// the jump-to-section UI. Null when no heading precedes this chunk
     /// or the chunker doesn't track them.</summary>
     public string? SectionHeading { get; init; }
 }
