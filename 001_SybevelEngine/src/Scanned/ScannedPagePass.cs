@@ -306,7 +306,7 @@ public sealed partial class ScannedPagePass : IScannedPagePass, IDisposable
         IPageImageSource source, string path, IReadOnlyDictionary<int, string> saved, CancellationToken ct)
     {
         // Key 0 marks a file saved as a whole. Picture pages are numbered from 1.
-        if (saved.ContainsKey(0)) return Array.Empty<int>();
+        if (saved.ContainsKey(ScannedPages.AllPagesRead)) return Array.Empty<int>();
         var count = await source.CountPagesAsync(path, ct).ConfigureAwait(false);
         // Pages not yet saved. For example, with count 4 and saved {1, 3}, the result is [2, 4]. A
         // count of 0 gives no pages.

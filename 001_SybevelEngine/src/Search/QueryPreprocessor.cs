@@ -192,7 +192,7 @@ public static class QueryPreprocessor
     {
         // Only surviving terms get this replacement; phrase and term tokens for FTS keep the
         // character.
-        return clean.Replace('\u001F', ' ');
+        return clean.Replace(BM25Search.SplitMark, ' ');
     }
 
     /// <summary>

@@ -104,7 +104,7 @@ public sealed class SearchService : ISearchService
 
         // Pure RRF (k=60): a chunk in both rankers ~doubles its fused score over
         // one in a single ranker -- no arbitrary per-method weighting.
-        var fused = RrfFuser.Fuse(cappedBm25, cappedDense, k: 60);
+        var fused = RrfFuser.Fuse(cappedBm25, cappedDense, k: RrfFuser.DefaultK);
         if (fused.Count == 0) return Array.Empty<SearchResult>();
 
         // BM25 matched nothing: a dense-only result is kept only when its best
