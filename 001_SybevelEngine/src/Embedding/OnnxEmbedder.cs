@@ -194,7 +194,6 @@ public sealed class OnnxEmbedder : IEmbeddingGenerator<string, Embedding<float>>
     {
         var n = texts.Length;
         // Buffers are sized to MaxTokens, so no input contributes more than 512 ids.
-        var seqLen = MaxTokens;
         var allIds = new long[n][];
         var allMasks = new long[n][];
         var longest = 1; // at least the [CLS] token survives
@@ -206,8 +205,8 @@ public sealed class OnnxEmbedder : IEmbeddingGenerator<string, Embedding<float>>
         {
             for (var i = 0; i < n; i++)
             {
-                var inputIds = new long[seqLen];
-                var attentionMask = new long[seqLen];
+                var inputIds = new long[MaxTokens];
+                var attentionMask = new long[MaxTokens];
                 // produced counts the real tokens; positions past it stay 0 in both ids and mask,
                 // so the padding is masked out.
                 var produced = tokenizer.Encode(texts[i], inputIds.AsSpan(), attentionMask.AsSpan());

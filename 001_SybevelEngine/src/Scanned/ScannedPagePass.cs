@@ -369,8 +369,7 @@ public sealed partial class ScannedPagePass : IScannedPagePass, IDisposable
         if (run.Unreachable.Count == 0)
         {
             cmd.CommandText = CountWaitingSql;
-            var c = await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false);
-            return Convert.ToInt32(c);
+            return Convert.ToInt32(await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false));
         }
 
         cmd.CommandText = WaitingPathsSql;

@@ -260,8 +260,7 @@ public sealed class SearchService : ISearchService
                 // globalCapped is chunk-level, so this is the topK-th capped chunk's score.
                 // Example: topK 20 with 5 capped hits uses index 4. SearchAsync guarantees topK >
                 // 0 and the enclosing check guarantees a non-empty list.
-                double secondBestCutoff = globalCapped[Math.Min(topK, globalCapped.Count) - 1].RawScore;
-                strongBm25Score = secondBestCutoff;
+                strongBm25Score = globalCapped[Math.Min(topK, globalCapped.Count) - 1].RawScore;
             }
         }
         return new CandidatePool(

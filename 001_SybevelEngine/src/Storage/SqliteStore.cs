@@ -258,8 +258,7 @@ public sealed class SqliteStore : ISqliteStore
 
         await using var read = conn.CreateCommand();
         read.CommandText = "SELECT value FROM settings WHERE key='embedding_model'";
-        var obj = await read.ExecuteScalarAsync(ct).ConfigureAwait(false);
-        var recorded = obj as string;
+        var recorded = await read.ExecuteScalarAsync(ct).ConfigureAwait(false) as string;
 
         // A missing settings row reads as null, which differs from every model id, so the first
         // run also clears vectors. The delete and the new model id commit together, so vectors
