@@ -122,9 +122,9 @@ public sealed class SearchService : ISearchService
             if (bestPerFile.TryGetValue(fileId, out var prior))
             {
                 // Strict greater-than means that on equal scores the chunk already stored stays.
-                var chunkId2 = score > prior.score ? chunkId : prior.chunkId;
-                var score2 = Math.Max(score, prior.score);
-                bestPerFile[fileId] = (chunkId2, score2, prior.bm25 || fromBm25, prior.vector || fromVector);
+                var bestChunkId = score > prior.score ? chunkId : prior.chunkId;
+                var bestScore = Math.Max(score, prior.score);
+                bestPerFile[fileId] = (bestChunkId, bestScore, prior.bm25 || fromBm25, prior.vector || fromVector);
             }
             else
             {
@@ -184,14 +184,14 @@ public sealed class SearchService : ISearchService
             .ThenBy(kvp => kvp.Key)
             .ToList();
         var topFiles = new List<KeyValuePair<long, (long chunkId, double score, bool bm25, bool vector)>>(topK);
-        HashSet<string>? seenResultPaths = null;
+        HashSet<string>? seenHashes = null;
         foreach (var kvp in ordered)
         {
-            // The tuple's path field holds content_hash. A NULL hash reads back as "", so such
+            // A NULL content_hash reads back as "", so such
             // files are never collapsed.
             if (fileMeta.TryGetValue(kvp.Key, out var meta)
-                && !string.IsNullOrEmpty(meta.path)
-                && !(seenResultPaths ??= new HashSet<string>(StringComparer.Ordinal)).Add(meta.path))
+                && !string.IsNullOrEmpty(meta.hash)
+                && !(seenHashes ??= new HashSet<string>(StringComparer.Ordinal)).Add(meta.hash))
                 continue;
             topFiles.Add(kvp);
             // Duplicates are skipped before the count is checked, so they never use up a topK
@@ -346,11 +346,11 @@ public sealed class SearchService : ISearchService
         => bestDistance > VectorOnlyMaxDistance || bestDistance - queryBestDistance > VectorOnlyDistanceMargin;
 
     // Name and content hash per candidate file.
-    private async Task<Dictionary<long, (string name, string path)>> GetFileMetaAsync(
+    private async Task<Dictionary<long, (string name, string hash)>> GetFileMetaAsync(
         Dictionary<long, (long chunkId, double score, bool bm25, bool vector)> candidates,
         CancellationToken ct)
     {
-        var meta = new Dictionary<long, (string name, string path)>(candidates.Count);
+        var meta = new Dictionary<long, (string name, string hash)>(candidates.Count);
         if (candidates.Count == 0) return meta;
 
         await using var conn = await _store.OpenConnectionAsync(ct).ConfigureAwait(false);
