@@ -2,7 +2,7 @@ namespace Sybevel.Engine.Licensing;
 
 /// <summary>
 /// What the one-time key-entry screen should do next, decided by
-/// <see cref="ActivationBroker"/> rather than by the UI.
+/// <see cref="ILicenseService.EnterKeyAsync"/> rather than by the UI.
 ///
 /// One outcome at a time, rather than a pile of flags that read as though
 /// they can coexist and leave the caller deciding which one wins.

@@ -68,7 +68,7 @@ public sealed record ChunkHit
     /// </summary>
     public required long ChunkId { get; init; }
 
-    /// <summary>FK into FileCatalog (denormalised for cheap grouping).</summary>
+    /// <summary>FK into files (denormalised for cheap grouping).</summary>
     public required long FileId { get; init; }
 
     /// <summary>1-indexed rank within this branch's hit list (1 = best).</summary>
