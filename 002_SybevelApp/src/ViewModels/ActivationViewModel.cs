@@ -9,7 +9,7 @@ namespace Sybevel.App.ViewModels;
 
 /// <summary>
 /// View model for the "Your license" card in Settings — the former Activation screen. Shows what
-/// the customer holds and offers the key behind it. (PRODUCT.md §Decisions, 2026-08-06.)
+/// the customer holds and offers the key behind it.
 /// </summary>
 public sealed partial class ActivationViewModel : ObservableObject
 {
@@ -46,7 +46,7 @@ public sealed partial class ActivationViewModel : ObservableObject
     [ObservableProperty, NotifyPropertyChangedFor(nameof(DisplayKey), nameof(RevealLabel))]
     private bool _isKeyShown;
 
-    /// <summary>The key for display — masked until the eye asks to see it (D23).</summary>
+    /// <summary>The key for display — masked until the eye asks to see it.</summary>
     public string DisplayKey => IsKeyShown ? Key : Mask(Key);
     public string RevealLabel => IsKeyShown ? "Hide" : "Show";
 

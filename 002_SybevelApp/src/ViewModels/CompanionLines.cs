@@ -26,8 +26,8 @@ public static class CompanionLines
     public const string DoneReading = "Done. I have read your folders.";
 
     /// <summary>
-    /// The pull through, folded into the one line of words above the answer (PRODUCT.md
-    /// decision, 2026-08-10). Same words a toast used to say, once per visit.
+    /// The pull through, folded into the one line of words above the answer. Same words a
+    /// toast used to say, once per visit.
     /// </summary>
     public const string ResultsHint = " The right side shows where it matched.";
 
@@ -47,7 +47,7 @@ public static class CompanionLines
 
     /// <summary>
     /// The scoped miss, said in the same voice as Found — the scope label is the only thing
-    /// allowed to change between a hit and a miss, because it is the whole mechanism (N1, F12).
+    /// allowed to change between a hit and a miss, because it is the whole mechanism.
     /// </summary>
     public static string NothingFound(string? scopeLabel) =>
         $"I could not find that in {scopeLabel ?? "any of your folders"}. Try other words.";
@@ -81,7 +81,7 @@ public static class CompanionLines
     /// <summary>
     /// The thinking pauses, beat for beat — the pause is the message, so the timing lives here
     /// where a test can read it: 120ms lead, 42ms per glyph, and a full 320ms breath after
-    /// every sentence mark (PRODUCT.md, Decisions).
+    /// every sentence mark.
     /// </summary>
     public static IReadOnlyList<TimeSpan> TypingDelays(string text)
     {
@@ -101,15 +101,15 @@ public static class CompanionLines
 
     /// <summary>
     /// "Found in all folders · N outside" — the number of all-folder hits that live outside
-    /// the user's own search scope, so the win they did not ask for is named (F12).
+    /// the user's own search scope, so the win they did not ask for is named.
     /// </summary>
     public static int CountOutside(IEnumerable<SearchResult> allFolderHits, string scopePath) =>
         allFolderHits.Count(h => !PathScope.Contains(scopePath, h.FilePath));
 
     /// <summary>
     /// What made this result show up — plain words, never score jargon. Null when neither path
-    /// fired, which the UI reads as "render no badge", never "Found by nothing" (PRODUCT.md,
-    /// 2026-08-10 clarify pass: the label was the only chrome on an otherwise chrome-free row).
+    /// fired, which the UI reads as "render no badge", never "Found by nothing" (the label
+    /// was the only chrome on an otherwise chrome-free row).
     /// </summary>
     public static string? MatchLabel(bool keyword, bool ai) =>
         (keyword, ai) switch
@@ -164,7 +164,7 @@ public static class CompanionLines
 
     /// <summary>
     /// True while a folder's first read has not finished — the state that is not the user's
-    /// fault and needs the user's certainty (PRODUCT.md, 2026-08-10 clarify pass, "reading").
+    /// fault and needs the user's certainty.
     /// </summary>
     public static bool IsNewAndUnread(FolderNode root) =>
         !root.LastUpdated.HasValue

@@ -1,7 +1,7 @@
 namespace Sybevel.App.ViewModels;
 
 /// <summary>
-/// What the first-run companion says above its orb (PRODUCT.md decision, F7): a short true
+/// What the first-run companion says above its orb: a short true
 /// line, never a progress percentage lied. Purely a function of what the user asked for and
 /// whether any of it is being read yet — the silence at "done" is the payoff for waiting.
 /// </summary>

@@ -19,8 +19,8 @@ using Sybevel.Engine.Search;
 namespace Sybevel.App.ViewModels;
 
 // The find-anything window's whole brain. A command palette showing at most
-// five results, opening the file on Enter and handing back to the big window otherwise
-// (PLAN §5.3). No directory cards, previews, folder breadcrumb or match count: the rows
+// five results, opening the file on Enter and handing back to the big window otherwise.
+// No directory cards, previews, folder breadcrumb or match count: the rows
 // appear the instant the lookup does.
 public sealed partial class QuickSearchViewModel : ObservableObject
 {
@@ -74,7 +74,7 @@ public sealed partial class QuickSearchViewModel : ObservableObject
     public string MoreText => $"{MoreCount} more in Sybevel";
     public bool HasScope => ScopePath is not null;
 
-    // "in Downloads/Reports" (PLAN §5.7).
+    // "in Downloads/Reports".
     public string ScopeText => ScopeLabel is null ? string.Empty : "in " + ScopeLabel;
 
     /// <summary>The window asks the pane to hide itself. Search stays alive, so the
@@ -280,7 +280,7 @@ public sealed partial class QuickSearchViewModel : ObservableObject
         WherePrefix(hit),
         Folder(hit, _profile));
 
-    // One idea per row (PLAN §5.3). The chunk carries a one-line header that is not
+    // One idea per row. The chunk carries a one-line header that is not
     // for this row, so it is stripped before the passage is cleaned.
     internal static string MatchLine(SearchResult hit) =>
         MatchText.CleanPassage(ChunkText.StripHeader(hit.Snippet), " · ");
@@ -325,7 +325,7 @@ public sealed partial class QuickSearchViewModel : ObservableObject
         HideRequested?.Invoke(this, EventArgs.Empty);
     }
 
-    // Hands the query and scope over to the main window (PLAN §5.3).
+    // Hands the query and scope over to the main window.
     [RelayCommand]
     private void OpenInSybevel()
     {

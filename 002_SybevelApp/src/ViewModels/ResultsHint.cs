@@ -1,8 +1,8 @@
 namespace Sybevel.App.ViewModels;
 
 /// <summary>
-/// The one-time pull-through that rides the next arriving answer (PRODUCT.md decision,
-/// F7+F8): once per run, the words above results say where the results are. Once shown, the
+/// The one-time pull-through that rides the next arriving answer: once per run, the words
+/// above results say where the results are. Once shown, the
 /// hint stays on answers with results until an answer without results arrives.
 /// A pure state machine — no clock, no UI — so the trigger logic is testable on its own.
 /// </summary>
