@@ -161,8 +161,8 @@ public sealed partial class OnboardingViewModel : ObservableObject
     public static string Question(int step) => step switch
     {
         0 => "Hi. I am Sybevel. I find your files by what they say.",
-        1 => "Which folders should I look through?",
-        2 => "Want a shortcut to me?",
+        FoldersStep => "Which folders should I look through?",
+        ShortcutStep => "Want a shortcut to me?",
         _ => "Do you have a key?",
     };
 
