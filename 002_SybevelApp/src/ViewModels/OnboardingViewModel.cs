@@ -292,11 +292,11 @@ public sealed partial class OnboardingViewModel : ObservableObject
         if (step < 0 || step >= StepCount || step == StepIndex) return;
 
         // Read before StepIndex changes; afterwards both sides would be equal.
-        var moved = step > StepIndex;
+        var forward = step > StepIndex;
         StepIndex = step;
         //Only going forward: Back is a person changing their mind, which is not a moment
         // worth an expression, and every visit forward gets one.
-        if (moved) React(FaceMood.Found);
+        if (forward) React(FaceMood.Found);
     }
 
     //Back to rest first, so the same mood twice in a row still changes.
