@@ -421,7 +421,7 @@ public sealed partial class SearchViewModel : ObservableObject
         // The beat starts with typing, not when the search resolves, so a
         // short query shows its answer only once the companion has had at
         // least _lookHold to look first.
-        var wait = System.Diagnostics.Stopwatch.GetTimestamp();
+        var lookStart = System.Diagnostics.Stopwatch.GetTimestamp();
 
         // This starts as a finished zero, so the awaits below always have a task, even with no
         // scope or when the debounce is cancelled before the count starts.
@@ -468,7 +468,7 @@ public sealed partial class SearchViewModel : ObservableObject
             // The look time counts from before the debounce. With a 500 ms hold and 320 ms already
             // spent on debounce and search, the face waits 180 ms more. A slow search past 500 ms
             // adds no wait.
-            var remaining = _lookHold - System.Diagnostics.Stopwatch.GetElapsedTime(wait);
+            var remaining = _lookHold - System.Diagnostics.Stopwatch.GetElapsedTime(lookStart);
             if (remaining > TimeSpan.Zero)
                 await Task.Delay(remaining, ct).ConfigureAwait(true);
 
