@@ -153,7 +153,7 @@ public sealed partial class ActivationViewModel : ObservableObject
 
         // 30 days is the full trial — the gauge fills as the trial is spent.
         TrialUsed = IsTrial
-            ? Math.Clamp(1.0 - (double)snapshot.TrialDaysRemaining / 30.0, 0, 1)
+            ? Math.Clamp(1.0 - snapshot.TrialDaysRemaining / 30.0, 0, 1)
             : 0;
 
         Snapshot = snapshot;
