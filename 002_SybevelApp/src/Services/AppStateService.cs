@@ -177,23 +177,23 @@ WHERE (path = @folder OR substr(path, 1, length(@prefix)) = @prefix)
         }
 
         // Prune content no longer referenced by any file.
-        await using (var deleteFiles = conn.CreateCommand())
+        await using (var deletePages = conn.CreateCommand())
         {
-            deleteFiles.Transaction = tx;
+            deletePages.Transaction = tx;
             // Runs after the file delete, so only hashes the removed files alone used are dropped;
             // content still shared with a kept file survives.
-            deleteFiles.CommandText = "DELETE FROM scanned_pages WHERE content_hash NOT IN (SELECT content_hash FROM files)";
-            await deleteFiles.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+            deletePages.CommandText = "DELETE FROM scanned_pages WHERE content_hash NOT IN (SELECT content_hash FROM files)";
+            await deletePages.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
         }
 
-        await using (var deleteFiles = conn.CreateCommand())
+        await using (var deleteFolder = conn.CreateCommand())
         {
-            deleteFiles.Transaction = tx;
+            deleteFolder.Transaction = tx;
             // The folder row goes in the same transaction, so a failure in any of the three steps
             // rolls back all of them.
-            deleteFiles.CommandText = "DELETE FROM indexed_folders WHERE path=@p";
-            deleteFiles.Parameters.AddWithValue("@p", path);
-            await deleteFiles.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+            deleteFolder.CommandText = "DELETE FROM indexed_folders WHERE path=@p";
+            deleteFolder.Parameters.AddWithValue("@p", path);
+            await deleteFolder.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
         }
 
         await tx.CommitAsync(ct).ConfigureAwait(false);
