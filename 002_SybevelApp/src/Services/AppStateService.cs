@@ -30,8 +30,7 @@ public sealed class AppStateService
 
     public async Task<bool> IsFirstRunAsync(CancellationToken ct = default)
     {
-        var conn = await _store.OpenConnectionAsync(ct).ConfigureAwait(false);
-        await using var _ = conn;
+        await using var conn = await _store.OpenConnectionAsync(ct).ConfigureAwait(false);
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT value FROM settings WHERE key='first_run_completed'";
         var result = await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false);
@@ -42,8 +41,7 @@ public sealed class AppStateService
 
     public async Task MarkFirstRunCompleteAsync(CancellationToken ct = default)
     {
-        var conn = await _store.OpenConnectionAsync(ct).ConfigureAwait(false);
-        await using var _ = conn;
+        await using var conn = await _store.OpenConnectionAsync(ct).ConfigureAwait(false);
         await using var cmd = conn.CreateCommand();
         // Upsert keeps one row per key; updated_at changes only when the row already existed.
         cmd.CommandText = "INSERT INTO settings(key, value) VALUES('first_run_completed','true') ON CONFLICT(key) DO UPDATE SET value='true', updated_at=CURRENT_TIMESTAMP";
@@ -52,8 +50,7 @@ public sealed class AppStateService
 
     public async Task<string> GetThemeAsync(CancellationToken ct = default)
     {
-        var conn = await _store.OpenConnectionAsync(ct).ConfigureAwait(false);
-        await using var _ = conn;
+        await using var conn = await _store.OpenConnectionAsync(ct).ConfigureAwait(false);
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT value FROM settings WHERE key='theme_variant'";
         var result = await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false);
@@ -63,8 +60,7 @@ public sealed class AppStateService
 
     public async Task SetThemeAsync(string variant, CancellationToken ct = default)
     {
-        var conn = await _store.OpenConnectionAsync(ct).ConfigureAwait(false);
-        await using var _ = conn;
+        await using var conn = await _store.OpenConnectionAsync(ct).ConfigureAwait(false);
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = "INSERT INTO settings(key, value) VALUES('theme_variant', @v) ON CONFLICT(key) DO UPDATE SET value=@v, updated_at=CURRENT_TIMESTAMP";
         cmd.Parameters.AddWithValue("@v", variant);
@@ -73,8 +69,7 @@ public sealed class AppStateService
 
     public async Task<string> GetSettingAsync(string key, string fallback = "", CancellationToken ct = default)
     {
-        var conn = await _store.OpenConnectionAsync(ct).ConfigureAwait(false);
-        await using var _ = conn;
+        await using var conn = await _store.OpenConnectionAsync(ct).ConfigureAwait(false);
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT value FROM settings WHERE key=@k";
         cmd.Parameters.AddWithValue("@k", key);
@@ -85,8 +80,7 @@ public sealed class AppStateService
 
     public async Task SetSettingAsync(string key, string value, CancellationToken ct = default)
     {
-        var conn = await _store.OpenConnectionAsync(ct).ConfigureAwait(false);
-        await using var _ = conn;
+        await using var conn = await _store.OpenConnectionAsync(ct).ConfigureAwait(false);
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = "INSERT INTO settings(key, value) VALUES(@k, @v) ON CONFLICT(key) DO UPDATE SET value=@v, updated_at=CURRENT_TIMESTAMP";
         cmd.Parameters.AddWithValue("@k", key);
@@ -110,8 +104,7 @@ public sealed class AppStateService
 
     public async Task<IReadOnlyList<string>> GetIndexedFoldersAsync(CancellationToken ct = default)
     {
-        var conn = await _store.OpenConnectionAsync(ct).ConfigureAwait(false);
-        await using var _ = conn;
+        await using var conn = await _store.OpenConnectionAsync(ct).ConfigureAwait(false);
         await using var cmd = conn.CreateCommand();
         // Disabled rows are skipped; oldest first by added_at. Returns an empty list when none
         // match.
@@ -125,8 +118,7 @@ public sealed class AppStateService
 
     public async Task AddFolderAsync(string path, CancellationToken ct = default)
     {
-        var conn = await _store.OpenConnectionAsync(ct).ConfigureAwait(false);
-        await using var _ = conn;
+        await using var conn = await _store.OpenConnectionAsync(ct).ConfigureAwait(false);
         await using var cmd = conn.CreateCommand();
         // Re-adding an existing path only re-enables it; added_at and scan_status keep their old
         // values, so the folder keeps its place in the list.
