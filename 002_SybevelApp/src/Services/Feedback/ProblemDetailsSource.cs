@@ -147,13 +147,13 @@ public sealed class ProblemDetailsSource : IProblemDetailsSource
     internal static string WindowsName(string build, string architecture)
     {
         var parts = build.Split('.');
-        var revision = parts.Length >= 3 && int.TryParse(parts[2], NumberStyles.None,
+        var buildNumber = parts.Length >= 3 && int.TryParse(parts[2], NumberStyles.None,
             CultureInfo.InvariantCulture, out var r) ? r : 0;
         // The third dotted part is the build, and 22000 and above reads as Windows 11.
         // "10.0.22631" gives "Windows 11 (build 22631), X64". A build string that does not parse
         // is shown whole.
-        var name = revision >= 22000 ? "Windows 11" : revision > 0 ? "Windows 10" : "Windows";
-        return revision > 0 ? $"{name} (build {revision}), {architecture}" : $"{name} {build}, {architecture}";
+        var name = buildNumber >= 22000 ? "Windows 11" : buildNumber > 0 ? "Windows 10" : "Windows";
+        return buildNumber > 0 ? $"{name} (build {buildNumber}), {architecture}" : $"{name} {build}, {architecture}";
     }
 
     /// <summary>“AMD Ryzen 7 5800, 16 threads, AVX2 AVX512” — speed is left out:
