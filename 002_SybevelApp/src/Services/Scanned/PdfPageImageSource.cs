@@ -49,7 +49,7 @@ public sealed class PdfPageImageSource : IPageImageSource
         using var page = document.GetPage((uint)(pageNumber - 1));
 
         // The page size is in device-independent pixels of 1/96 inch, so 300 DPI is a factor of 300/96, capped by MaxSide.
-        var scale = Math.Min(Dpi / 96.0, MaxSide / (double)Math.Max(page.Size.Width, page.Size.Height));
+        var scale = Math.Min(Dpi / 96.0, MaxSide / Math.Max(page.Size.Width, page.Size.Height));
         var options = new PdfPageRenderOptions
         {
             DestinationWidth = (uint)Math.Max(1, Math.Round(page.Size.Width * scale)),
