@@ -14,7 +14,7 @@ namespace Sybevel.App.Views;
 public partial class SearchView : UserControl
 {
     /// <summary>The height of a result's file-type icon.</summary>
-    private const double SpeechPadding = 32;
+    private const double ResultIconHeight = 32;
 
     private SearchViewModel? _vm;
 
@@ -82,7 +82,7 @@ public partial class SearchView : UserControl
         var icon = new FileTypeIcon();
         grid.Children.Add(icon);
         icon.Bind(FileTypeIcon.ExtensionProperty, new Binding("Extension"));
-        icon.IconHeight = SpeechPadding;
+        icon.IconHeight = ResultIconHeight;
         icon.VerticalAlignment = VerticalAlignment.Center;
 
         var title = new MarkedText();
