@@ -12,13 +12,13 @@ namespace Sybevel.App.Views;
 public partial class StatusBarView : UserControl
 {
     /// <summary>
-    /// One row per step: name, file count, a status dot with its text, and the
+    /// One row per folder: name, file count, a status dot with its text, and the
     /// "Read again" / "Open" actions, which run the status bar's commands.
     /// </summary>
-    internal static readonly IDataTemplate StepRowTemplate =
-        new FuncDataTemplate<object>((_, _) => BuildStepRow());
+    internal static readonly IDataTemplate FolderRowTemplate =
+        new FuncDataTemplate<object>((_, _) => BuildFolderRow());
 
-    private static Control BuildStepRow()
+    private static Control BuildFolderRow()
     {
         var row = new Border();
         row.Classes.Add("row");
@@ -116,8 +116,8 @@ public partial class StatusBarView : UserControl
         button.Classes.Add("crumb");
         // The accessible name comes from a bound label rather than the fixed button text.
         button.Bind(AutomationProperties.NameProperty, new Binding(accessibleNamePath));
-        // The row's DataContext is the step, so the command is taken from the enclosing
-        // ItemsControl's DataContext, and the step's Path is passed as the parameter so one shared
+        // The row's DataContext is the folder, so the command is taken from the enclosing
+        // ItemsControl's DataContext, and the folder's Path is passed as the parameter so one shared
         // command knows which row was clicked.
         button.Bind(Button.CommandProperty, new Binding("DataContext." + commandName)
         {

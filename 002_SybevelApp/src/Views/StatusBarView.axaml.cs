@@ -23,7 +23,7 @@ public partial class StatusBarView : UserControl
         var segments = this.Get<ItemsControl>("Segments");
         segments.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildItemsPanel());
         segments.ItemTemplate = StatusFolderTemplate;
-        this.Get<ItemsControl>("PopRows").ItemTemplate = StepRowTemplate;
+        this.Get<ItemsControl>("PopRows").ItemTemplate = FolderRowTemplate;
 
         // Deferred so the popup body is laid out before taking focus.
         _pop.Opened += (_, _) => Dispatcher.UIThread.Post(
