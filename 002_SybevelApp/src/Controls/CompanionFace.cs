@@ -74,7 +74,6 @@ namespace Sybevel.App.Controls
         private const double WinkLength = 0.22;   // s
         private const double FloatPeriod = 4.6;
         private const double FloatLift = 5.0;     // px, full-size grid
-        private const double LookBeat = 0.6;
         private const double LookLift = 1.1;       // px, full-size grid
         private const double DashBounce = 0.3;     // s — each dash out and back
         private const double FoundLength = 0.4;    // s
@@ -507,13 +506,13 @@ namespace Sybevel.App.Controls
                             // until its own start.
                             var t = since - i * 0.05;
                             var lift = t > 0 ? Hump(Frac(t / DashBounce)) : 0.0;
-                            Part(context, ink, new Rect(5 + 5.3 * i, AngryTilt, 3.4, 3), 1.5, 0, 1, 1 - 0.45 * lift);
+                            Part(context, ink, new Rect(5 + 5.3 * i, 18, 3.4, 3), 1.5, 0, 1, 1 - 0.45 * lift);
                         }
 
                         break;
                     }
                     default:
-                        Part(context, ink, new Rect(5, AngryTilt, 14, 3), 1.5, 0, pose.MouthX, pose.MouthY);
+                        Part(context, ink, new Rect(5, 18, 14, 3), 1.5, 0, pose.MouthX, pose.MouthY);
                         break;
                 }
             }
@@ -551,7 +550,7 @@ namespace Sybevel.App.Controls
                 case FaceMood.Found when moodAge < FoundLength:
                 {
                     var t = moodAge / FoundLength;
-                    pose.BrowDy = -FoundLift * (t < FoundLength ? Out(t / FoundLength) : 1 - Out((t - FoundLength) / LookBeat));
+                    pose.BrowDy = -FoundLift * (t < 0.4 ? Out(t / 0.4) : 1 - Out((t - 0.4) / 0.6));
                     break;
                 }
                 // A quick lift with the brows worrying inward, held, then eased back.
@@ -560,9 +559,9 @@ namespace Sybevel.App.Controls
                     var t = moodAge / NoneLength;
                     // Over the 0.9 s the brows rise for 0.27 s, hold for 0.36 s, then ease back
                     // for 0.27 s.
-                    var amount = t < DashBounce ? InOut(t / DashBounce)
+                    var amount = t < 0.3 ? InOut(t / 0.3)
                         : t < 0.7 ? 1.0
-                        : 1 - InOut((t - 0.7) / DashBounce);
+                        : 1 - InOut((t - 0.7) / 0.3);
                     pose.BrowDy = -0.3 * amount;
                     pose.BrowTilt = -WorryTilt * amount;
                     break;
@@ -579,7 +578,7 @@ namespace Sybevel.App.Controls
                 pose.BrowDy = AngryDrop * reached;
                 pose.BrowTilt = AngryTilt * reached;
                 pose.MouthX = 1 - 0.45 * reached;
-                pose.EyeScale = LookBeat;
+                pose.EyeScale = 0.6;
                 // Anger removes the dashes, which lets the talking squash below apply again.
                 pose.LookSince = null;          // the mouth levels while angry
                 if (angerAge < 2 * ShakeBeat)
