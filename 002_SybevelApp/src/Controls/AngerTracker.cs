@@ -4,8 +4,8 @@ namespace Sybevel.App.Controls;
 
 /// <summary>
 /// Counts the clicks an illustration has taken and says when it has taken
-/// enough to look angry — shared by everything wearing the face (<see cref="WibbleCircle"/>,
-/// <see cref="AlwaysListening"/>), where each draws its own by listening to
+/// enough to look angry — shared by everything wearing the face (<see cref="CompanionFace"/>),
+/// where each draws its own by listening to
 /// its own <see cref="Changed"/>.
 /// </summary>
 /// <remarks>

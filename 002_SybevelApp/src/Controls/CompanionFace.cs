@@ -22,7 +22,7 @@ namespace Sybevel.App.Controls
     /// in a 24×24 cell with App.Brush.Ink and App.Brush.Accent. It blinks, floats, follows the
     /// pointer, talks, and shows its <see cref="Mood"/> and the anger of a poke.
     ///
-    /// <see cref="Reactions"/> sets how much of this it does: Off is a still face, Full keeps
+    /// <see cref="Reactions"/> sets how much of this it does: Off is a still face, Calm keeps
     /// only the rhythm (blink and float), On adds the reactions.
     /// </summary>
     public sealed class CompanionFace : Control
@@ -49,7 +49,7 @@ namespace Sybevel.App.Controls
         public bool FollowsPointer { get => GetValue(FollowsPointerProperty); set => SetValue(FollowsPointerProperty, value); }
 
         /// <summary>
-        /// How much this face reacts — Off, On or Full. Unset, a face follows
+        /// How much this face reacts — Off, On or Calm. Unset, a face follows
         /// <see cref="DefaultReactions"/>; set, it keeps its own.
         /// </summary>
         public ReactionLevel Reactions { get => GetValue(ReactionsProperty); set => SetValue(ReactionsProperty, value); }
@@ -205,7 +205,7 @@ namespace Sybevel.App.Controls
 
         /// <summary>
         /// Whether she moves and whether she reacts. Not animated, Off or reduced motion: still.
-        /// Otherwise she moves, and only On reacts — Full stops at the rhythm.
+        /// Otherwise she moves, and only On reacts — Calm stops at the rhythm.
         /// </summary>
         internal static (bool moves, bool reacts) Allows(bool isAnimated, ReactionLevel level, bool reduceMotion)
         {
