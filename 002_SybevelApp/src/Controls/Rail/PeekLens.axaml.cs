@@ -54,7 +54,7 @@ public partial class PeekLens : UserControl
         Canvas.SetLeft(this, origin.X);
         Canvas.SetTop(this, origin.Y);
 
-        var closed = MotionService.ReduceMotion;
+        var reduceMotion = MotionService.ReduceMotion;
 
         // Transitions first, at rest, so the collapsed state is set without animating.
         if (!IsOpen)
@@ -65,11 +65,11 @@ public partial class PeekLens : UserControl
             _names.Transitions = null;
             // With reduced motion the collapsed state already sits at full width, and no
             // transitions are attached, so the lens appears at once instead of rolling open.
-            RenderTransform = LensTransform(_top, closed ? 1 : ClosedScale);
+            RenderTransform = LensTransform(_top, reduceMotion ? 1 : ClosedScale);
             // This offsets the lens's own translate, so the names keep the same vertical place
             // wherever the lens sits.
             _names.RenderTransform = Shift(-_top);
-            if (!closed)
+            if (!reduceMotion)
             {
                 Transitions = LensTransitions();
                 _names.Transitions = new Transitions { new TransformOperationsTransition
@@ -121,16 +121,16 @@ public partial class PeekLens : UserControl
             if (strip.ContainerFromIndex(i) is not ContentPresenter { Child: Button flap } ||
                 flap.Content is not Border mark) continue;
 
-            var i01 = y is { } v ? PeekMath.Glow(PeekMath.RowDistance(v, i)) : 0;
-            var tone = PeekMath.Tone(i01);
+            var glow = y is { } v ? PeekMath.Glow(PeekMath.RowDistance(v, i)) : 0;
+            var tone = PeekMath.Tone(glow);
             mark.Classes.Set("ink2", tone == MarkTone.Ink2);
             mark.Classes.Set("ink", tone == MarkTone.Ink);
             // Clearing the value, rather than setting a scale of 1, lets any styled transform
             // apply again.
-            if (i01 <= 0) mark.ClearValue(RenderTransformProperty);
+            if (glow <= 0) mark.ClearValue(RenderTransformProperty);
             else
             {
-                var (sx, sy) = PeekMath.MarkScale(i01);
+                var (sx, sy) = PeekMath.MarkScale(glow);
                 var b = TransformOperations.CreateBuilder(1);
                 b.AppendScale(sx, sy);
                 mark.RenderTransform = b.Build();

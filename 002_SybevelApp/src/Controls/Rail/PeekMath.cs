@@ -34,7 +34,7 @@ public static class PeekMath
 
     /// <summary>The mark's scaling runs 1..1.6 and its second factor 1..1.45 as the glow
     /// goes from 0 to 1.</summary>
-    public static (double Scaling, double Translate) MarkScale(double glow) =>
+    public static (double ScaleX, double ScaleY) MarkScale(double glow) =>
         (1 + 0.6 * glow, 1 + 0.45 * glow);
 
     /// <summary>The mark's tone ramps rest → ink-2 → ink as it nears the pin.</summary>
