@@ -75,13 +75,13 @@ internal static class Program
             // One instance per data root. A second launch asks the running
             // instance to show its window and exits; if that signal can't be
             // delivered it waits a few seconds for the mutex before giving up.
-            var needle = SingleInstanceGuard.MutexNameFor(AppPaths.Root);
+            var mutexName = SingleInstanceGuard.MutexNameFor(AppPaths.Root);
             s_instance = SingleInstanceGuard.TryAcquire(
-                needle, TimeSpan.Zero);
+                mutexName, TimeSpan.Zero);
             // If no running instance answers the signal, fall through and wait for the mutex
             // instead.
             if (s_instance is null
-                && SingleInstanceGuard.SignalShow(needle))
+                && SingleInstanceGuard.SignalShow(mutexName))
             {
                 Log.Information(
                     "Sybevel is already running on {Root}; asked it to " +
@@ -91,7 +91,7 @@ internal static class Program
             // Runs only when the first attempt failed and the signal could not be delivered. An
             // instance already held is never acquired twice.
             s_instance ??= SingleInstanceGuard.TryAcquire(
-                needle, TimeSpan.FromSeconds(5));
+                mutexName, TimeSpan.FromSeconds(5));
             if (s_instance is null)
             {
                 Log.Information(
