@@ -20,7 +20,7 @@ public sealed class ByteSizeConverter : IValueConverter
         var bytes = value switch
         {
             long l => l,
-            int i => (long)i,
+            int i => i,
             _ => System.Convert.ToInt64(value, culture),
         };
         if (bytes < 0) return string.Empty;
