@@ -22,7 +22,7 @@ namespace Sybevel.App.Controls
     /// in a 24×24 cell with App.Brush.Ink and App.Brush.Accent. It blinks, floats, follows the
     /// pointer, talks, and shows its <see cref="Mood"/> and the anger of a poke.
     ///
-    /// <see cref="Reactions"/> sets how much of this it does: Off is a still face, Full keeps
+    /// <see cref="Reactions"/> sets how much of this it does: Off is a still face, Calm keeps
     /// only the rhythm (blink and float), On adds the reactions.
     /// </summary>
     public sealed class CompanionFace : Control
@@ -49,7 +49,7 @@ namespace Sybevel.App.Controls
         public bool FollowsPointer { get => GetValue(FollowsPointerProperty); set => SetValue(FollowsPointerProperty, value); }
 
         /// <summary>
-        /// How much this face reacts — Off, On or Full. Unset, a face follows
+        /// How much this face reacts — Off, On or Calm. Unset, a face follows
         /// <see cref="DefaultReactions"/>; set, it keeps its own.
         /// </summary>
         public ReactionLevel Reactions { get => GetValue(ReactionsProperty); set => SetValue(ReactionsProperty, value); }
@@ -74,7 +74,6 @@ namespace Sybevel.App.Controls
         private const double WinkLength = 0.22;   // s
         private const double FloatPeriod = 4.6;
         private const double FloatLift = 5.0;     // px, full-size grid
-        private const double LookBeat = 0.6;
         private const double LookLift = 1.1;       // px, full-size grid
         private const double DashBounce = 0.3;     // s — each dash out and back
         private const double FoundLength = 0.4;    // s
@@ -206,7 +205,7 @@ namespace Sybevel.App.Controls
 
         /// <summary>
         /// Whether she moves and whether she reacts. Not animated, Off or reduced motion: still.
-        /// Otherwise she moves, and only On reacts — Full stops at the rhythm.
+        /// Otherwise she moves, and only On reacts — Calm stops at the rhythm.
         /// </summary>
         internal static (bool moves, bool reacts) Allows(bool isAnimated, ReactionLevel level, bool reduceMotion)
         {
@@ -507,13 +506,13 @@ namespace Sybevel.App.Controls
                             // until its own start.
                             var t = since - i * 0.05;
                             var lift = t > 0 ? Hump(Frac(t / DashBounce)) : 0.0;
-                            Part(context, ink, new Rect(5 + 5.3 * i, AngryTilt, 3.4, 3), 1.5, 0, 1, 1 - 0.45 * lift);
+                            Part(context, ink, new Rect(5 + 5.3 * i, 18, 3.4, 3), 1.5, 0, 1, 1 - 0.45 * lift);
                         }
 
                         break;
                     }
                     default:
-                        Part(context, ink, new Rect(5, AngryTilt, 14, 3), 1.5, 0, pose.MouthX, pose.MouthY);
+                        Part(context, ink, new Rect(5, 18, 14, 3), 1.5, 0, pose.MouthX, pose.MouthY);
                         break;
                 }
             }
@@ -551,7 +550,7 @@ namespace Sybevel.App.Controls
                 case FaceMood.Found when moodAge < FoundLength:
                 {
                     var t = moodAge / FoundLength;
-                    pose.BrowDy = -FoundLift * (t < FoundLength ? Out(t / FoundLength) : 1 - Out((t - FoundLength) / LookBeat));
+                    pose.BrowDy = -FoundLift * (t < 0.4 ? Out(t / 0.4) : 1 - Out((t - 0.4) / 0.6));
                     break;
                 }
                 // A quick lift with the brows worrying inward, held, then eased back.
@@ -560,9 +559,9 @@ namespace Sybevel.App.Controls
                     var t = moodAge / NoneLength;
                     // Over the 0.9 s the brows rise for 0.27 s, hold for 0.36 s, then ease back
                     // for 0.27 s.
-                    var amount = t < DashBounce ? InOut(t / DashBounce)
+                    var amount = t < 0.3 ? InOut(t / 0.3)
                         : t < 0.7 ? 1.0
-                        : 1 - InOut((t - 0.7) / DashBounce);
+                        : 1 - InOut((t - 0.7) / 0.3);
                     pose.BrowDy = -0.3 * amount;
                     pose.BrowTilt = -WorryTilt * amount;
                     break;
@@ -579,7 +578,7 @@ namespace Sybevel.App.Controls
                 pose.BrowDy = AngryDrop * reached;
                 pose.BrowTilt = AngryTilt * reached;
                 pose.MouthX = 1 - 0.45 * reached;
-                pose.EyeScale = LookBeat;
+                pose.EyeScale = 0.6;
                 // Anger removes the dashes, which lets the talking squash below apply again.
                 pose.LookSince = null;          // the mouth levels while angry
                 if (angerAge < 2 * ShakeBeat)
