@@ -11,7 +11,7 @@ namespace Sybevel.Engine.Indexing;
 public sealed class DocxParser : IFileParser
 {
     public bool SupportsMimeType(string mimeType) =>
-        mimeType == "application/vnd.openxmlformats-officedocument.wordprocessingml.document";
+        mimeType == MimeTypes.Docx;
 
     public async Task<ParsedDocument> ParseAsync(string filePath, CancellationToken ct = default)
     {
@@ -40,7 +40,7 @@ public sealed class DocxParser : IFileParser
         catch (Exception ex) when (ParseFailures.IsDamage(ex))
         {
             return ParseFailures.UnreadableDocument(
-                "application/vnd.openxmlformats-officedocument.wordprocessingml.document", ParseFailures.FailureOf(buffered));
+                MimeTypes.Docx, ParseFailures.FailureOf(buffered));
         }
     }
 
@@ -159,7 +159,7 @@ public sealed class DocxParser : IFileParser
 
         return new ParsedDocument
         {
-            MimeType  = "application/vnd.openxmlformats-officedocument.wordprocessingml.document",
+            MimeType  = MimeTypes.Docx,
             Sections  = sections,
         };
     }

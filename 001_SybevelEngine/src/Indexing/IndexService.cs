@@ -1281,13 +1281,13 @@ public sealed class IndexService : IIndexService
         // Formats not listed, including every other image type, fall back to the plain-text limit.
         double megaBytes = mime switch
         {
-            "application/pdf" => limits.Pdf,
-            "application/vnd.openxmlformats-officedocument.wordprocessingml.document"
-            or "application/msword"
-            or "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet"
-            or "application/vnd.openxmlformats-officedocument.presentationml.presentation"
+            MimeTypes.Pdf => limits.Pdf,
+            MimeTypes.Docx
+            or MimeTypes.Doc
+            or MimeTypes.Xlsx
+            or MimeTypes.Pptx
                 => limits.Office,
-            "image/jpeg" or "image/tiff" or "image/png" => limits.Picture,
+            MimeTypes.Jpeg or MimeTypes.Tiff or MimeTypes.Png => limits.Picture,
             _ => limits.PlainText,
         };
         // Fractional megabytes are allowed: 2.5 gives 2,621,440 bytes. A limit of 0 makes every

@@ -9,7 +9,7 @@ namespace Sybevel.Engine.Indexing;
 public sealed class PptxParser : IFileParser
 {
     public bool SupportsMimeType(string mimeType)
-        => mimeType == "application/vnd.openxmlformats-officedocument.presentationml.presentation";
+        => mimeType == MimeTypes.Pptx;
 
     public async Task<ParsedDocument> ParseAsync(string filePath, CancellationToken ct = default)
     {
@@ -35,7 +35,7 @@ public sealed class PptxParser : IFileParser
         catch (Exception ex) when (ParseFailures.IsDamage(ex))
         {
             return ParseFailures.UnreadableDocument(
-                "application/vnd.openxmlformats-officedocument.presentationml.presentation", ParseFailures.FailureOf(ms));
+                MimeTypes.Pptx, ParseFailures.FailureOf(ms));
         }
     }
 
@@ -60,7 +60,7 @@ public sealed class PptxParser : IFileParser
             });
             return new ParsedDocument
             {
-                MimeType = "application/vnd.openxmlformats-officedocument.presentationml.presentation",
+                MimeType = MimeTypes.Pptx,
                 Sections = sections,
             };
         }
@@ -130,7 +130,7 @@ public sealed class PptxParser : IFileParser
 
         return new ParsedDocument
         {
-            MimeType = "application/vnd.openxmlformats-officedocument.presentationml.presentation",
+            MimeType = MimeTypes.Pptx,
             Sections = sections,
         };
     }
