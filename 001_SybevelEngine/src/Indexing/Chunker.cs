@@ -122,12 +122,10 @@ public sealed class Chunker : IChunker
             var headerTokens = header is null ? 0 : CountTokens(header + "\n");
             var rowBudget = Math.Max(64, budget - headerTokens);
 
-            var firstRow = true;
             foreach (var rowChunk in ChunkByRows(body, rowBudget, ctx))
             {
-                var content = header is null ? rowChunk : firstRow ? header + "\n" + rowChunk : header + "\n" + rowChunk;
+                var content = header is null ? rowChunk : header + "\n" + rowChunk;
                 yield return MakeChunk(content, prefix, section, startingChunkIdx++);
-                firstRow = false;
             }
             yield break;
         }
