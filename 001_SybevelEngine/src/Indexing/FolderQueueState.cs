@@ -2,7 +2,7 @@ namespace Sybevel.Engine.Indexing;
 
 /// <summary>
 /// Projection of the pending + in-progress IndexJobs for
-/// one Content folder, returned by <c>IIndexQueue.GetQueueDetailAsync</c>.
+/// one Content folder, returned by <see cref="IIndexQueueService.GetState"/>.
 /// All fields are plain data — no infrastructure types cross the seam, so
 /// a hypothetical Renderer can JSON-serialise this directly.
 /// </summary>

@@ -112,7 +112,7 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
 
     /// <summary>
     /// Paths under these roots must not be watched — their files are owned by the index queue.
-    /// Called by <c>WatchService</c> through <see cref="IIndexQueueSuppression"/> to break the
+    /// Called by <see cref="FolderWatcherService"/> through <see cref="IIndexQueueSuppression"/> to break the
     /// queue↔watcher circularity (IndexQueueService depends on nothing in the watcher).
     /// </summary>
     public bool IsSuppressed(string path)

@@ -3,8 +3,8 @@ using Sybevel.Engine.Storage;
 namespace Sybevel.Engine.Indexing;
 
 /// <summary>
-/// 一次索引任务的内存载体。
-/// 全部字段 init-only，构造后不可变。
+/// One indexing task, held in memory.
+/// Every field is init-only, so a task does not change after it is built.
 /// </summary>
 public sealed record IndexingTask
 {

@@ -15,8 +15,7 @@ public static class MimeTypes
     public const string PlainText = "text/plain";
     public const string Csv = "text/csv";
     /// <summary>
-    /// Image types appear here, although only the XLSX parser is shown handling one of these
-    /// values.
+    /// Image types, read by <see cref="ImageParser"/>.
     /// </summary>
     public const string Jpeg = "image/jpeg";
     public const string Png = "image/png";
