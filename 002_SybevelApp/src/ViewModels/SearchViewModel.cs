@@ -169,13 +169,13 @@ public sealed partial class SearchViewModel : ObservableObject
 
     // The line the companion shows at rest, as the first run moves it on.
     public string RestLine =>
-        IsAngry ? "Easy. I am right here." : _firstRun.Line;
+        IsAngry ? CompanionLines.Angry : _firstRun.Line;
 
     public event EventHandler? QueryReplaced;
 
     public string Reply =>
         // While angry and lifted, the calming line replaces the reply.
-        IsAngry && IsLifted ? "Easy. I am right here." : _replyLine;
+        IsAngry && IsLifted ? CompanionLines.Angry : _replyLine;
 
     public bool HasReply => Reply.Length > 0;
 
@@ -492,7 +492,7 @@ public sealed partial class SearchViewModel : ObservableObject
             _logger.LogError(ex, "Search failed");
             // With no query, nothing in the cleared list is marked.
             ShowRows([], query: null);
-            SetReply("I could not search just now. Try again.");
+            SetReply(CompanionLines.SearchFailed);
             Mood = FaceMood.None;
         }
         finally
@@ -542,7 +542,7 @@ public sealed partial class SearchViewModel : ObservableObject
         {
             _logger.LogError(ex, "Browsing a folder failed");
             ShowRows([], null);
-            SetReply("I could not search just now. Try again.");
+            SetReply(CompanionLines.SearchFailed);
         }
     }
     // How many files outside the scoped folder also match. Best effort:
