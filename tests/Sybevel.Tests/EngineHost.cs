@@ -12,7 +12,7 @@ using Sybevel.Engine.Storage;
 namespace Sybevel.Tests;
 
 /// <summary>
-/// The services as 002_SybevelApp/src/Program.cs BuildServices joins them, over a database in a
+/// The services as Sybevel.App/src/Program.cs BuildServices joins them, over a database in a
 /// temporary folder. What the test registers before Program's registrations stays its own, and
 /// Program's registrations of those service types are left out: by default the settings (the data
 /// folder) and an inline UI post, with search keyword-only (a free user). <c>configure</c> adds
