@@ -14,10 +14,9 @@ public sealed record FolderQueueState
 
     /// <summary>Aggregate Status of all pending + InProgress jobs for this folder.
     /// Precedence when both pending and InProgress rows exist:
-    /// <see cref="FolderQueueStatus.InProgress"/> &gt;
-    /// <see cref="FolderQueueStatus.Primary"/> &gt;
+    /// <see cref="FolderQueueStatus.Scanning"/> &gt;
     /// <see cref="FolderQueueStatus.Pending"/> &gt;
-    /// <see cref="FolderQueueStatus.Idle"/>.</summary>
+    /// <see cref="FolderQueueStatus.UpToDate"/>.</summary>
     public required FolderQueueStatus Status { get; init; }
 
     /// <summary>Drives the row's 0..100 bar in the Renderer's queue table.

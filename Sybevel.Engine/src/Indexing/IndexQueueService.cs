@@ -264,7 +264,7 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
         CancelScan(cancelToken); // cancel the in-flight scan only after queuing the Rebuild entry
     }
 
-    /// <inheritdoc cref="IIndexQueueService.IsPaused"/>
+    /// <inheritdoc cref="IIndexQueueSuppression.IsPaused"/>
     public bool IsPaused
     {
         get { lock (_lock) return _paused; }
