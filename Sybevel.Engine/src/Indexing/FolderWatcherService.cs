@@ -564,7 +564,7 @@ public sealed class FolderWatcherService : IAsyncDisposable {
         if (handler is null) return;
 
         WatcherActivity activity = new(total > 0, total);
-        foreach (EventHandler<WatcherActivity> d in handler.GetInvocationList().Cast<EventHandler<WatcherActivity>>()) {
+        foreach (EventHandler<WatcherActivity> d in handler.GetInvocationList()) {
             try { d(this, activity); }
             catch (Exception ex) { _logger.LogError(ex, "A watcher activity subscriber failed"); }
         }

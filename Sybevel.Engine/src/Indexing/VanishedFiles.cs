@@ -76,7 +76,7 @@ public static class VanishedFiles
         }
 
         // Cancelling during the wait throws and removes nothing.
-        await (wait ?? (_ => Task.Delay(RecheckDelay, _))).Invoke(ct).ConfigureAwait(false);
+        await (wait ?? (token => Task.Delay(RecheckDelay, token))).Invoke(ct).ConfigureAwait(false);
 
         // Looked at directly rather than through another walk.
         if (!RootReachable(root, candidates.Count, logger))

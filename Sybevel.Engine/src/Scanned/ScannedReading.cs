@@ -52,7 +52,7 @@ public static class ScannedPages {
     /// </summary>
     public static bool MayHaveScannedPages(ParsedDocument doc) =>
         IsPicture(doc.MimeType)
-        || doc.MimeType == "application/pdf"
+        || doc.MimeType == MimeTypes.Pdf
             && doc.Sections.Any(s => IsSparse(s.Text));
 
     /// <summary>
