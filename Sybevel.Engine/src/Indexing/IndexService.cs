@@ -1014,8 +1014,7 @@ public sealed class IndexService : IIndexService
         cmd.Parameters.AddWithValue("@chunker", ChunkerVersion);
 
         // The query returns no row when nothing matches, so a null result means not indexed.
-        var found = await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false);
-        return found is not null;
+        return await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false) is not null;
     }
 
     /// <summary>
@@ -1040,8 +1039,7 @@ public sealed class IndexService : IIndexService
             """;
         cmd.Parameters.AddWithValue("@h", contentHash);
         cmd.Parameters.AddWithValue("@path", currentPath);
-        var found = await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false);
-        return found is not null;
+        return await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false) is not null;
     }
 
     private static async Task WriteEmptyFileAsync(
@@ -1100,9 +1098,8 @@ public sealed class IndexService : IIndexService
             insertChunk.Parameters.AddWithValue("@page", (object?)c.PageNumber ?? DBNull.Value);
             insertChunk.Parameters.AddWithValue("@heading", (object?)c.SectionHeading ?? DBNull.Value);
 
-            var chunkIdObj = await insertChunk.ExecuteScalarAsync(ct).ConfigureAwait(false);
             // RETURNING id gives the new chunk's id, which the vector row is keyed by.
-            var chunkId = Convert.ToInt64(chunkIdObj);
+            var chunkId = Convert.ToInt64(await insertChunk.ExecuteScalarAsync(ct).ConfigureAwait(false));
 
             // Without vectors the chunks are stored bare; EmbedBacklogAsync later finds them
             // through the missing chunk_vectors row.
@@ -1170,8 +1167,7 @@ public sealed class IndexService : IIndexService
         cmd.Parameters.AddWithValue("@error", (object?)error ?? DBNull.Value);
         cmd.Parameters.AddWithValue("@source", task.Source.ToString());
 
-        var idObj = await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false);
-        return Convert.ToInt64(idObj);
+        return Convert.ToInt64(await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false));
     }
 
     /// <summary>
@@ -1241,8 +1237,7 @@ public sealed class IndexService : IIndexService
         // The roots are stored as a JSON array of path strings.
         cmd.Parameters.AddWithValue("@folders", System.Text.Json.JsonSerializer.Serialize(roots));
 
-        var jobIdObj = await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false);
-        return Convert.ToInt64(jobIdObj);
+        return Convert.ToInt64(await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false));
     }
 
     private async Task CompleteJobAsync(long jobId, IndexingStats stats, string status, string? error, CancellationToken ct)

@@ -82,8 +82,7 @@ public sealed class StartupCatchUp : IStartupCatchUp
     {
         // Same busy test as ReadFinishedRootsAsync, so a requested check never walks a folder the
         // queue is already going through.
-        var status = _queue.GetState(root).Status;
-        if (status is FolderQueueStatus.Scanning)
+        if (_queue.GetState(root).Status is FolderQueueStatus.Scanning)
         {
             return 0;  // Busy. The run it's part of brings back anything that was missed.
         }
@@ -196,8 +195,7 @@ public sealed class StartupCatchUp : IStartupCatchUp
             var root = reader.GetString(0);
             // One being indexed right now brings anything it missed with it; walking it here as well would run two passes
             // over the same folder at once.
-            var status = _queue.GetState(root).Status;
-            if (status is not FolderQueueStatus.Scanning)
+            if (_queue.GetState(root).Status is not FolderQueueStatus.Scanning)
             {
                 roots.Add(root);
             }
