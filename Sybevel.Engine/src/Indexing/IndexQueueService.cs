@@ -212,7 +212,7 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
         }
 
         FolderQueueState? addedState = null;
-        CancellationTokenSource? cancelToken = null;
+        CancellationTokenSource? scanCts = null;
 
         lock (_lock)
         {
@@ -239,7 +239,7 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
                 // Putting the entry at the head makes the Rebuild the next entry the worker takes
                 // once the cancelled scan unwinds.
                 _queue.AddFirst(new QueueEntry(path, mode));
-                cancelToken = _currentCts;
+                scanCts = _currentCts;
             }
             else
             {
@@ -261,7 +261,7 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
         if (addedState is not null) RaiseStateChanged(addedState);
         // Cancel runs registered callbacks synchronously, so it is called only after the lock is
         // released.
-        CancelScan(cancelToken); // cancel the in-flight scan only after queuing the Rebuild entry
+        CancelScan(scanCts); // cancel the in-flight scan only after queuing the Rebuild entry
     }
 
     /// <inheritdoc cref="IIndexQueueSuppression.IsPaused"/>
@@ -273,7 +273,7 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
     /// <inheritdoc cref="IIndexQueueService.PauseIndexing"/>
     public void PauseIndexing()
     {
-        CancellationTokenSource? cancelToken = null;
+        CancellationTokenSource? scanCts = null;
         List<FolderQueueState> changed;
         lock (_lock)
         {
@@ -291,7 +291,7 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
                 // no second entry is added.
                 if (FindNode(_currentPath) is null)
                     _queue.AddFirst(new QueueEntry(_currentPath, EnqueueMode.IndexNew));
-                cancelToken = _currentCts;
+                scanCts = _currentCts;
             }
 
             string? inFlight = _currentPath;
@@ -300,7 +300,7 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
             changed = QueuedStates().Where(s => inFlight is null || !PathEquals(s.Path, inFlight)).ToList();
         }
 
-        CancelScan(cancelToken);
+        CancelScan(scanCts);
         _logger.LogInformation("Indexing paused");
         foreach (var state in changed) RaiseStateChanged(state);
     }
@@ -332,17 +332,17 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
     {
         // Snapshot & clear queue; cancel in-flight scan. Crawlers will observe cancellation
         // via the linked token we pass them.
-        CancellationTokenSource? cancelToken;
+        CancellationTokenSource? scanCts;
         lock (_lock)
         {
             // This stops QueueEmptied for the current batch. The flag is cleared either when the
             // worker drains the queue or by the next EnsureBatchStarted.
             _cancelled = true;
             _queue.Clear();
-            cancelToken = _currentCts;
+            scanCts = _currentCts;
         }
 
-        CancelScan(cancelToken);
+        CancelScan(scanCts);
         return Task.CompletedTask;
     }
 
@@ -366,7 +366,7 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
         // currently-scanning folder, cancel that scan BEFORE returning, so caller's subsequent
         // DB delete doesn't race the scan's writes.
         bool wasInflight = false;
-        CancellationTokenSource? cancelToken = null;
+        CancellationTokenSource? scanCts = null;
         lock (_lock)
         {
             // Remove every queued entry for the path (a re-queue can leave a stale duplicate).
@@ -378,14 +378,14 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
 
             if (_currentPath is not null && PathEquals(_currentPath, path))
             {
-                cancelToken = _currentCts;
+                scanCts = _currentCts;
                 wasInflight = true;
             }
         }
 
         if (wasInflight)
         {
-            CancelScan(cancelToken);
+            CancelScan(scanCts);
             // Wait for the worker to wind down on this path (at most a few seconds — crawlers
             // poll the cancellation token at filesystem-walk granularity, and embed attempts
             // either finish their current batch or cancel via their linked token).
@@ -404,9 +404,9 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
 
     /// <summary>Cancels a scan token taken under the lock. The worker may have finished that scan
     /// and disposed the token since; there is then nothing left to cancel.</summary>
-    private static void CancelScan(CancellationTokenSource? cancelToken)
+    private static void CancelScan(CancellationTokenSource? scanCts)
     {
-        try { cancelToken?.Cancel(); }
+        try { scanCts?.Cancel(); }
         catch (ObjectDisposedException) { }
     }
 
