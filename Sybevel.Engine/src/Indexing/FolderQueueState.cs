@@ -8,12 +8,12 @@ namespace Sybevel.Engine.Indexing;
 /// </summary>
 public sealed record FolderQueueState
 {
-    /// <summary>Folder absolute path. Same shape as <c>content_dirs.path</c> / <c>jobs.path</c>
+    /// <summary>Folder absolute path. Same shape as <c>indexed_folders.path</c>
     /// (backslashes on Windows).</summary>
     public required string Path { get; init; }
 
-    /// <summary>Aggregate Status of all pending + InProgress jobs for this folder.
-    /// Precedence when both pending and InProgress rows exist:
+    /// <summary>Aggregate Status of all pending + Scanning jobs for this folder.
+    /// Precedence when both pending and Scanning rows exist:
     /// <see cref="FolderQueueStatus.Scanning"/> &gt;
     /// <see cref="FolderQueueStatus.Pending"/> &gt;
     /// <see cref="FolderQueueStatus.UpToDate"/>.</summary>
@@ -35,9 +35,9 @@ public sealed record FolderQueueState
     /// Caps at 200 chars before crossing the seam.</summary>
     public string? LastErrorMsg { get; init; }
 
-    // Per-row progress fields. Unset / 0 when the folder is Idle.
+    // Per-row progress fields. Unset / 0 when the folder is UpToDate.
     /// <summary>File currently being processed by the in-flight job (relative path
-    /// from <see cref="Path"/>). Unset when no job is InProgress for this folder
+    /// from <see cref="Path"/>). Unset when no job is Scanning for this folder
     /// or when the in-flight job is still pre-file-walk.</summary>
     public string? CurrentFile { get; init; }
 

@@ -42,15 +42,15 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
     private CancellationTokenSource? _currentCts;
     private bool _paused;
 
-    // RID-scoped batch — reset when a new batch starts (and when a cancel leaves the
-    // worker idle), emitted on QueueEmptied when a RID's queue drains.
+    // Batch-scoped counters — reset when a new batch starts (and when a cancel leaves the
+    // worker idle), emitted on QueueEmptied when a batch's queue drains.
     private bool _batchActive;
     private bool _cancelled;
     private int _batchFilesIndexed;
     private int _batchFoldersScanned;
     private int _batchFoldersFailed;
-    // Files the batch dropped because their type is disabled in Settings → Indexing (distinct
-    // from a failed read). Mirrors _batchFilesIndexed/_batchFoldersFailed for the Indexed modal.
+    // Files the batch dropped because the index does not read their type (distinct
+    // from a failed read). Mirrors _batchFilesIndexed/_batchFoldersFailed for QueueEmptied.
     private int _batchFilesUnsupported;
 
     public IndexQueueService(
@@ -71,7 +71,7 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
     public event EventHandler<FolderQueueState>? FolderStateChanged;
 
     /// <summary>
-    /// Raised once when the queue drains to empty. The counters are RID-scoped — the files,
+    /// Raised once when the queue drains to empty. The counters are batch-scoped — the files,
     /// folders, failures, and unsupported types indexed since the previous batch began. Not
     /// deferred while the folders view has focus.
     /// </summary>
@@ -480,8 +480,8 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
                 bool queueEmpty = _queue.Count == 0;
 
                 // Batch completes only when queue has drained AND Cancel All wasn't pressed.
-                // The counters are RID-scoped: the Indexed modal reports this RID's files,
-                // folders, failures, and unsupported types — not the previous RID's.
+                // The counters are batch-scoped: the Indexed modal reports this batch's files,
+                // folders, failures, and unsupported types — not the previous batch's.
                 if (queueEmpty && _batchActive && !_cancelled)
                 {
                     completion = new QueueCompletion(_batchFilesIndexed, _batchFoldersScanned, _batchFoldersFailed, _batchFilesUnsupported);
@@ -501,7 +501,7 @@ public sealed class IndexQueueService : IIndexQueueService, IIndexQueueSuppressi
 
             if (completion is not null)
             {
-                // Not deferred on folders-view focus — see the event's note in IIndexQueueService.
+                // Not deferred on folders-view focus — see the note on QueueEmptied above.
                 _uiPost(() => QueueEmptied?.Invoke(this, completion));
             }
         }

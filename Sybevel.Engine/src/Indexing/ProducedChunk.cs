@@ -5,7 +5,7 @@ namespace Sybevel.Engine.Indexing;
 public sealed record ProducedChunk
 {
     /// <summary>0-based chunk index within the document. The pipeline writes this verbatim
-    /// when constructing ErdsChunkRecord.ChunkIndex so the watermark unique
+    /// into <c>chunks.chunk_idx</c> so the watermark unique
     /// constraint stays exact.</summary>
     public required int ChunkIdx { get; init; }
 
@@ -26,9 +26,9 @@ public sealed record ProducedChunk
     /// <summary>Character offset where this chunk ends, exclusive.</summary>
     public required int CharEnd { get; init; }
 
-    /// <summary>Token count of <see cref="Text"/> under the bge-base-en-v1.5
+    /// <summary>Token count of <see cref="Text"/> under the <see cref="SybevelOptions.EmbeddingModelId"/> model's
     /// (BERT WordPiece) tokenizer. The producer computes this as a side
-    /// effect of chunk construction; the pipeline stores it in the EMC row
+    /// effect of chunk construction; the pipeline stores it in <c>chunks.token_count</c>
     /// for diagnostics + future feature work.</summary>
     public required int TokenCount { get; init; }
 

@@ -35,7 +35,7 @@ public interface ILibraryQueries
     /// <summary>Size in bytes of the index database.</summary>
     long GetIndexSizeBytes();
 
-    /// <summary>Aggregate stats for `sybevel status`.</summary>
+    /// <summary>Aggregate stats of the index, shown in the problem report.</summary>
     Task<IndexStats> GetIndexStatsAsync(CancellationToken ct = default);
 }
 
