@@ -7,12 +7,12 @@ namespace Sybevel.App.ViewModels;
 
 /// <summary>
 /// <c>StatusBarText</c> — the status bar's strings, made with the numbers passed in, fixed in
-/// English. A library card's status word ("indexing" / "18,204") and the bottom bar's word for the
+/// English. A folder row's status word ("indexing" / "18,204") and the bottom bar's word for the
 /// same moment stay one thing because both are made here.
 /// </summary>
 public static class StatusBarText
 {
-    /// <summary>One value, counted with commas: 18204 books → "18,204".</summary>
+    /// <summary>One value, counted with commas: 18204 files → "18,204".</summary>
     public static string Count(int n) => n.ToString("N0", En);
 
     /// <summary>The truth line — "4 folders · 29,843 files". Zero folders is its own sentence, never "0 folders".</summary>

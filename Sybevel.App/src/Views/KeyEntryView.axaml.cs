@@ -11,7 +11,7 @@ public partial class KeyEntryView : UserControl
 {
     public KeyEntryView()
     {
-        // The loaded XAML binds against a LicenseViewModel DataContext.
+        // The loaded XAML binds against a KeyEntryViewModel DataContext.
         InitializeComponent();
     }
 

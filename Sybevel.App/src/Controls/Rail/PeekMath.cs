@@ -32,7 +32,7 @@ public static class PeekMath
     /// pointer from the neighbours.</summary>
     public static double Glow(double rowDistance) => Math.Max(0, 1 - rowDistance / 2);
 
-    /// <summary>The mark's scaling runs 1..1.6 and its second factor 1..1.45 as the glow
+    /// <summary>The mark's horizontal scale runs 1..1.6 and its vertical scale 1..1.45 as the glow
     /// goes from 0 to 1.</summary>
     public static (double ScaleX, double ScaleY) MarkScale(double glow) =>
         (1 + 0.6 * glow, 1 + 0.45 * glow);

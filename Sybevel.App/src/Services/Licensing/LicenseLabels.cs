@@ -47,7 +47,7 @@ public static class LicenseLabels
     private const string Support = "support@store.example";
 
     /// <summary>
-    /// Every tier other than Trial and Licensed gets locked wording, split by whether a trial was
+    /// Every tier other than Trial and Pro gets locked wording, split by whether a trial was
     /// already used.
     /// </summary>
     public static string CardLabel(LicenseSnapshot s) => s.Tier switch
