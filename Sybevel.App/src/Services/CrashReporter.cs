@@ -257,8 +257,7 @@ public static class CrashReporter
     {
         try
         {
-            var info = GC.GetGCMemoryInfo();
-            var bytes = info.TotalAvailableMemoryBytes;
+            var bytes = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
             // Bytes to whole MB: 17179869184 gives 16384. Zero or less gives null.
             return bytes > 0 ? bytes / 1024 / 1024 : null;
         }

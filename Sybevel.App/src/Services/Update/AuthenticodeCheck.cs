@@ -44,17 +44,17 @@ public static class AuthenticodeCheck
     private static bool IsTrusted(string path)
     {
         var file = new FileInfo { Size = (uint)Marshal.SizeOf<FileInfo>(), FilePath = path };
-        var fileHandle = Marshal.AllocHGlobal(Marshal.SizeOf<FileInfo>());
+        var fileInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf<FileInfo>());
         try
         {
-            Marshal.StructureToPtr(file, fileHandle, false);
+            Marshal.StructureToPtr(file, fileInfoPtr, false);
             var data = new TrustData
             {
                 Size = (uint)Marshal.SizeOf<TrustData>(),
                 UiChoice = WTD_UI_NONE,
                 RevocationChecks = WTD_REVOKE_WHOLECHAIN,
                 UnionChoice = WTD_CHOICE_FILE,
-                File = fileHandle,
+                File = fileInfoPtr,
                 StateAction = WTD_STATEACTION_VERIFY,
             };
             var action = GenericVerifyV2;
@@ -65,8 +65,8 @@ public static class AuthenticodeCheck
         }
         finally
         {
-            Marshal.DestroyStructure<FileInfo>(fileHandle);
-            Marshal.FreeHGlobal(fileHandle);
+            Marshal.DestroyStructure<FileInfo>(fileInfoPtr);
+            Marshal.FreeHGlobal(fileInfoPtr);
         }
     }
 

@@ -318,11 +318,11 @@ public sealed class UpdateCoordinator
     public async Task<Version?> TakeWhatsNewAsync(CancellationToken ct = default)
     {
         var last = await _settings.GetAsync("update_last_run_version", "", ct).ConfigureAwait(false);
-        var now = _current.ToString(3);
-        if (last != now)
+        var currentVersion = _current.ToString(3);
+        if (last != currentVersion)
         {
             // Written only when it changed, so an ordinary start costs no settings write.
-            await _settings.SetAsync("update_last_run_version", now, ct).ConfigureAwait(false);
+            await _settings.SetAsync("update_last_run_version", currentVersion, ct).ConfigureAwait(false);
         }
 
         // The stored value is already updated, so the next start compares against this version.

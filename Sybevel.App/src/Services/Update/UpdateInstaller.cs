@@ -52,7 +52,7 @@ public sealed class UpdateInstaller : IUpdateInstaller
     private static readonly TimeSpan DefaultStallTimeout = TimeSpan.FromSeconds(60);
 
     private readonly HttpClient _http;
-    private readonly Func<string, Version, bool> _isThisRelease;
+    private readonly Func<string, Version, bool> _isInstallerFor;
     /// <summary>
     /// Null skips the signature step. The public constructor passes null only when
     /// RequireAuthenticode is false.
@@ -73,7 +73,7 @@ public sealed class UpdateInstaller : IUpdateInstaller
 
     internal UpdateInstaller(
         HttpClient http,
-        Func<string, Version, bool> isThisRelease,
+        Func<string, Version, bool> isInstallerFor,
         Func<string, bool>? isOurSignature,
         string folder,
         long maxBytes,
@@ -82,7 +82,7 @@ public sealed class UpdateInstaller : IUpdateInstaller
         Action<ProcessStartInfo>? start = null)
     {
         _http = http;
-        _isThisRelease = isThisRelease;
+        _isInstallerFor = isInstallerFor;
         _isOurSignature = isOurSignature;
         _folder = folder;
         _maxBytes = maxBytes;
@@ -214,7 +214,7 @@ public sealed class UpdateInstaller : IUpdateInstaller
         // then the publisher's signature, then the file's own version.
         HashMatches(held, update.Sha256)
         && (_isOurSignature is null || _isOurSignature(path))
-        && _isThisRelease(path, update.Version);
+        && _isInstallerFor(path, update.Version);
 
     private async Task DownloadAsync(
         string url, string path, IProgress<double>? progress, CancellationToken ct)
