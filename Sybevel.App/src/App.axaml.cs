@@ -162,7 +162,7 @@ public class App : Application
     }
 
     /// <summary>Re/arms the global hotkey from the Quick Search settings.</summary>
-    public void ApplyQuickSearch(bool enabled, string presetId)
+    public void ApplyQuickSearch(bool enabled, string comboId)
     {
         // Null when Quick Search failed to start; the call is then ignored.
         if (_hotkey is null)
@@ -172,7 +172,7 @@ public class App : Application
 
         if (enabled)
         {
-            _hotkey.Enable(presetId);
+            _hotkey.Enable(comboId);
         }
         else
         {

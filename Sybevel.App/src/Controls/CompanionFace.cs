@@ -586,11 +586,11 @@ namespace Sybevel.App.Controls
                     var phase = Frac(angerAge / ShakeBeat);
                     // The wave goes 0 → −1 over the first quarter, −1 → +1 by three quarters, then
                     // back to 0. Two beats make a 0.64 s shake of up to 2 px and 3°.
-                    var wav = phase < 0.25 ? -InOut(phase / 0.25)
+                    var wave = phase < 0.25 ? -InOut(phase / 0.25)
                         : phase < 0.75 ? -1 + 2 * InOut((phase - 0.25) / 0.5)
                         : 1 - InOut((phase - 0.75) / 0.25);
-                    pose.ShakeX = ShakeDip * wav;
-                    pose.ShakeTilt = ShakeTilt * wav;
+                    pose.ShakeX = ShakeDip * wave;
+                    pose.ShakeTilt = ShakeTilt * wave;
                 }
             }
 

@@ -274,10 +274,10 @@ public sealed partial class SearchViewModel : ObservableObject
     {
         // The remember call runs without being awaited. Its own catch keeps a store failure from
         // reaching the reply.
-        var showNow = _hint.Decorate(line, hasResults, out var wasArmed);
-        if (wasArmed) // remembered per profile
+        var decorated = _hint.Decorate(line, hasResults, out var justShown);
+        if (justShown) // remembered per profile
             _ = RememberHintShownAsync();
-        _replyLine = showNow;
+        _replyLine = decorated;
         NotifyReply();
     }
 

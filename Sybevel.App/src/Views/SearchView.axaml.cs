@@ -153,14 +153,14 @@ public partial class SearchView : UserControl
         border.Child = stack;
         stack.Spacing = 3d;
 
-        var path = new TextBlock();
-        stack.Children.Add(path);
-        path.Classes.Add("mono");
-        path.Bind(TextBlock.TextProperty, new Binding("Where"));
-        path.FontSize = 11.5d;
-        path.Bind(TextBlock.ForegroundProperty, path.GetResourceObservable("App.Brush.Ink3"));
-        path.TextWrapping = TextWrapping.Wrap;
-        path.Bind(Visual.IsVisibleProperty, new Binding("HasWhere"));
+        var where = new TextBlock();
+        stack.Children.Add(where);
+        where.Classes.Add("mono");
+        where.Bind(TextBlock.TextProperty, new Binding("Where"));
+        where.FontSize = 11.5d;
+        where.Bind(TextBlock.ForegroundProperty, where.GetResourceObservable("App.Brush.Ink3"));
+        where.TextWrapping = TextWrapping.Wrap;
+        where.Bind(Visual.IsVisibleProperty, new Binding("HasWhere"));
 
         var snippet = new MarkedText();
         stack.Children.Add(snippet);

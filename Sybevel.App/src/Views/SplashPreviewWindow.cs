@@ -38,8 +38,8 @@ public sealed class SplashPreviewWindow : Window
 		WindowStartupLocation = WindowStartupLocation.CenterScreen;
 
 		// Wrapping the face in a button lets a click poke it.
-		var face = new Button { Content = _face, Padding = new Thickness(8) };
-		face.Click += (_, _) => _face.Poke();
+		var faceButton = new Button { Content = _face, Padding = new Thickness(8) };
+		faceButton.Click += (_, _) => _face.Poke();
 
 		var moodRow = Row();
 		foreach (var mood in Enum.GetValues<FaceMood>())
@@ -79,7 +79,7 @@ public sealed class SplashPreviewWindow : Window
 		{
 			Margin = new Thickness(20),
 			Spacing = 16,
-			Children = { splashRow, _stage, new Wordmark(), Row(face, moodRow), types }
+			Children = { splashRow, _stage, new Wordmark(), Row(faceButton, moodRow), types }
 		};
 
 		// Match the shell so a transparent capture of the splash reads over
