@@ -63,7 +63,7 @@ public partial class OnboardingView : UserControl
     /// </summary>
     private Control CurrentQuestion => _vm?.StepIndex switch
     {
-        1 => Q2, 2 => Q3, 3 => Q4, _ => Q1
+        OnboardingViewModel.FoldersStep => Q2, OnboardingViewModel.ShortcutStep => Q3, OnboardingViewModel.KeyStep => Q4, _ => Q1
     };
 
     private void ShowStep()

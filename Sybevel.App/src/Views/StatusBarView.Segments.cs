@@ -5,6 +5,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Sybevel.App.Controls;
+using Sybevel.App.ViewModels;
 
 namespace Sybevel.App.Views;
 
@@ -48,7 +49,7 @@ public partial class StatusBarView : UserControl
 
         var track = new Border();
         row.Children.Add(track);
-        track.Width = 44;
+        track.Width = StatusFolder.TrackWidth;
         track.Height = 3;
         track.VerticalAlignment = VerticalAlignment.Center;
         track.Bind(Border.BackgroundProperty, track.GetResourceObservable("App.Brush.Rule2"));
